@@ -1,0 +1,60 @@
+// The host's game part (a stand-in for the game's own flow, not the game): start-up, then one command a line.
+using GameData;
+using StandIn;
+using UnityEngine;
+
+namespace Host
+{
+    public class Game
+    {
+        private const float MaxPhaseSeconds = 600f;
+
+        /// <summary>The game's start-up, in the game's order.</summary>
+        public void Start()
+        {
+            GameDataInit.Initialize();
+        }
+
+        /// <summary>Runs one command; false for a line it does not know.</summary>
+        public bool Run(string line)
+        {
+            var words = line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith('#')) return true;
+            var arg = words.Length > 1 ? words[1] : "";
+            switch (words[0].ToLowerInvariant())
+            {
+                case "drop": Drop(); return true;
+                case "leave": Leave(); return true;
+                case "wait": Engine.Frames(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); return true;
+                case "press": Engine.Press(Key(arg)); Engine.Frame(); return true;
+                case "hold": Engine.Hold(Key(arg)); Engine.Frame(); return true;
+                case "release": Engine.Release(Key(arg)); Engine.Frame(); return true;
+                default: return false;
+            }
+        }
+
+        private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+
+        /// <summary>The elevator ride from the lobby, in the game's order, then the level.</summary>
+        public void Drop()
+        {
+            ElevatorRide.StartPreReleaseSequence();
+            RunWhile(() => ElevatorRide.PreReleasePlaying);
+            ElevatorRide.StartElevatorRide();
+            var ride = ElevatorRide.Current!;
+            RunWhile(() => ride.State != ElevatorRideState.InLevel);
+            ElevatorRide.StopElevatorRide();
+        }
+
+        /// <summary>Back to the lobby: the level's objects go.</summary>
+        public void Leave()
+        {
+            Engine.UnloadLevel();
+        }
+
+        private static void RunWhile(Func<bool> condition)
+        {
+            for (var t = 0f; condition() && t < MaxPhaseSeconds; t += Engine.FrameSeconds) Engine.Frame();
+        }
+    }
+}

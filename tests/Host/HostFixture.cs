@@ -1,0 +1,64 @@
+using System.Text;
+using BepInEx.Unity.IL2CPP;
+using Xunit;
+
+namespace Tests.Host;
+
+/// <summary>Loads every plugin once, through the host's own loader, and starts the game; keeps what is logged.</summary>
+public sealed class HostFixture : IDisposable
+{
+    public HostFixture()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "gtfo-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        Console.SetOut(Log);
+        Plugins = global::Host.PluginLoader.LoadAll(Root, global::Host.PluginLoader.FindPlugins());
+        Game = new global::Host.Game();
+        Game.Start();
+    }
+
+    public string Root { get; }
+    public LogCapture Log { get; } = new(Console.Out);
+    public List<BasePlugin> Plugins { get; }
+    public global::Host.Game Game { get; }
+
+    public void Dispose()
+    {
+        Console.SetOut(Log.Inner);
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("Host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture> { }
+
+/// <summary>Standard output, line by line, still passed on.</summary>
+public sealed class LogCapture : TextWriter
+{
+    private readonly List<string> _lines = new();
+    private readonly StringBuilder _current = new();
+
+    public LogCapture(TextWriter inner) => Inner = inner;
+
+    public TextWriter Inner { get; }
+    public override Encoding Encoding => Encoding.UTF8;
+
+    public override void Write(char value)
+    {
+        lock (_lines)
+        {
+            if (value == '\n') { _lines.Add(_current.ToString().TrimEnd('\r')); _current.Clear(); }
+            else _current.Append(value);
+        }
+    }
+
+    public override void WriteLine(string? value)
+    {
+        lock (_lines) _lines.Add(value ?? "");
+    }
+
+    /// <summary>Where the log stands now; Since(mark) gives the lines written after it.</summary>
+    public int Mark() { lock (_lines) return _lines.Count; }
+
+    public List<string> Since(int mark) { lock (_lines) return _lines.Skip(mark).ToList(); }
+}
