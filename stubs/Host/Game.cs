@@ -1,5 +1,8 @@
 // The host's game part (a stand-in for the game's own flow, not the game): start-up, then one command a line.
 using GameData;
+using LevelGeneration;
+using Player;
+using SNetwork;
 using StandIn;
 using UnityEngine;
 
@@ -8,11 +11,13 @@ namespace Host
     public class Game
     {
         private const float MaxPhaseSeconds = 600f;
+        private const int PlayerSlots = 4;
 
         /// <summary>The game's start-up, in the game's order.</summary>
         public void Start()
         {
             GameDataInit.Initialize();
+            GuiManager.Setup();
         }
 
         /// <summary>Runs one command; false for a line it does not know.</summary>
@@ -41,15 +46,30 @@ namespace Host
             ElevatorRide.StartPreReleaseSequence();
             RunWhile(() => ElevatorRide.PreReleasePlaying);
             ElevatorRide.StartElevatorRide();
+            Builder.Build();
             var ride = ElevatorRide.Current!;
             RunWhile(() => ride.State != ElevatorRideState.InLevel);
+            SpawnPlayers();
+            new GS_InLevel().Enter();
             ElevatorRide.StopElevatorRide();
+        }
+
+        /// <summary>Bots fill the empty slots; every player steps off the elevator side by side, facing +z.</summary>
+        private static void SpawnPlayers()
+        {
+            for (var i = SNet.Slots.Count; i < PlayerSlots; i++) SNet.AddPlayer((ulong)i + 1, $"Bot {i}", true);
+            for (var i = 0; i < SNet.Slots.Count; i++)
+                PlayerManager.SpawnPlayerAgent(SNet.Slots[i], new Vector3(i * 1.5f, 0f, 0f), Quaternion.identity);
         }
 
         /// <summary>Back to the lobby: the level's objects go.</summary>
         public void Leave()
         {
+            PlayerManager.PlayerAgentsInLevel.Clear();
+            PlayerBackpackManager.Backpacks.Clear();
+            AIGraph.AIG_CourseNode.s_allNodes.Clear();
             Engine.UnloadLevel();
+            FocusStateManager.ChangeState(eFocusState.MainMenu);
         }
 
         private static void RunWhile(Func<bool> condition)

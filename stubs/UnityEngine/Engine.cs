@@ -2,7 +2,6 @@
 // MonoBehaviour's Start/Update/LateUpdate and its coroutines, then the game's own per-frame updates.
 using System.Reflection;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace StandIn
 {

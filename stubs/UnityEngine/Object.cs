@@ -46,6 +46,8 @@ namespace UnityEngine
         public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => StandIn.Engine.Live<T>().ToArray();
 
+        public static Object[] FindObjectsOfType(Il2CppSystem.Type type) => StandIn.Engine.Live<Object>().Where(type.Managed.IsInstanceOfType).ToArray();
+
         public static T Instantiate<T>(T original) where T : Object => StandIn.Engine.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => StandIn.Engine.Clone(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -192,11 +194,15 @@ namespace UnityEngine
             return c;
         }
 
+        /// <summary>Stops the routine with this one's Pointer (a wrapper made from a kept pointer finds it too).</summary>
         public void StopCoroutine(Coroutine? routine)
         {
             if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
+            foreach (var c in coroutines.Where(c => c.Pointer == routine.Pointer).ToList())
+            {
+                c.done = true;
+                coroutines.Remove(c);
+            }
         }
 
         public void StopCoroutine(IEnumerator routine)
@@ -218,7 +224,11 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
+    public class YieldInstruction : Il2CppObjectBase
+    {
+        public YieldInstruction() { }
+        public YieldInstruction(IntPtr pointer) : base(pointer) { }
+    }
 
     public sealed class WaitForSeconds : YieldInstruction
     {
@@ -245,6 +255,8 @@ namespace UnityEngine
         private Coroutine? _waitingOn;
         internal bool done;
         private int _steppedFrame = -1;
+
+        public Coroutine(IntPtr pointer) : base(pointer) { _owner = null!; }
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {

@@ -22,6 +22,19 @@ public sealed class HostFixture : IDisposable
     public List<BasePlugin> Plugins { get; }
     public global::Host.Game Game { get; }
 
+    public BasePlugin Plugin(string guid) => Plugins.First(p => p.GetType().GetCustomAttributes(typeof(BepInEx.BepInPlugin), false).Cast<BepInEx.BepInPlugin>().Single().GUID == guid);
+
+    /// <summary>Sets a plugin's setting, as editing its .cfg would.</summary>
+    public void Set<T>(string guid, string section, string key, T value)
+    {
+        Assert.True(Plugin(guid).Config.TryGetEntry<T>(section, key, out var entry), $"[{section}] {key}");
+        entry.Value = value;
+    }
+
+    /// <summary>A fresh copy of a plugin's assembly, so a second Load (another config) touches none of the loaded copy's statics.</summary>
+    public static Type FreshCopy(Type plugin)
+        => new System.Runtime.Loader.AssemblyLoadContext(Guid.NewGuid().ToString()).LoadFromAssemblyPath(plugin.Assembly.Location).GetType(plugin.FullName!)!;
+
     public void Dispose()
     {
         Console.SetOut(Log.Inner);

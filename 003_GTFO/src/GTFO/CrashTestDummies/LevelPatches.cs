@@ -33,6 +33,8 @@ internal static class LevelPatches
         // The gate must reopen before GS_InLevel.Enter fires for the new level, or the spawn would
         // stay blocked after the first expedition.
         Gate.Reset();
+        LevelRoutines.NewRun();
+        DoorAmbush.ResetForNewExpedition();
         // Dummies tracked from the previous level are dropped so their count no longer eats into
         // the population cap.
         EnemyCleanup.ResetForNewExpedition();
@@ -82,8 +84,8 @@ internal static class LevelPatches
         yield return EnemySpawner.SpawnRoutine(localAgent);
 
         // Handles are kept so the next Builder.Build can stop these loops.
-        _ambientRoutine = Plugin.CoroutineHostInstance.StartCoroutine(AmbientSpawner.Routine().WrapToIl2Cpp());
-        _cleanupRoutine = Plugin.CoroutineHostInstance.StartCoroutine(EnemyCleanup.Routine().WrapToIl2Cpp());
+        _ambientRoutine = Plugin.CoroutineHostInstance.StartCoroutine(AmbientSpawner.Routine(LevelRoutines.Current).WrapToIl2Cpp());
+        _cleanupRoutine = Plugin.CoroutineHostInstance.StartCoroutine(EnemyCleanup.Routine(LevelRoutines.Current).WrapToIl2Cpp());
     }
 
     /// <summary>

@@ -23,6 +23,12 @@ public class Plugin : BasePlugin
     {
         Logger = Log;
 
+        if (!Settings.BindMasterSwitch(Config))
+        {
+            Logger.LogInfo($"{NAME} is switched off in its config ([0. Mod] Enabled) - not loading.");
+            return;
+        }
+
         // Settings are bound before patching so no patch can read an unbound setting.
         Settings.Bind(Config);
         // Coroutines need a MonoBehaviour; this component hosts every coroutine the mod starts.

@@ -7,6 +7,7 @@ namespace GTFO.CrashTestDummies;
 /// </summary>
 internal static class Settings
 {
+    public static ConfigEntry<bool> ModEnabled = null!;
     public static ConfigEntry<int> MaxTotalEnemies = null!;
     public static ConfigEntry<float> OutOfSightHalfAngleDegrees = null!;
     public static ConfigEntry<int> SpawnCount = null!;
@@ -41,7 +42,7 @@ internal static class Settings
     {
         // Section and key must stay equal to SharedOwner.MasterSection and MasterKey, because
         // sibling plugins read this entry to decide whether this one is active.
-        var master = config.Bind("0. Mod", "Enabled", true,
+        var master = ModEnabled = config.Bind("0. Mod", "Enabled", true,
             "Turn the whole mod on or off. When false, the mod loads nothing: no patches, no hotkeys, no dummies.");
 
         var retired = new ConfigDefinition("General", "Enabled");

@@ -34,6 +34,7 @@ internal static class SharedOwner
         "WelraDor.GTFO.EZ.AbsurdWeapons",
         "WelraDor.GTFO.EZ.AbsurdMoves",
         "WelraDor.GTFO.EZ.AbsurdItems",
+        "WelraDor.GTFO.CrashTestDummies",
     };
 
     private static bool? _isOwner;

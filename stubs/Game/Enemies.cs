@@ -1,0 +1,79 @@
+// Stand-in for the game's enemies: an enemy is a GameObject in the level with an AI mode, health and a replicator that despawns it.
+using Agents;
+using AIGraph;
+using GameData;
+using UnityEngine;
+
+namespace Enemies
+{
+    public class EnemyAI : MonoBehaviour
+    {
+        public EnemyAI(IntPtr pointer) : base(pointer) { }
+        public AgentMode Mode { get; set; }
+    }
+
+    public class Dam_EnemyDamageBase : MonoBehaviour
+    {
+        public Dam_EnemyDamageBase(IntPtr pointer) : base(pointer) { }
+        public float HealthMax { get; set; }
+        public float Health { get; set; }
+    }
+
+    public class EnemyReplicator
+    {
+        private readonly EnemyAgent _agent;
+        public EnemyReplicator(EnemyAgent agent) => _agent = agent;
+        public void Despawn() => Object.Destroy(_agent.gameObject);
+    }
+
+    public class EnemyGroup { }
+
+    public class EnemyAgent : Agent
+    {
+        public EnemyAgent(IntPtr pointer) : base(pointer) { }
+
+        public uint EnemyDataID { get; set; }
+        public EnemyAI AI { get; set; } = null!;
+        public Dam_EnemyDamageBase Damage { get; set; } = null!;
+        public EnemyReplicator m_replicator { get; set; } = null!;
+        public override bool Alive => this && Damage != null && Damage.Health > 0f;
+
+        /// <summary>Every enemy in the level.</summary>
+        public static IEnumerable<EnemyAgent> All => StandIn.Engine.Live<EnemyAgent>();
+    }
+
+    public class EnemyAllocator
+    {
+        public static EnemyAllocator Current { get; } = new();
+
+        public EnemyAgent SpawnEnemy(uint persistentID, AIG_CourseNode courseNode, AgentMode mode, Vector3 position, Quaternion rotation, EnemyGroup? group = null, int placementIndex = -1)
+        {
+            var block = EnemyDataBlock.GetBlock(persistentID) ?? throw new ArgumentException($"No enemy data block {persistentID}.");
+            var go = new GameObject(block.name);
+            go.transform.SetPositionAndRotation(position, rotation);
+            var agent = go.AddComponent<EnemyAgent>();
+            agent.EnemyDataID = persistentID;
+            agent.CourseNode = courseNode;
+            agent.AI = go.AddComponent<EnemyAI>();
+            agent.AI.Mode = mode;
+            agent.Damage = go.AddComponent<Dam_EnemyDamageBase>();
+            agent.Damage.HealthMax = agent.Damage.Health = EnemyBalancingDataBlock.GetBlock(block.BalancingDataId)?.Health.HealthMax ?? 1f;
+            agent.m_replicator = new EnemyReplicator(agent);
+            return agent;
+        }
+    }
+
+    public static class EnemyPrefabManager
+    {
+        private static readonly Dictionary<uint, GameObject> Prefabs = new();
+
+        /// <summary>Only enemies with a prefab can be spawned; the game's start-up makes one for each enabled block.</summary>
+        public static GameObject? GetEnemyPrefab(uint persistentID) => Prefabs.TryGetValue(persistentID, out var p) ? p : null;
+
+        public static void AddPrefab(uint persistentID)
+        {
+            Prefabs[persistentID] = new GameObject($"EnemyPrefab {persistentID}");
+            Object.DontDestroyOnLoad(Prefabs[persistentID]);
+        }
+    }
+}

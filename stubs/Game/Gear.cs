@@ -1,0 +1,28 @@
+// Stand-in for the game's gear: wieldable items, bullet weapons with a clip, deployed sentries with ammo.
+using UnityEngine;
+
+namespace Gear
+{
+    public class ItemEquippable : MonoBehaviour
+    {
+        public ItemEquippable(IntPtr pointer) : base(pointer) { }
+    }
+
+    public class BulletWeapon : ItemEquippable
+    {
+        private int _clip;
+
+        public BulletWeapon(IntPtr pointer) : base(pointer) { }
+
+        public int ClipSize { get; set; } = 30;
+        public int GetCurrentClip() => _clip;
+        public void SetCurrentClip(int clip) => _clip = Math.Clamp(clip, 0, ClipSize);
+    }
+}
+
+public class SentryGunInstance : MonoBehaviour
+{
+    public SentryGunInstance(IntPtr pointer) : base(pointer) { }
+    public float Ammo { get; set; }
+    public float AmmoMaxCap { get; set; } = 100f;
+}

@@ -1,0 +1,18 @@
+// Stand-in for Il2CppInterop.Runtime.Il2CppType and Il2CppSystem.Type: a runtime type handle over the managed type.
+namespace Il2CppSystem
+{
+    public class Type : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public Type(System.Type managed) => Managed = managed;
+        public System.Type Managed { get; }
+        public string Name => Managed.Name;
+    }
+}
+
+namespace Il2CppInterop.Runtime
+{
+    public static class Il2CppType
+    {
+        public static Il2CppSystem.Type Of<T>() => new(typeof(T));
+    }
+}
