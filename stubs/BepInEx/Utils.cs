@@ -6,3 +6,9 @@ namespace BepInEx.Unity.IL2CPP.Utils.Collections
         public static System.Collections.IEnumerator WrapToIl2Cpp(this System.Collections.IEnumerator self) => self;
     }
 }
+
+namespace BepInEx.Core.Logging.Interpolation
+{
+    /// <summary>BepInEx's interpolated log message; the stand-in log takes plain strings.</summary>
+    public sealed class BepInExLogInterpolatedStringHandler { }
+}

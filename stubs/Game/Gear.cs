@@ -19,10 +19,3 @@ namespace Gear
         public void SetCurrentClip(int clip) => _clip = Math.Clamp(clip, 0, ClipSize);
     }
 }
-
-public class SentryGunInstance : MonoBehaviour
-{
-    public SentryGunInstance(IntPtr pointer) : base(pointer) { }
-    public float Ammo { get; set; }
-    public float AmmoMaxCap { get; set; } = 100f;
-}

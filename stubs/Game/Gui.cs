@@ -43,6 +43,19 @@ public class PUI_WardenIntel : MonoBehaviour
 public class PlayerGuiLayer : MonoBehaviour
 {
     public PlayerGuiLayer(IntPtr pointer) : base(pointer) { }
+
+    /// <summary>Warden intel: after the delay, the message stands in the warden box for its duration.</summary>
+    public void ShowWardenIntel(string message, float delay, float duration) => StartCoroutine(Intel(message, delay, duration));
+
+    private System.Collections.IEnumerator Intel(string message, float delay, float duration)
+    {
+        yield return new WaitForSeconds(delay);
+        m_wardenIntel.SetIntelText(message);
+        m_wardenIntel.SetVisible(true);
+        yield return new WaitForSeconds(duration);
+        m_wardenIntel.SetVisible(false);
+    }
+
     public PUI_GameEventLog m_gameEventLog { get; set; } = null!;
     public PUI_Subtitles m_subtitles { get; set; } = null!;
     public PUI_WardenIntel m_wardenIntel { get; set; } = null!;
@@ -62,6 +75,12 @@ public class InteractionGuiLayer : MonoBehaviour
 
 public static class GuiManager
 {
+    /// <summary>The last locator beacon and terminal ping set: where, and for which terminal item.</summary>
+    public static (Vector3 At, uint Id)? LocatorBeacon { get; private set; }
+    public static (Vector3 At, uint Id)? TerminalPing { get; private set; }
+    public static void AttemptSetLocatorBeacon(bool active, Vector3 position, uint id) => LocatorBeacon = active ? (position, id) : null;
+    public static void AttemptSetTerminalPing(bool active, Vector3 position, uint id) => TerminalPing = active ? (position, id) : null;
+
     public static PlayerGuiLayer? PlayerLayer { get; private set; }
     public static InteractionGuiLayer? InteractionLayer { get; private set; }
 
@@ -82,5 +101,9 @@ public static class GuiManager
 public class GS_InLevel
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Enter() => FocusStateManager.ChangeState(eFocusState.FPS);
+    public void Enter()
+    {
+        GameStateManager.ChangeState(eGameStateName.InLevel);
+        FocusStateManager.ChangeState(eFocusState.FPS);
+    }
 }

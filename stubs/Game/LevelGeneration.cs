@@ -103,6 +103,19 @@ namespace LevelGeneration
             door.Gate = gate;
             door.OnSyncDoorStatusChange(new pDoorState { status = eDoorStatus.Closed_LockedWithChainedPuzzle_Alarm }, false);
             SecurityDoors.Add(door);
+
+            // The floor, just below the walkable height so sight lines to points on it stay clear.
+            var floor = new GameObject("Floor");
+            floor.transform.position = new Vector3(0f, -0.55f, 0f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+            var repeller = new GameObject("FogRepeller").AddComponent<FogRepeller_Sphere>();
+            repeller.transform.position = new Vector3(-40, 0, 0);
+            (repeller.Density, repeller.Range, repeller.GrowDuration) = (-2f, 15f, 3f);
+            var terminals = new LG_LevelInteractionManager();
+            LG_LevelInteractionManager.Current = terminals;
+            terminals.Register("TERMINAL_301", 301, new Vector3(0, 0, -45)).gameObject.AddComponent<LG_ComputerTerminal>();
+            terminals.Register("SEC_DOOR_12", 12, gate.Position);
+            terminals.Register("RESOURCES_105", 105, new Vector3(80, 0, -40));
         }
 
         private static LG_Area Area(LG_Zone zone, Vector3 centre)

@@ -29,7 +29,7 @@ namespace Player
         public PlayerAgent(IntPtr pointer) : base(pointer) { }
 
         public SNet_Player Owner { get; set; } = null!;
-        public Dam_PlayerDamageLocal Damage { get; set; } = null!;
+        public Dam_PlayerDamageBase Damage { get; set; } = null!;
         public PlayerInventoryBase Inventory { get; set; } = null!;
         public FPSCamera FPSCamera { get; set; } = null!;
         public bool IsLocallyOwned => Owner != null && Owner.IsLocal;
@@ -52,6 +52,8 @@ namespace Player
             return agent != null;
         }
 
+        public const uint SentryItemID = 140;
+
         public static PlayerAgent? GetLocalPlayerAgent() => TryGetLocalPlayerAgent(out var a) ? a : null;
 
         /// <summary>The game's spawn of a player's agent at a spot: health, camera, backpack with two guns and their ammo, the first gun wielded.</summary>
@@ -62,12 +64,16 @@ namespace Player
             var agent = go.AddComponent<PlayerAgent>();
             agent.Owner = owner;
             agent.CourseNode = AIG_CourseNode.s_allNodes.OrderBy(n => (n.Position - position).sqrMagnitude).FirstOrDefault();
-            agent.Damage = go.AddComponent<Dam_PlayerDamageLocal>();
-            agent.Damage.Owner = agent;
+            // The local player's and the bots' health are this game's own; a remote human's is only mirrored.
+            agent.Damage = owner.IsLocal || owner.IsBot ? go.AddComponent<Dam_PlayerDamageLocal>() : go.AddComponent<Dam_PlayerDamageRemote>();
+            if (agent.Damage is Dam_PlayerDamageLocal local) local.Setup(agent);
+            else agent.Damage.Owner = agent;
             var camera = new GameObject("FPSCamera");
             camera.transform.SetParent(go.transform, false);
             camera.transform.localPosition = Vector3.up * 1.6f;
             agent.FPSCamera = camera.AddComponent<FPSCamera>();
+            if (owner.IsLocal) camera.AddComponent<Camera>().tag = "MainCamera";
+            go.AddComponent<Interact_Revive>().Setup();
             var backpack = new PlayerBackpack(owner);
             PlayerBackpackManager.Backpacks[owner.Lookup] = backpack;
             foreach (var (slot, clip) in new[] { (InventorySlot.GearStandard, 30), (InventorySlot.GearSpecial, 8) })
@@ -78,7 +84,19 @@ namespace Player
                 weapon.SetCurrentClip(clip);
                 backpack.Slots[slot] = new BackpackItem { Instance = weapon };
             }
+            var sentry = new GameObject("SentryGunFirstPerson").AddComponent<SentryGunFirstPerson>();
+            sentry.transform.SetParent(go.transform, false);
+            sentry.Owner = agent;
+            sentry.Backpack = backpack;
+            sentry.Setup(GameData.ItemDataBlock.GetBlock(SentryItemID)!);
+            backpack.Slots[InventorySlot.GearClass] = new BackpackItem { Instance = sentry, ItemID = SentryItemID };
             backpack.Slots[InventorySlot.Consumable] = new BackpackItem { ItemID = 1 };
+            if (owner.IsBot)
+            {
+                var bot = go.AddComponent<PlayerAIBot>();
+                bot.Agent = agent;
+                bot.Backpack = backpack;
+            }
             agent.Inventory = new PlayerInventoryBase();
             agent.Inventory.Wield(InventorySlot.GearStandard, backpack.Slots[InventorySlot.GearStandard].Instance);
             PlayerAgentsInLevel.Add(agent);
@@ -114,8 +132,12 @@ namespace Player
         public uint ItemID { get; set; }
     }
 
-    public class PlayerBackpack
+    public class PlayerBackpack : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
+        private readonly HashSet<InventorySlot> _deployed = new();
+        public bool IsDeployed(InventorySlot slot) => _deployed.Contains(slot);
+        public void SetDeployed(InventorySlot slot, bool deployed) { if (deployed) _deployed.Add(slot); else _deployed.Remove(slot); }
+
         public PlayerBackpack(SNet_Player owner)
         {
             Owner = owner;
@@ -204,16 +226,40 @@ namespace Player
     }
 }
 
+/// <summary>Health that is kept in sync between players.</summary>
+public class Dam_SyncedDamageBase : MonoBehaviour
+{
+    public Dam_SyncedDamageBase(IntPtr pointer) : base(pointer) { }
+    public float HealthMax { get; set; } = 25f;
+    public float Health { get; set; } = 25f;
+}
+
+public class Dam_PlayerDamageBase : Dam_SyncedDamageBase
+{
+    public Dam_PlayerDamageBase(IntPtr pointer) : base(pointer) { }
+    public Player.PlayerAgent Owner { get; set; } = null!;
+}
+
+/// <summary>A remote human player's health, as their game reports it.</summary>
+public class Dam_PlayerDamageRemote : Dam_PlayerDamageBase
+{
+    public Dam_PlayerDamageRemote(IntPtr pointer) : base(pointer) { }
+}
+
 /// <summary>A player's health; each Receive* call takes the damage it is given.</summary>
-public class Dam_PlayerDamageLocal : MonoBehaviour
+public class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
 {
     public Dam_PlayerDamageLocal(IntPtr pointer) : base(pointer) { }
 
-    public Player.PlayerAgent Owner { get; set; } = null!;
-    public float HealthMax { get; set; } = 25f;
-    public float Health { get; set; } = 25f;
-
     private void Take(float damage) => Health = Mathf.Max(0f, Health - damage);
+
+    /// <summary>Set up for its player at spawn, at full health.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Player.PlayerAgent owner)
+    {
+        Owner = owner;
+        Health = HealthMax;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ReceiveBulletDamage(float damage) => Take(damage);
@@ -237,4 +283,7 @@ public class Dam_PlayerDamageLocal : MonoBehaviour
 public class FPSCamera : MonoBehaviour
 {
     public FPSCamera(IntPtr pointer) : base(pointer) { }
+    public Vector3 Position => transform.position;
+    public Vector3 Forward => transform.forward;
+    public Vector3 FlatForward => new Vector3(transform.forward.x, 0f, transform.forward.z).normalized;
 }

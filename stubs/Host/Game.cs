@@ -17,6 +17,8 @@ namespace Host
         public void Start()
         {
             GameDataInit.Initialize();
+            CellSettingsManager.Setup();
+            CellMenu.CM_PageRundown_New.Setup();
             GuiManager.Setup();
         }
 
@@ -34,11 +36,31 @@ namespace Host
                 case "press": Engine.Press(Key(arg)); Engine.Frame(); return true;
                 case "hold": Engine.Hold(Key(arg)); Engine.Frame(); return true;
                 case "release": Engine.Release(Key(arg)); Engine.Frame(); return true;
+                case "wield": Wield(Enum.Parse<InventorySlot>(arg, true)); return true;
+                case "terminal": Terminal(line.Trim()[words[0].Length..].Trim()); return true;
                 default: return false;
             }
         }
 
-        private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+        /// <summary>A KeyCode name, or an InputAction name for the key it is bound to.</summary>
+        private static KeyCode Key(string name)
+            => Enum.TryParse<InputAction>(name, true, out var action) && InputMapper.Bindings.TryGetValue(action, out var bound) ? bound : Enum.Parse<KeyCode>(name, true);
+
+        /// <summary>The local player takes a slot's item in hand.</summary>
+        private static void Wield(InventorySlot slot)
+        {
+            var agent = PlayerManager.GetLocalPlayerAgent() ?? throw new ArgumentException("no local player in a level");
+            agent.Inventory.Wield(slot, PlayerBackpackManager.LocalBackpack!.TryGetBackpackItem(slot, out var item) ? item!.Instance : null);
+            Engine.Frame();
+        }
+
+        /// <summary>The local player types a line into the level's terminal.</summary>
+        private static void Terminal(string text)
+        {
+            var terminal = Engine.Live<LG_ComputerTerminal>().FirstOrDefault() ?? throw new ArgumentException("no terminal in this level");
+            terminal.m_command.EvaluateInput(text);
+            Engine.Frame();
+        }
 
         /// <summary>The elevator ride from the lobby, in the game's order, then the level.</summary>
         public void Drop()
@@ -46,6 +68,7 @@ namespace Host
             ElevatorRide.StartPreReleaseSequence();
             RunWhile(() => ElevatorRide.PreReleasePlaying);
             ElevatorRide.StartElevatorRide();
+            GameStateManager.ChangeState(eGameStateName.Generating);
             Builder.Build();
             var ride = ElevatorRide.Current!;
             RunWhile(() => ride.State != ElevatorRideState.InLevel);
@@ -70,6 +93,7 @@ namespace Host
             AIGraph.AIG_CourseNode.s_allNodes.Clear();
             Engine.UnloadLevel();
             FocusStateManager.ChangeState(eFocusState.MainMenu);
+            GameStateManager.ChangeState(eGameStateName.Lobby);
         }
 
         private static void RunWhile(Func<bool> condition)

@@ -16,6 +16,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public IntPtr Pointer { get; }
 
+        /// <summary>True once the native object is gone (a destroyed Unity object).</summary>
+        public virtual bool WasCollected => false;
+
         public T Cast<T>() where T : Il2CppObjectBase
             => this as T ?? throw new InvalidCastException($"{GetType().Name} is not a {typeof(T).Name}");
 

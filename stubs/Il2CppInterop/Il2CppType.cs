@@ -14,5 +14,16 @@ namespace Il2CppInterop.Runtime
     public static class Il2CppType
     {
         public static Il2CppSystem.Type Of<T>() => new(typeof(T));
+        public static Il2CppSystem.Type From(System.Type type) => new(type);
+    }
+}
+
+namespace Il2CppInterop.Runtime.Runtime
+{
+    public static class ClassInjectorBase
+    {
+        /// <summary>The managed object behind a native pointer: here, the live object with that Pointer.</summary>
+        public static object? GetMonoObjectFromIl2CppPointer(IntPtr pointer)
+            => StandIn.Engine.Live<UnityEngine.Object>().FirstOrDefault(o => o.Pointer == pointer);
     }
 }

@@ -12,6 +12,7 @@ namespace UnityEngine
         public Object(IntPtr pointer) : base(pointer) { }
 
         internal bool destroyed;
+        public override bool WasCollected => destroyed;
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 

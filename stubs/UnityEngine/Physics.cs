@@ -116,6 +116,15 @@ namespace UnityEngine
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -1) => Linecast(start, end, out _, layerMask);
 
+        /// <summary>Pairs of colliders told to ignore each other (there is no simulation to skip).</summary>
+        public static HashSet<(Collider, Collider)> IgnoredPairs { get; } = new();
+
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
+        {
+            if (ignore) { IgnoredPairs.Add((a, b)); IgnoredPairs.Add((b, a)); }
+            else { IgnoredPairs.Remove((a, b)); IgnoredPairs.Remove((b, a)); }
+        }
+
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1)
             => Colliders(layerMask).Where(c =>
             {

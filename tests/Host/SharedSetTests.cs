@@ -43,7 +43,7 @@ public class SharedSetTests(HostFixture host) : IDisposable
             Assert.Equal(25f, player.Damage.Health);
         }
         host.Game.Run("press Insert");
-        player.Damage.ReceiveBulletDamage(5f);
+        ((Dam_PlayerDamageLocal)player.Damage).ReceiveBulletDamage(5f);
         Assert.Equal(20f, player.Damage.Health);
     }
 

@@ -17,6 +17,23 @@ namespace GameData
         public static void ClearBlocks() => Blocks.Clear();
     }
 
+    public class ConsumableSpawnData
+    {
+        public uint ItemID { get; set; }
+        public float Weight { get; set; }
+    }
+
+    public class ConsumableDistributionDataBlock : GameDataBlockBase<ConsumableDistributionDataBlock>
+    {
+        public int SpawnsPerZone { get; set; }
+        public List<ConsumableSpawnData> SpawnData { get; set; } = new();
+    }
+
+    public class ItemDataBlock : GameDataBlockBase<ItemDataBlock>
+    {
+        public float DeployPickupDuration { get; set; } = 1.5f;
+    }
+
     public class EnemyDataBlock : GameDataBlockBase<EnemyDataBlock>
     {
         public uint BalancingDataId { get; set; }

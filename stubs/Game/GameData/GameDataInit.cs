@@ -13,6 +13,11 @@ namespace GameData
         {
             if (Initialized) return;
             Initialized = true;
+            ConsumableDistributionDataBlock.AddBlock(new ConsumableDistributionDataBlock { persistentID = 1, name = "Consumables_Default", SpawnsPerZone = 4,
+                SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 1f }, new ConsumableSpawnData { ItemID = 30, Weight = 1f } } });
+            ConsumableDistributionDataBlock.AddBlock(new ConsumableDistributionDataBlock { persistentID = 2, name = "Consumables_None", SpawnsPerZone = 3,
+                SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 0f } } });
+            ItemDataBlock.AddBlock(new ItemDataBlock { persistentID = Player.PlayerManager.SentryItemID, name = "GEAR_SentryGun" });
             uint id = 0;
             foreach (var (name, health, enabled) in new[] { ("Striker_Hibernate", 20f, true), ("Shooter_Hibernate", 30f, true), ("Striker_Big_Hibernate", 120f, true), ("Tank", 1000f, true), ("Scout", 10f, false) })
             {

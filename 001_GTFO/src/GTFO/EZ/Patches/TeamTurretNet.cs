@@ -323,7 +323,7 @@ internal static class TeamTurretNet
     internal static TurretPlaceResult HostPlaceAndAnnounce(ulong actor, ulong bot, Pose pose, string logTag, out uint stateSeq)
     {
         var outcome = TeamTurrets.HostPlaceBot(bot, pose, logTag);
-        if (outcome == TurretPlaceResult.Refused)
+        if (outcome is TurretPlaceResult.Refused or TurretPlaceResult.Failed)
         {
             // Five seconds; the failure text in ShowNotice and the invalid-spot path in OnRequest
             // use the same 5.
@@ -333,7 +333,7 @@ internal static class TeamTurretNet
         // answer.
         stateSeq = Send(Snapshot(Plugin.BotsDeployOnShiftE.Value));
 
-        if (outcome == TurretPlaceResult.Refused)
+        if (outcome is TurretPlaceResult.Refused or TurretPlaceResult.Failed)
         {
             Announce(new TeamNotice { Kind = EventFailed, Actor = actor, Bot = bot, Left = (byte)HostBotsLeft() });
         }
@@ -483,7 +483,7 @@ internal static class TeamTurretNet
     {
         var master = SNet.Master;
         // No pending entry is kept for a recall; the host sends no answer for it, only the notice.
-        if (master == null || Status != HostPoolStatus.Telling)
+        if (master == null || Status != HostPoolStatus.Live)
         {
             return false;
         }
@@ -683,7 +683,7 @@ internal static class TeamTurretNet
         switch (outcome)
         {
             case TurretPlaceResult.Placed:
-            case TurretPlaceResult.AlreadyPlaced:
+            case TurretPlaceResult.Taken:
                 // Until the next snapshot arrives.
                 foreach (var entry in _hostView)
                 {
@@ -694,6 +694,7 @@ internal static class TeamTurretNet
                 }
                 break;
             case TurretPlaceResult.Refused:
+            case TurretPlaceResult.Failed:
                 foreach (var entry in _hostView)
                 {
                     if (entry.Bot == result.Bot)

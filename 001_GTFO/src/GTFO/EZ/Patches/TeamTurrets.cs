@@ -41,7 +41,7 @@ internal static class TeamTurrets
 
     /// <summary>The host runs the pool itself; a client reads what the host announced.</summary>
     internal static GTFO.EZ.Core.HostPoolStatus Status =>
-        SNetwork.SNet.IsMaster ? GTFO.EZ.Core.HostPoolStatus.On : TeamTurretNet.Status;
+        SNetwork.SNet.IsMaster ? GTFO.EZ.Core.HostPoolStatus.Live : TeamTurretNet.Status;
 
     internal static bool PoolUnknown => Status == GTFO.EZ.Core.HostPoolStatus.Unknown;
 
@@ -58,6 +58,35 @@ internal static class TeamTurrets
         _lastTeamPlaceAt = -10f;
         _lastStatus = GTFO.EZ.Core.HostPoolStatus.Unknown;
         _offShown = false;
+    }
+
+    /// <summary>
+    /// Every frame: keeps the pool's sync running, starts afresh on a new level or host, lets the Tool
+    /// key cycle the selection while your own sentry is already in hand, and shows a change of the
+    /// pool's status once.
+    /// </summary>
+    internal static void Tick()
+    {
+        if (!Player.PlayerManager.TryGetLocalPlayerAgent(out var localAgent) || localAgent == null) return;
+        if (TeamTurretNet.Tick(localAgent.Pointer, true)) ResetLevel();
+
+        var toolWielded = BotDeployAtAim.IsWielded(Player.InventorySlot.GearClass);
+        if (Hotkeys.InPlay && InputMapper.GetButtonDownKeyMouse(InputAction.SelectTool, eFocusState.FPS)
+            && TeamTurretPool.DecideToolKey(AbsurdWeaponsCompat.CyclingOn(), toolWielded && BotDeployAtAim.LocalSentry() != null, _toolWieldedLastFrame) == ToolKeyAction.Cycle)
+        {
+            var entries = Build();
+            var available = Availability(entries);
+            Select(entries, TeamTurretPool.Next(available, _hasSelection ? IndexOf(entries, _selected) : -1));
+            ShowSelection(entries, available, Status, pressed: true);
+        }
+        _toolWieldedLastFrame = toolWielded;
+
+        var status = Status;
+        if (status == _lastStatus) return;
+        _lastStatus = status;
+        ResolveNow();
+        var now = Build();
+        ShowSelection(now, Availability(now), status);
     }
 
     /// <summary>
@@ -217,8 +246,8 @@ internal static class TeamTurrets
         string logTag
     )
     {
-        // A client gets NotCarried and nothing is placed.
-        if (!SNetwork.SNet.IsMaster) return GTFO.EZ.Core.TurretPlaceResult.NotCarried;
+        // A client gets Failed and nothing is placed.
+        if (!SNetwork.SNet.IsMaster) return GTFO.EZ.Core.TurretPlaceResult.Failed;
 
         var found = Bots.Find(lookup, out Player.PlayerAIBot pab, out Player.PlayerBackpack bp,
             out Player.BackpackItem bpItem, out bool carrying);
@@ -237,7 +266,7 @@ internal static class TeamTurrets
             return refusal;
         }
         if (!TeamTurretPool.HostAccepts(found, carrying, socketOccupied))
-            return GTFO.EZ.Core.TurretPlaceResult.AlreadyDeployed;
+            return GTFO.EZ.Core.TurretPlaceResult.Taken;
 
         try
         {
@@ -251,8 +280,8 @@ internal static class TeamTurrets
         catch (Exception e)
         {
             Plugin.Logger.LogWarning($"{logTag}: couldn't place {Label(lookup)}. {e}");
-            // A placement that throws reports NotCarried, and the slot is left unmarked.
-            return GTFO.EZ.Core.TurretPlaceResult.NotCarried;
+            // A placement that throws reports Failed, and the slot is left unmarked.
+            return GTFO.EZ.Core.TurretPlaceResult.Failed;
         }
 
         // Marked deployed in the bot's tool slot, so it isn't picked again.
