@@ -65,22 +65,26 @@ namespace Host
         /// <summary>The elevator ride from the lobby, in the game's order, then the level.</summary>
         public void Drop()
         {
+            SpawnPlayers();
             ElevatorRide.StartPreReleaseSequence();
             RunWhile(() => ElevatorRide.PreReleasePlaying);
             ElevatorRide.StartElevatorRide();
             GameStateManager.ChangeState(eGameStateName.Generating);
             Builder.Build();
+            foreach (var agent in PlayerManager.PlayerAgentsInLevel)
+                agent.CourseNode = AIGraph.AIG_CourseNode.s_allNodes.OrderBy(n => (n.Position - agent.transform.position).sqrMagnitude).First();
             var ride = ElevatorRide.Current!;
             RunWhile(() => ride.State != ElevatorRideState.InLevel);
-            SpawnPlayers();
             new GS_InLevel().Enter();
             ElevatorRide.StopElevatorRide();
         }
 
-        /// <summary>Bots fill the empty slots; every player steps off the elevator side by side, facing +z.</summary>
+        /// <summary>Bots fill the empty slots; every player rides the elevator down and steps off side by side, facing +z.</summary>
         private static void SpawnPlayers()
         {
-            for (var i = SNet.Slots.Count; i < PlayerSlots; i++) SNet.AddPlayer((ulong)i + 1, $"Bot {i}", true);
+            if (PlayerManager.PlayerAgentsInLevel.Count > 0) return;
+            while (SNet.Slots.Count < PlayerSlots)
+                SNet.AddPlayer(SNet.Slots.Max(p => p.Lookup) + 1, $"Bot {SNet.Slots.Count(p => p.IsBot) + 1}", true);
             for (var i = 0; i < SNet.Slots.Count; i++)
                 PlayerManager.SpawnPlayerAgent(SNet.Slots[i], new Vector3(i * 1.5f, 0f, 0f), Quaternion.identity);
         }
@@ -91,6 +95,7 @@ namespace Host
             PlayerManager.PlayerAgentsInLevel.Clear();
             PlayerBackpackManager.Backpacks.Clear();
             AIGraph.AIG_CourseNode.s_allNodes.Clear();
+            GuiManager.PlayerLayer?.StopAllCoroutines(); // the level's pending HUD messages go with it
             Engine.UnloadLevel();
             FocusStateManager.ChangeState(eFocusState.MainMenu);
             GameStateManager.ChangeState(eGameStateName.Lobby);

@@ -10,6 +10,24 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
 
+        /// <summary>The outward normal of the face nearest a surface point.</summary>
+        internal virtual Vector3 Normal(Vector3 point)
+        {
+            var b = bounds;
+            var local = point - b.center;
+            var best = Vector3.up;
+            var bestGap = float.PositiveInfinity;
+            for (var i = 0; i < 3; i++)
+            {
+                var gap = b.extents[i] - Mathf.Abs(local[i]);
+                if (gap >= bestGap) continue;
+                bestGap = gap;
+                best = Vector3.zero;
+                best[i] = Mathf.Sign(local[i]);
+            }
+            return best;
+        }
+
         /// <summary>Distance along the ray to this collider's surface, or null.</summary>
         internal virtual float? Hit(Vector3 origin, Vector3 dir, float max) => bounds.IntersectRay(origin, dir, max);
     }
@@ -31,6 +49,8 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         private float WorldRadius => radius * Mathf.Max(Mathf.Abs(transform.lossyScale.x), Mathf.Max(Mathf.Abs(transform.lossyScale.y), Mathf.Abs(transform.lossyScale.z)));
         public override Bounds bounds => new(transform.TransformPoint(center), Vector3.one * 2f * WorldRadius);
+
+        internal override Vector3 Normal(Vector3 point) => (point - transform.TransformPoint(center)).normalized;
 
         internal override float? Hit(Vector3 origin, Vector3 dir, float max)
         {
@@ -103,7 +123,7 @@ namespace UnityEngine
                 if (c.Hit(origin, dir, maxDistance) is not float t || t >= best) continue;
                 best = t;
                 var point = origin + dir * t;
-                hitInfo = new RaycastHit { point = point, distance = t, collider = c, normal = (point - c.bounds.center).normalized };
+                hitInfo = new RaycastHit { point = point, distance = t, collider = c, normal = c.Normal(point) };
             }
             return best < float.PositiveInfinity;
         }

@@ -35,6 +35,37 @@ public sealed class HostFixture : IDisposable
     public static Type FreshCopy(Type plugin)
         => new System.Runtime.Loader.AssemblyLoadContext(Guid.NewGuid().ToString()).LoadFromAssemblyPath(plugin.Assembly.Location).GetType(plugin.FullName!)!;
 
+    /// <summary>A plugin's private network struct, filled by field name and packed as GTFO.API sends it.</summary>
+    public static byte[] Packet(Type owner, string structName, string eventName, params (string Field, object Value)[] fields)
+    {
+        var type = owner.GetNestedType(structName, System.Reflection.BindingFlags.NonPublic)!;
+        var value = Activator.CreateInstance(type)!;
+        foreach (var (name, v) in fields)
+        {
+            var field = type.GetField(name)!;
+            field.SetValue(value, Convert.ChangeType(v, field.FieldType));
+        }
+        var bytes = new byte[System.Runtime.InteropServices.Marshal.SizeOf(type)];
+        var handle = System.Runtime.InteropServices.GCHandle.Alloc(bytes, System.Runtime.InteropServices.GCHandleType.Pinned);
+        System.Runtime.InteropServices.Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
+        handle.Free();
+        return GTFO.API.NetworkAPI.Packet(eventName, bytes);
+    }
+
+    /// <summary>The messages sent under an event since a mark, read back as the plugin's struct (a field by name).</summary>
+    public static List<Func<string, object>> Sent(int since, Type owner, string structName, string eventName)
+    {
+        var type = owner.GetNestedType(structName, System.Reflection.BindingFlags.NonPublic)!;
+        return SNetwork.SNet_Transport.Sent.Skip(since).Select(p => GTFO.API.NetworkAPI.Unpack(p.Bytes)).Where(p => p.EventName == eventName)
+            .Select(p =>
+            {
+                var handle = System.Runtime.InteropServices.GCHandle.Alloc(p.Payload, System.Runtime.InteropServices.GCHandleType.Pinned);
+                var value = System.Runtime.InteropServices.Marshal.PtrToStructure(handle.AddrOfPinnedObject(), type)!;
+                handle.Free();
+                return (Func<string, object>)(f => type.GetField(f)!.GetValue(value)!);
+            }).ToList();
+    }
+
     public void Dispose()
     {
         Console.SetOut(Log.Inner);

@@ -40,6 +40,9 @@ internal static class Bots
         }
     }
 
+    // a placement changed a bot's Tool slot: the next read passes over the level again
+    internal static void Refresh() => _sentriesFrame = -1;
+
     // several reads in the same frame all answer from the same one pass instead of each walking
     // the whole level's agents again.
     internal static List<BotSentry> Sentries()

@@ -286,6 +286,7 @@ internal static class TeamTurrets
 
         // Marked deployed in the bot's tool slot, so it isn't picked again.
         bp.SetDeployed(Player.InventorySlot.GearClass, true);
+        Bots.Refresh();
 
         Plugin.Logger.LogInfo($"{logTag}: placed {Label(lookup)}.");
         return GTFO.EZ.Core.TurretPlaceResult.Placed;
