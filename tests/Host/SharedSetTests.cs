@@ -59,8 +59,12 @@ public class SharedSetTests(HostFixture host) : IDisposable
         botPack!.AmmoStorage.SetAmmo(AmmoType.Special, 5f);
         var weapon = (Gear.BulletWeapon)player.Inventory.WieldedItem!;
         weapon.SetCurrentClip(3);
+        var sentry = SentryGunInstance.Spawn(new UnityEngine.Vector3(0, 0, 5), UnityEngine.Quaternion.identity, null);
+        sentry.Ammo = 10f;
         FocusStateManager.ChangeState(eFocusState.Dead);
         host.Game.Run("press Delete");
+        host.Game.Run("wait 0.6");
+        Assert.Equal(sentry.AmmoMaxCap, sentry.Ammo);
         Assert.True(On("InfiniteAmmo"));
         Assert.Equal(100f, storage.StandardAmmo.AmmoInPack);
         Assert.Equal(100f, botPack.AmmoStorage.SpecialAmmo.AmmoInPack);
