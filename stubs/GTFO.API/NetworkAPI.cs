@@ -34,6 +34,18 @@ namespace GTFO.API
         public static void InvokeEvent<T>(string eventName, T payload, SNet_Player target, SNet_ChannelType channelType = SNet_ChannelType.GameOrderCritical) where T : struct
             => SNet_Transport.Send(Packet(eventName, ToBytes(payload)), target, channelType);
 
+        public static void RegisterFreeSizedEvent(string eventName, Action<ulong, byte[]> onReceive)
+        {
+            if (Handlers.ContainsKey(eventName)) throw new ArgumentException($"An event named {eventName} is already registered.");
+            Handlers[eventName] = onReceive;
+        }
+
+        public static void InvokeFreeSizedEvent(string eventName, byte[] payload, SNet_ChannelType channelType = SNet_ChannelType.GameOrderCritical)
+            => SNet_Transport.Send(Packet(eventName, payload), null, channelType);
+
+        public static void InvokeFreeSizedEvent(string eventName, byte[] payload, SNet_Player target, SNet_ChannelType channelType = SNet_ChannelType.GameOrderCritical)
+            => SNet_Transport.Send(Packet(eventName, payload), target, channelType);
+
         /// <summary>The event name a packet carries, and its payload.</summary>
         public static (string EventName, byte[] Payload) Unpack(byte[] packet)
         {
@@ -65,5 +77,20 @@ namespace GTFO.API
             var (name, payload) = Unpack(packet);
             if (Handlers.TryGetValue(name, out var handler)) handler(sender, payload);
         }
+    }
+}
+
+namespace GTFO.API
+{
+    /// <summary>The level's milestones, raised by the host's game when its drop and leave reach them.</summary>
+    public static class LevelAPI
+    {
+        public static event Action? OnBuildStart;
+        public static event Action? OnEnterLevel;
+        public static event Action? OnLevelCleanup;
+
+        public static void BuildStart() => OnBuildStart?.Invoke();
+        public static void EnterLevel() => OnEnterLevel?.Invoke();
+        public static void LevelCleanup() => OnLevelCleanup?.Invoke();
     }
 }

@@ -70,12 +70,14 @@ namespace Host
             RunWhile(() => ElevatorRide.PreReleasePlaying);
             ElevatorRide.StartElevatorRide();
             GameStateManager.ChangeState(eGameStateName.Generating);
+            GTFO.API.LevelAPI.BuildStart();
             Builder.Build();
             foreach (var agent in PlayerManager.PlayerAgentsInLevel)
                 agent.CourseNode = AIGraph.AIG_CourseNode.s_allNodes.OrderBy(n => (n.Position - agent.transform.position).sqrMagnitude).First();
             var ride = ElevatorRide.Current!;
             RunWhile(() => ride.State != ElevatorRideState.InLevel);
             new GS_InLevel().Enter();
+            GTFO.API.LevelAPI.EnterLevel();
             ElevatorRide.StopElevatorRide();
         }
 
@@ -92,6 +94,7 @@ namespace Host
         /// <summary>Back to the lobby: the level's objects go.</summary>
         public void Leave()
         {
+            GTFO.API.LevelAPI.LevelCleanup();
             PlayerManager.PlayerAgentsInLevel.Clear();
             PlayerBackpackManager.Backpacks.Clear();
             AIGraph.AIG_CourseNode.s_allNodes.Clear();

@@ -26,6 +26,7 @@ namespace GameData
     public class ConsumableDistributionDataBlock : GameDataBlockBase<ConsumableDistributionDataBlock>
     {
         public int SpawnsPerZone { get; set; }
+        public float ChanceToSpawnInResourceContainer { get; set; } = 0.5f;
         public List<ConsumableSpawnData> SpawnData { get; set; } = new();
     }
 

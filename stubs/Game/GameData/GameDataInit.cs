@@ -17,6 +17,16 @@ namespace GameData
                 SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 1f }, new ConsumableSpawnData { ItemID = 30, Weight = 1f } } });
             ConsumableDistributionDataBlock.AddBlock(new ConsumableDistributionDataBlock { persistentID = 2, name = "Consumables_None", SpawnsPerZone = 3,
                 SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 0f } } });
+            ExpeditionBalanceDataBlock.AddBlock(new ExpeditionBalanceDataBlock { persistentID = 1, name = "Balance_Default" });
+            ExpeditionBalanceDataBlock.AddBlock(new ExpeditionBalanceDataBlock { persistentID = 2, name = "Balance_Hard", HealthPerZone = 2f, EnemyPopulationPerZone = 15 });
+            ArtifactDistributionDataBlock.AddBlock(new ArtifactDistributionDataBlock { persistentID = 1, name = "Artifacts_Default" });
+            BigPickupDistributionDataBlock.AddBlock(new BigPickupDistributionDataBlock { persistentID = 1, name = "BigPickups_Default" });
+            RundownDataBlock.AddBlock(new RundownDataBlock
+            {
+                persistentID = 1, name = "Rundown",
+                TierA = new() { new ExpeditionInTierData(), new ExpeditionInTierData { SecondaryLayerData = new LayerData() } },
+                TierB = new() { new ExpeditionInTierData { SecondaryLayerData = new LayerData(), ThirdLayerData = new LayerData() } },
+            });
             ItemDataBlock.AddBlock(new ItemDataBlock { persistentID = Player.PlayerManager.SentryItemID, name = "GEAR_SentryGun" });
             uint id = 0;
             foreach (var (name, health, enabled) in new[] { ("Striker_Hibernate", 20f, true), ("Shooter_Hibernate", 30f, true), ("Striker_Big_Hibernate", 120f, true), ("Tank", 1000f, true), ("Scout", 10f, false) })
