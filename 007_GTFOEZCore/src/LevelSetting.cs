@@ -3,4 +3,4 @@ namespace GTFO.EZ.Core;
 /// <summary>
 /// Two settings compare equal only when Key and Value both match exactly.
 /// </summary>
-public readonly record struct LevelSetting(string Key, float Value);
+public record struct LevelSetting(string Key, float Value);
