@@ -86,7 +86,7 @@ namespace Host
         {
             if (PlayerManager.PlayerAgentsInLevel.Count > 0) return;
             while (SNet.Slots.Count < PlayerSlots)
-                SNet.AddPlayer(SNet.Slots.Max(p => p.Lookup) + 1, $"Bot {SNet.Slots.Count(p => p.IsBot) + 1}", true);
+                SNet.AddPlayer(Enumerable.Range(2, 40).Select(l => (ulong)l).First(l => SNet.Slots.All(p => p.Lookup != l)), $"Bot {SNet.Slots.Count(p => p.IsBot) + 1}", true);
             for (var i = 0; i < SNet.Slots.Count; i++)
                 PlayerManager.SpawnPlayerAgent(SNet.Slots[i], new Vector3(i * 1.5f, 0f, 0f), Quaternion.identity);
         }

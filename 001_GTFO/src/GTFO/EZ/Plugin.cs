@@ -4,6 +4,7 @@ using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using GTFO.EZ.Patches;
 using HarmonyLib;
+using Il2CppInterop.Runtime.Injection;
 
 namespace GTFO.EZ;
 
@@ -68,6 +69,13 @@ public class Plugin : BasePlugin
             "Once per level, on entering it, every reserve and magazine is filled (the bots' too on the host).");
         ExperimentalGlobalTerminalPing = Config.Bind("Terminal", "Experimental Global Terminal Ping", false,
             "PING <key> on any terminal pings that terminal item wherever it is in the level.");
+        LevelTweaks.Bind(Config);
+
+        // After every Bind: the level-affecting entries are collected, and the sync runs every frame.
+        LevelSettings.Init(Config);
+        ClassInjector.RegisterTypeInIl2Cpp<LevelSettingsSyncDriver>();
+        AddComponent<LevelSettingsSyncDriver>();
+        LevelSettingsSync.Init();
 
         new Harmony(GUID).PatchAll();
         // Patches by hand, ordered after AbsurdItems' own GameDataInit postfix.
