@@ -10,6 +10,7 @@ namespace Enemies
     {
         public EnemyAI(IntPtr pointer) : base(pointer) { }
         public AgentMode Mode { get; set; }
+        public void NavmeshAgentWarp(Vector3 position) => transform.position = position;
     }
 
     public class Dam_EnemyDamageBase : MonoBehaviour
@@ -17,6 +18,7 @@ namespace Enemies
         public Dam_EnemyDamageBase(IntPtr pointer) : base(pointer) { }
         public float HealthMax { get; set; }
         public float Health { get; set; }
+        public EnemyAgent Owner { get; set; } = null!;
     }
 
     public class EnemyReplicator
@@ -59,6 +61,7 @@ namespace Enemies
             agent.Damage = go.AddComponent<Dam_EnemyDamageBase>();
             agent.Damage.HealthMax = agent.Damage.Health = EnemyBalancingDataBlock.GetBlock(block.BalancingDataId)?.Health.HealthMax ?? 1f;
             agent.m_replicator = new EnemyReplicator(agent);
+            Dam_EnemyDamageLimb.AddTo(agent);
             return agent;
         }
     }

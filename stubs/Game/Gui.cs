@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum eFocusState { None, MainMenu, FPS, Map, Dead, ComputerTerminal, GlobalPopupMessage }
+public enum eFocusState { None, MainMenu, FPS, Map, Dead, ComputerTerminal, GlobalPopupMessage, InLevel = FPS }
 
 public static class FocusStateManager
 {
@@ -82,5 +82,9 @@ public static class GuiManager
 public class GS_InLevel
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Enter() => FocusStateManager.ChangeState(eFocusState.FPS);
+    public void Enter()
+    {
+        GameStateManager.ChangeState(eGameStateName.InLevel);
+        FocusStateManager.ChangeState(eFocusState.FPS);
+    }
 }

@@ -15,6 +15,7 @@ namespace Agents
         public Agent(IntPtr pointer) : base(pointer) { }
         public virtual bool Alive => this;
         public AIG_CourseNode? CourseNode { get; set; }
+        public Vector3 Position => transform.position;
     }
 }
 
@@ -32,6 +33,9 @@ namespace Player
         public Dam_PlayerDamageLocal Damage { get; set; } = null!;
         public PlayerInventoryBase Inventory { get; set; } = null!;
         public FPSCamera FPSCamera { get; set; } = null!;
+        public PlayerLocomotion Locomotion { get; set; } = null!;
+        public PlayerCharacterController PlayerCharacterController { get; set; } = null!;
+        public FirstPersonItemHolder? FPItemHolder { get; set; }
         public bool IsLocallyOwned => Owner != null && Owner.IsLocal;
         public override bool Alive => this && Damage != null && Damage.Health > 0f;
         public Vector3 EyePosition => transform.position + Vector3.up * 1.6f;
@@ -68,6 +72,10 @@ namespace Player
             camera.transform.SetParent(go.transform, false);
             camera.transform.localPosition = Vector3.up * 1.6f;
             agent.FPSCamera = camera.AddComponent<FPSCamera>();
+            agent.PlayerCharacterController = go.AddComponent<PlayerCharacterController>();
+            agent.Locomotion = go.AddComponent<PlayerLocomotion>();
+            agent.Locomotion.m_owner = agent;
+            if (owner.IsLocal) (agent.FPItemHolder = go.AddComponent<FirstPersonItemHolder>()).m_owner = agent;
             var backpack = new PlayerBackpack(owner);
             PlayerBackpackManager.Backpacks[owner.Lookup] = backpack;
             foreach (var (slot, clip) in new[] { (InventorySlot.GearStandard, 30), (InventorySlot.GearSpecial, 8) })
@@ -76,6 +84,7 @@ namespace Player
                 weapon.transform.SetParent(go.transform, false);
                 weapon.ClipSize = clip;
                 weapon.SetCurrentClip(clip);
+                weapon.m_archeType = new BulletWeaponArchetype { m_owner = agent, m_weapon = weapon };
                 backpack.Slots[slot] = new BackpackItem { Instance = weapon };
             }
             backpack.Slots[InventorySlot.Consumable] = new BackpackItem { ItemID = 1 };
@@ -237,4 +246,6 @@ public class Dam_PlayerDamageLocal : MonoBehaviour
 public class FPSCamera : MonoBehaviour
 {
     public FPSCamera(IntPtr pointer) : base(pointer) { }
+    public Vector3 FlatForward => new Vector3(transform.forward.x, 0f, transform.forward.z).normalized;
+    public Vector3 FlatRight => new Vector3(transform.right.x, 0f, transform.right.z).normalized;
 }

@@ -38,7 +38,8 @@ namespace Host
             }
         }
 
-        private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+        /// <summary>A KeyCode name, or an InputAction name for the key the game maps to it.</summary>
+        private static KeyCode Key(string name) => Enum.TryParse<InputAction>(name, true, out var action) ? InputMapper.KeyFor(action) : Enum.Parse<KeyCode>(name, true);
 
         /// <summary>The elevator ride from the lobby, in the game's order, then the level.</summary>
         public void Drop()
@@ -70,6 +71,7 @@ namespace Host
             AIGraph.AIG_CourseNode.s_allNodes.Clear();
             Engine.UnloadLevel();
             FocusStateManager.ChangeState(eFocusState.MainMenu);
+            GameStateManager.ChangeState(eGameStateName.Lobby);
         }
 
         private static void RunWhile(Func<bool> condition)

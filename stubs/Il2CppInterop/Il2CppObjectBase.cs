@@ -16,6 +16,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public IntPtr Pointer { get; }
 
+        /// <summary>A managed object here lives while anything holds it, so none is ever collected under its wrapper.</summary>
+        public bool WasCollected => false;
+
         public T Cast<T>() where T : Il2CppObjectBase
             => this as T ?? throw new InvalidCastException($"{GetType().Name} is not a {typeof(T).Name}");
 

@@ -12,6 +12,7 @@ namespace UnityEngine
 
         /// <summary>Distance along the ray to this collider's surface, or null.</summary>
         internal virtual float? Hit(Vector3 origin, Vector3 dir, float max) => bounds.IntersectRay(origin, dir, max);
+        internal virtual Vector3 Normal(Vector3 point) => (point - bounds.center).normalized;
     }
 
     public class BoxCollider : Collider
@@ -21,6 +22,18 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         public override Bounds bounds => new(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
+
+        /// <summary>The normal of the face the point lies on.</summary>
+        internal override Vector3 Normal(Vector3 point)
+        {
+            var b = bounds;
+            var d = point - b.center;
+            var r = new Vector3(d.x / Mathf.Max(b.extents.x, 1e-6f), d.y / Mathf.Max(b.extents.y, 1e-6f), d.z / Mathf.Max(b.extents.z, 1e-6f));
+            var axis = Mathf.Abs(r.x) >= Mathf.Abs(r.y) && Mathf.Abs(r.x) >= Mathf.Abs(r.z) ? 0 : Mathf.Abs(r.y) >= Mathf.Abs(r.z) ? 1 : 2;
+            var n = Vector3.zero;
+            n[axis] = Mathf.Sign(r[axis]);
+            return n;
+        }
     }
 
     public class SphereCollider : Collider
@@ -90,6 +103,8 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
+
         private static IEnumerable<Collider> Colliders(int layerMask)
             => StandIn.Engine.Live<Collider>().Where(c => c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
 
@@ -103,7 +118,7 @@ namespace UnityEngine
                 if (c.Hit(origin, dir, maxDistance) is not float t || t >= best) continue;
                 best = t;
                 var point = origin + dir * t;
-                hitInfo = new RaycastHit { point = point, distance = t, collider = c, normal = (point - c.bounds.center).normalized };
+                hitInfo = new RaycastHit { point = point, distance = t, collider = c, normal = c.Normal(point) };
             }
             return best < float.PositiveInfinity;
         }
@@ -123,5 +138,29 @@ namespace UnityEngine
                 var closest = Vector3.Max(b.min, Vector3.Min(b.max, position));
                 return (closest - position).sqrMagnitude <= radius * radius;
             }).ToArray();
+
+        /// <summary>A sphere swept along a ray: the ray against each collider's bounds grown by the radius.</summary>
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1)
+        {
+            hitInfo = default;
+            var dir = direction.normalized;
+            var best = float.PositiveInfinity;
+            foreach (var c in Colliders(layerMask))
+            {
+                if (new Bounds(c.bounds.center, c.bounds.size + Vector3.one * 2f * radius).IntersectRay(origin, dir, maxDistance) is not float t || t >= best) continue;
+                best = t;
+                var point = origin + dir * t;
+                hitInfo = new RaycastHit { point = point, distance = t, collider = c, normal = c.Normal(point) };
+            }
+            return best < float.PositiveInfinity;
+        }
+
+        /// <summary>Whether any collider comes within the radius of the segment from start to end.</summary>
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -1)
+            => Colliders(layerMask).Any(c => Enumerable.Range(0, 9).Any(i =>
+            {
+                var p = Vector3.Lerp(start, end, i / 8f);
+                return (Vector3.Max(c.bounds.min, Vector3.Min(c.bounds.max, p)) - p).sqrMagnitude <= radius * radius;
+            }));
     }
 }

@@ -13,6 +13,7 @@ namespace GameData
         {
             if (Initialized) return;
             Initialized = true;
+            PlayerDataBlock.AddBlock(new PlayerDataBlock { persistentID = 1, name = "Default" });
             uint id = 0;
             foreach (var (name, health, enabled) in new[] { ("Striker_Hibernate", 20f, true), ("Shooter_Hibernate", 30f, true), ("Striker_Big_Hibernate", 120f, true), ("Tank", 1000f, true), ("Scout", 10f, false) })
             {

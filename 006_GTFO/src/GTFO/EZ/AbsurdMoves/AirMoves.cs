@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using CellSound;
 using Player;
 using UnityEngine;
 

@@ -10,12 +10,42 @@ namespace GTFO.EZ.AbsurdMoves
     [HarmonyPatch(typeof(Player.PlayerLocomotion), "Update")]
     internal static class Moves
     {
+        /// <summary>The mod's name in its log lines.</summary>
+        internal const string ModTag = Plugin.NAME;
+
         private const float StaleAfter = .5f;
         private static nint _lastLoc;
         /// <summary>
         /// Starts at -10 so the first tick is always far older than StaleAfter.
         /// </summary>
         private static float _lastTick = -10f;
+
+        /// <summary>
+        /// The per-frame driver, for the local human player's locomotion only. A new locomotion (a new level) or a
+        /// stale tick resets every move and switches the moves off; then the hotkey, then each move while on.
+        /// </summary>
+        [HarmonyPostfix]
+        private static void Postfix(Player.PlayerLocomotion __instance)
+        {
+            Player.PlayerAgent agent = __instance.m_owner;
+            if (!__instance.LocallyOwned || agent == null || agent.Owner == null || agent.Owner.IsBot) return;
+
+            if (__instance.Pointer != _lastLoc || Time.time - _lastTick > StaleAfter)
+            {
+                ResetAll(__instance);
+                MovesToggle.ResetForLevel();
+            }
+            _lastLoc = __instance.Pointer;
+            _lastTick = Time.time;
+
+            MovesToggle.Tick(__instance);
+            if (!MovesToggle.Active) return;
+            GroundPound.Tick(agent, __instance);
+            Mantle.Tick(agent, __instance);
+            AirMoves.Tick(agent, __instance);
+            Slide.Tick(agent, __instance);
+            HighJump.Tick(agent, __instance);
+        }
 
         internal static bool InPlay => FocusStateManager.CurrentState == eFocusState.InLevel;
 

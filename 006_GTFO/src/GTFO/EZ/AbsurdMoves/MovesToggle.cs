@@ -42,6 +42,10 @@ internal static class MovesToggle
 
     internal static void ResetForLevel() => Active = false;
 
+    /// <summary>The player's nickname from SNet; "someone" when no player has that lookup (0: no local player).</summary>
+    internal static string PlayerName(ulong lookup)
+        => SNetwork.SNet.TryGetPlayer(lookup, out var player) && player != null ? player.NickName : "someone";
+
     private static void CancelAll(PlayerLocomotion loc)
     {
         GroundPound.Reset(loc);

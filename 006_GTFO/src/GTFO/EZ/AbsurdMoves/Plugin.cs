@@ -41,6 +41,8 @@ namespace GTFO.EZ.AbsurdMoves
             GroundPound.Bind(Config);
             Mantle.Bind(Config);
             HighJump.Bind(Config);
+            MovesToggle.Bind(Config);
+            ConfigMigrations.Apply(Config);
 
             // Types must be registered with the IL2CPP runtime before AddComponent can create
             // them, so registration comes first.
