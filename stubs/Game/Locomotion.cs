@@ -99,7 +99,7 @@ namespace Player
 
         public PlayerCharacterController(IntPtr pointer) : base(pointer) { }
 
-        public bool isGrounded => transform.position.y <= 0.001f || Physics.Raycast(transform.position + Vector3.up * 0.05f, Vector3.down, 0.1f, LayerManager.MASK_WORLD);
+        public bool isGrounded => transform.position.y <= 0.001f || Physics.Raycast(transform.position + Vector3.up * 0.05f, Vector3.down, 0.06f, LayerManager.MASK_WORLD);
 
         public void Move(Vector3 motion)
         {
