@@ -115,6 +115,8 @@ public class AbsurdMovesTests(HostFixture host) : IDisposable
             Run("wait 1");
             Assert.Equal(0.5f, Time.timeScale, 3);
             Assert.Contains("Bullet time - triggered by Teammate", log.Skip(items));
+            Run("wait 1.5");
+            Assert.Equal(1f, Time.timeScale);
         }
         finally { SNet.RemovePlayer(teammate); }
     }
@@ -165,8 +167,10 @@ public class AbsurdMovesTests(HostFixture host) : IDisposable
         var far = Enemy(new Vector3(0f, 0f, 12f));
         Me.transform.position = new Vector3(0f, 8f, 0f); // over a drop that hurts
         var sent = SNet_Transport.Sent.Count;
-        Run("wait 0.1", "press Crouch", "wait 1.5");
-        Assert.Equal((0f, 25f), (Me.Position.y, Me.Damage.Health));
+        Run("wait 0.1", "press Crouch");
+        Hold("LeftShift");
+        Run("press D", "press D", "wait 1.5"); // no dodge out of a slam
+        Assert.Equal((0f, 0f, 25f), (Me.Position.x, Me.Position.y, Me.Damage.Health));
         Assert.Equal(12.5f, near.Damage.Health, 2);
         Assert.Equal(5.2f, near.Position.z, 1);
         Assert.Equal((20f, 12f), (far.Damage.Health, far.Position.z));
