@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum eFocusState { None, MainMenu, FPS, Map, Dead, ComputerTerminal, GlobalPopupMessage }
+public enum eFocusState { None, MainMenu, FPS, Map, Dead, ComputerTerminal, GlobalPopupMessage, InLevel = FPS }
 
 public static class FocusStateManager
 {

@@ -15,6 +15,7 @@ namespace Agents
         public Agent(IntPtr pointer) : base(pointer) { }
         public virtual bool Alive => this;
         public AIG_CourseNode? CourseNode { get; set; }
+        public Vector3 Position => transform.position;
     }
 }
 
@@ -32,6 +33,9 @@ namespace Player
         public Dam_PlayerDamageBase Damage { get; set; } = null!;
         public PlayerInventoryBase Inventory { get; set; } = null!;
         public FPSCamera FPSCamera { get; set; } = null!;
+        public PlayerLocomotion Locomotion { get; set; } = null!;
+        public PlayerCharacterController PlayerCharacterController { get; set; } = null!;
+        public FirstPersonItemHolder? FPItemHolder { get; set; }
         public bool IsLocallyOwned => Owner != null && Owner.IsLocal;
         public override bool Alive => this && Damage != null && Damage.Health > 0f;
         public Vector3 EyePosition => transform.position + Vector3.up * 1.6f;
@@ -74,6 +78,10 @@ namespace Player
             agent.FPSCamera = camera.AddComponent<FPSCamera>();
             if (owner.IsLocal) camera.AddComponent<Camera>().tag = "MainCamera";
             go.AddComponent<Interact_Revive>().Setup();
+            agent.PlayerCharacterController = go.AddComponent<PlayerCharacterController>();
+            agent.Locomotion = go.AddComponent<PlayerLocomotion>();
+            agent.Locomotion.m_owner = agent;
+            if (owner.IsLocal) (agent.FPItemHolder = go.AddComponent<FirstPersonItemHolder>()).m_owner = agent;
             var backpack = new PlayerBackpack(owner);
             PlayerBackpackManager.Backpacks[owner.Lookup] = backpack;
             foreach (var (slot, clip) in new[] { (InventorySlot.GearStandard, 30), (InventorySlot.GearSpecial, 8) })
@@ -82,6 +90,7 @@ namespace Player
                 weapon.transform.SetParent(go.transform, false);
                 weapon.ClipSize = clip;
                 weapon.SetCurrentClip(clip);
+                weapon.m_archeType = new BulletWeaponArchetype { m_owner = agent, m_weapon = weapon };
                 backpack.Slots[slot] = new BackpackItem { Instance = weapon };
             }
             var sentry = new GameObject("SentryGunFirstPerson").AddComponent<SentryGunFirstPerson>();
@@ -286,4 +295,5 @@ public class FPSCamera : MonoBehaviour
     public Vector3 Position => transform.position;
     public Vector3 Forward => transform.forward;
     public Vector3 FlatForward => new Vector3(transform.forward.x, 0f, transform.forward.z).normalized;
+    public Vector3 FlatRight => new Vector3(transform.right.x, 0f, transform.right.z).normalized;
 }

@@ -103,21 +103,22 @@ public static class LayerManager
     public const int LAYER_DEBRIS = 9;
     public const int LAYER_NOCOLLISION_BLOCKGRAPH = 10;
     public const int LAYER_INTERACTION = 11;
-    public const int LAYER_ENEMY = 12;
+    public const int LAYER_ENEMY_DAMAGABLE = 12;
     public const int LAYER_PLAYER = 13;
     public const int LAYER_DYNAMIC = 14;
 
     public static int MASK_WORLD { get; } = 1 << LAYER_DEFAULT | 1 << LAYER_DEFAULT_NOGRAPH | 1 << LAYER_DYNAMIC;
-    public static int MASK_SENTRYGUN_CAMERARAY { get; } = MASK_WORLD | 1 << LAYER_ENEMY;
-    public static int MASK_SENTRYGUN_RAY { get; } = MASK_WORLD | 1 << LAYER_ENEMY | 1 << LAYER_DEBRIS;
+    public static int MASK_SENTRYGUN_CAMERARAY { get; } = MASK_WORLD | 1 << LAYER_ENEMY_DAMAGABLE;
+    public static int MASK_SENTRYGUN_RAY { get; } = MASK_WORLD | 1 << LAYER_ENEMY_DAMAGABLE | 1 << LAYER_DEBRIS;
     public static int MASK_SENTRYGUN_DETECTION_BLOCKERS { get; } = MASK_WORLD;
-    public static int MASK_SENTRYGUN_WEAPON_TARGETS { get; } = 1 << LAYER_ENEMY;
-    public static int MASK_BULLETWEAPON_RAY { get; } = MASK_WORLD | 1 << LAYER_ENEMY | 1 << LAYER_DEBRIS;
-    public static int MASK_BULLETWEAPON_PIERCING_PASS { get; } = 1 << LAYER_ENEMY;
+    public static int MASK_SENTRYGUN_WEAPON_TARGETS { get; } = 1 << LAYER_ENEMY_DAMAGABLE;
+    public static int MASK_BULLETWEAPON_RAY { get; } = MASK_WORLD | 1 << LAYER_ENEMY_DAMAGABLE | 1 << LAYER_DEBRIS;
+    public static int MASK_BULLETWEAPON_PIERCING_PASS { get; } = 1 << LAYER_ENEMY_DAMAGABLE;
+    public static int MASK_ENEMY_DAMAGABLE { get; } = 1 << LAYER_ENEMY_DAMAGABLE;
 
     static LayerManager()
     {
-        foreach (var (layer, name) in new[] { (LAYER_DEFAULT, "Default"), (LAYER_DEFAULT_NOGRAPH, "Default_NoGraph"), (LAYER_DEBRIS, "Debris"), (LAYER_NOCOLLISION_BLOCKGRAPH, "NoCollision_BlockGraph"), (LAYER_INTERACTION, "Interaction"), (LAYER_ENEMY, "EnemyDamagable"), (LAYER_PLAYER, "PlayerSynced"), (LAYER_DYNAMIC, "Dynamic") })
+        foreach (var (layer, name) in new[] { (LAYER_DEFAULT, "Default"), (LAYER_DEFAULT_NOGRAPH, "Default_NoGraph"), (LAYER_DEBRIS, "Debris"), (LAYER_NOCOLLISION_BLOCKGRAPH, "NoCollision_BlockGraph"), (LAYER_INTERACTION, "Interaction"), (LAYER_ENEMY_DAMAGABLE, "EnemyDamagable"), (LAYER_PLAYER, "PlayerSynced"), (LAYER_DYNAMIC, "Dynamic") })
             LayerMask.SetName(layer, name);
     }
 }

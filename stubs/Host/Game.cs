@@ -44,7 +44,7 @@ namespace Host
 
         /// <summary>A KeyCode name, or an InputAction name for the key it is bound to.</summary>
         private static KeyCode Key(string name)
-            => Enum.TryParse<InputAction>(name, true, out var action) && InputMapper.Bindings.TryGetValue(action, out var bound) ? bound : Enum.Parse<KeyCode>(name, true);
+            => Enum.TryParse<InputAction>(name, true, out var action) ? InputMapper.KeyFor(action) : Enum.Parse<KeyCode>(name, true);
 
         /// <summary>The local player takes a slot's item in hand.</summary>
         private static void Wield(InventorySlot slot)
