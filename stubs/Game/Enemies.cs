@@ -1,6 +1,8 @@
-// Stand-in for the game's enemies: an enemy is a GameObject in the level with an AI mode, health and a replicator that despawns it.
+// Stand-in for the game's enemies: an enemy is a GameObject in the level with an AI mode and target, health with damageable limbs, and a replicator that despawns it.
+using System.Runtime.CompilerServices;
 using Agents;
 using AIGraph;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using GameData;
 using UnityEngine;
 
@@ -10,6 +12,12 @@ namespace Enemies
     {
         public EnemyAI(IntPtr pointer) : base(pointer) { }
         public AgentMode Mode { get; set; }
+        public EnemyAgent m_enemyAgent { get; set; } = null!;
+        public INavigation m_navMeshAgent { get; set; } = null!;
+        public Agent? Target { get; private set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SetDetectedAgent(Agent agent) => Target = agent;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SetTarget(Agent agent) => Target = agent;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void InjectPropagatedTarget(Agent agent) => Target = agent;
     }
 
     public class Dam_EnemyDamageBase : MonoBehaviour
@@ -17,6 +25,8 @@ namespace Enemies
         public Dam_EnemyDamageBase(IntPtr pointer) : base(pointer) { }
         public float HealthMax { get; set; }
         public float Health { get; set; }
+        public EnemyAgent Owner { get; set; } = null!;
+        public Il2CppReferenceArray<Dam_EnemyDamageLimb> DamageLimbs { get; set; } = Array.Empty<Dam_EnemyDamageLimb>();
     }
 
     public class EnemyReplicator
@@ -36,6 +46,9 @@ namespace Enemies
         public EnemyAI AI { get; set; } = null!;
         public Dam_EnemyDamageBase Damage { get; set; } = null!;
         public EnemyReplicator m_replicator { get; set; } = null!;
+        public ushort GlobalID { get; set; }
+        public EnemyDataBlock? EnemyData { get; set; }
+        public EnemyLocomotion Locomotion { get; set; } = null!;
         public override bool Alive => this && Damage != null && Damage.Health > 0f;
 
         /// <summary>Every enemy in the level.</summary>
@@ -59,6 +72,9 @@ namespace Enemies
             agent.Damage = go.AddComponent<Dam_EnemyDamageBase>();
             agent.Damage.HealthMax = agent.Damage.Health = EnemyBalancingDataBlock.GetBlock(block.BalancingDataId)?.Health.HealthMax ?? 1f;
             agent.m_replicator = new EnemyReplicator(agent);
+            agent.Damage.Owner = agent;
+            agent.EnemyData = block;
+            EnemyBody.Build(agent);
             return agent;
         }
     }

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Gear
 {
-    public class ItemEquippable : MonoBehaviour
+    public class ItemEquippable : Item
     {
         public ItemEquippable(IntPtr pointer) : base(pointer) { }
     }

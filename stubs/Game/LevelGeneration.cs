@@ -58,7 +58,7 @@ namespace LevelGeneration
         public LG_SecurityDoor(IntPtr pointer) : base(pointer) { }
 
         public LG_Gate Gate { get; set; } = null!;
-        public eDoorStatus LastStatus { get; private set; }
+        public eDoorStatus LastStatus { get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
 
         /// <summary>The game's sync of the door's state; a closed door's collider blocks sight.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -103,6 +103,7 @@ namespace LevelGeneration
             door.Gate = gate;
             door.OnSyncDoorStatusChange(new pDoorState { status = eDoorStatus.Closed_LockedWithChainedPuzzle_Alarm }, false);
             SecurityDoors.Add(door);
+            LG_Distribution.Distribute(Zones);
         }
 
         private static LG_Area Area(LG_Zone zone, Vector3 centre)

@@ -14,7 +14,8 @@ namespace Agents
     {
         public Agent(IntPtr pointer) : base(pointer) { }
         public virtual bool Alive => this;
-        public AIG_CourseNode? CourseNode { get; set; }
+        public virtual AIG_CourseNode? CourseNode { get; set; }
+        public Vector3 Position => transform.position;
     }
 }
 
@@ -38,8 +39,22 @@ namespace Player
         public string PlayerName => Owner?.NickName ?? "";
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Setup(int characterID) => CharacterID = characterID;
+        public void Setup(int characterID) { CharacterID = characterID; Damage?.Setup(); }
         public int CharacterID { get; private set; }
+        public PlayerSync Sync { get; } = new();
+
+        public override AIG_CourseNode? CourseNode { get => base.CourseNode; [MethodImpl(MethodImplOptions.NoInlining)] set => base.CourseNode = value; }
+
+        /// <summary>How easily enemies notice this player (1 standing still in the open).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetDetectionMod() => 1f;
+
+        /// <summary>The agent's course node follows it: the nearest node's, as it moves.</summary>
+        private void Update()
+        {
+            var node = AIG_CourseNode.s_allNodes.OrderBy(n => (n.Position - Position).sqrMagnitude).FirstOrDefault();
+            if (node != null && node != CourseNode) CourseNode = node;
+        }
     }
 
     public static class PlayerManager
@@ -101,6 +116,7 @@ namespace Player
 
     public class InventorySlotAmmo
     {
+        public int BulletsMaxCap { get; set; }
         public AmmoType AmmoType { get; set; }
         public float AmmoInPack { get; set; }
         public float AmmoMaxCap { get; set; }
@@ -139,7 +155,7 @@ namespace Player
     }
 
     /// <summary>The reserves of the three weapon slots and the consumable, in ammo units; clips live on the weapons.</summary>
-    public class PlayerAmmoStorage
+    public class PlayerAmmoStorage : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         private readonly PlayerBackpack _backpack;
         private readonly Dictionary<AmmoType, InventorySlotAmmo> _ammo = new();
@@ -201,17 +217,34 @@ namespace Player
         public Dictionary<InventorySlot, int> ClipInSlot { get; } = new();
 
         public void UpdateAllAmmoUI() => UIRefreshes++;
+
+        public int GetBulletsInPack(AmmoType ammoType) => _ammo[ammoType].BulletsInPack;
+
+        /// <summary>Sets a slot's caps for the item now in it: a consumable holds up to its item's ConsumableAmmoMax.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetupAmmoType(AmmoType type)
+        {
+            var a = _ammo[type];
+            var item = type == AmmoType.CurrentConsumable && _backpack.TryGetBackpackItem(InventorySlot.Consumable, out var b) ? GameData.ItemDataBlock.GetBlock(b!.ItemID) : null;
+            a.BulletsMaxCap = item != null ? item.ConsumableAmmoMax : (int)(a.AmmoMaxCap / a.CostOfBullet);
+            a.AmmoMaxCap = a.BulletsMaxCap * a.CostOfBullet;
+            SetAmmo(type, a.AmmoInPack);
+        }
     }
 }
 
 /// <summary>A player's health; each Receive* call takes the damage it is given.</summary>
-public class Dam_PlayerDamageLocal : MonoBehaviour
+public class Dam_PlayerDamageLocal : Dam_SyncedDamageBase
 {
+    public const float StartHealth = 25f;
+
     public Dam_PlayerDamageLocal(IntPtr pointer) : base(pointer) { }
 
     public Player.PlayerAgent Owner { get; set; } = null!;
-    public float HealthMax { get; set; } = 25f;
-    public float Health { get; set; } = 25f;
+
+    /// <summary>The level's set-up of the player's health: full, at the starting max.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup() => HealthMax = Health = StartHealth;
 
     private void Take(float damage) => Health = Mathf.Max(0f, Health - damage);
 
@@ -237,4 +270,6 @@ public class Dam_PlayerDamageLocal : MonoBehaviour
 public class FPSCamera : MonoBehaviour
 {
     public FPSCamera(IntPtr pointer) : base(pointer) { }
+    public Vector3 Position => transform.position;
+    public Vector3 Forward => transform.forward;
 }

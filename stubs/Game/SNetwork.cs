@@ -20,6 +20,12 @@ namespace SNetwork
         public bool IsLocal { get; }
         public bool IsMaster => SNet.Master == this;
         public int PlayerSlotIndex() => SNet.Slots.IndexOf(this);
+        /// <summary>The colour of the player's slot, as the game shows it.</summary>
+        public UnityEngine.Color PlayerColor => PlayerSlotIndex() switch
+        {
+            0 => new UnityEngine.Color(0.8f, 0.2f, 0.2f), 1 => new UnityEngine.Color(0.2f, 0.7f, 0.3f),
+            2 => new UnityEngine.Color(0.2f, 0.4f, 0.9f), _ => new UnityEngine.Color(0.7f, 0.3f, 0.8f),
+        };
         public override string ToString() => NickName;
     }
 
@@ -31,6 +37,8 @@ namespace SNetwork
         public static SNet_Player LocalPlayer => Slots[0];
         public static SNet_Player? Master { get; set; } = Slots[0];
         public static bool IsMaster => Master != null && Master.IsLocal;
+        /// <summary>The session is a lobby (the game makes one even to play alone).</summary>
+        public static bool IsInLobby { get; set; } = true;
 
         public static bool TryGetPlayer(ulong lookup, out SNet_Player? player)
         {

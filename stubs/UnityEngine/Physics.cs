@@ -12,6 +12,7 @@ namespace UnityEngine
 
         /// <summary>Distance along the ray to this collider's surface, or null.</summary>
         internal virtual float? Hit(Vector3 origin, Vector3 dir, float max) => bounds.IntersectRay(origin, dir, max);
+        public Vector3 ClosestPoint(Vector3 position) => Vector3.Max(bounds.min, Vector3.Min(bounds.max, position));
     }
 
     public class BoxCollider : Collider
@@ -79,6 +80,8 @@ namespace UnityEngine
         }
     }
 
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
@@ -90,8 +93,32 @@ namespace UnityEngine
 
     public static class Physics
     {
-        private static IEnumerable<Collider> Colliders(int layerMask)
-            => StandIn.Engine.Live<Collider>().Where(c => c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
+        private static IEnumerable<Collider> Colliders(int layerMask, bool triggers = false)
+            => StandIn.Engine.Live<Collider>().Where(c => c.enabled && (triggers || !c.isTrigger) && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
+
+        /// <summary>A sphere swept along a ray: the ray against each collider's bounds grown by the radius; the normal is the face it meets.</summary>
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1)
+        {
+            hitInfo = default;
+            var dir = direction.normalized;
+            var best = float.PositiveInfinity;
+            foreach (var c in Colliders(layerMask))
+            {
+                var b = new Bounds(c.bounds.center, c.bounds.size + Vector3.one * 2f * radius);
+                if (b.IntersectRay(origin, dir, maxDistance) is not float t || t >= best) continue;
+                best = t;
+                var centre = origin + dir * t;
+                var local = centre - b.center;
+                var axis = Enumerable.Range(0, 3).OrderByDescending(i => MathF.Abs(local[i]) / MathF.Max(b.extents[i], 1e-6f)).First();
+                var normal = Vector3.zero;
+                normal[axis] = MathF.Sign(local[axis]);
+                hitInfo = new RaycastHit { point = c.ClosestPoint(centre), distance = t, collider = c, normal = normal };
+            }
+            return best < float.PositiveInfinity;
+        }
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Colliders(layerMask, queryTriggerInteraction == QueryTriggerInteraction.Collide).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1)
         {

@@ -14,6 +14,12 @@ namespace GameData
         public static T? GetBlock(string name) => Blocks.FirstOrDefault(b => b.name == name);
         public static bool HasBlock(uint id) => GetBlock(id) != null;
         public static void AddBlock(T block) => Blocks.Add(block);
+        /// <summary>The game's form: -1 appends; a block with an id already present replaces it.</summary>
+        public static void AddBlock(T block, int index)
+        {
+            Blocks.RemoveAll(b => b.persistentID == block.persistentID);
+            if (index < 0 || index > Blocks.Count) Blocks.Add(block); else Blocks.Insert(index, block);
+        }
         public static void ClearBlocks() => Blocks.Clear();
     }
 

@@ -21,6 +21,7 @@ namespace GameData
                 EnemyDataBlock.AddBlock(new EnemyDataBlock { persistentID = id, name = name, internalEnabled = enabled, BalancingDataId = id });
                 if (enabled) Enemies.EnemyPrefabManager.AddPrefab(id);
             }
+            ItemBlocks.Load();
         }
     }
 }

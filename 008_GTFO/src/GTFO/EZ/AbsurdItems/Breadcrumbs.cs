@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace GTFO.EZ.AbsurdItems;
 
@@ -30,6 +31,7 @@ internal static class Breadcrumbs
     private static readonly HashSet<nint> unlockedDoors = new();
     private static readonly HashSet<nint> openedDoors = new();
     private static readonly HashSet<nint> visitedAreas = new();
+    private static readonly HashSet<(nint Area, ulong Player)> visitedByPlayer = new();
 
     /// <summary>
     /// The capsule material and the light both use this color, so the model and its glow always
@@ -54,6 +56,7 @@ internal static class Breadcrumbs
         unlockedDoors.Clear();
         openedDoors.Clear();
         visitedAreas.Clear();
+        visitedByPlayer.Clear();
     }
 
     [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp]
@@ -94,13 +97,23 @@ internal static class Breadcrumbs
         Drop(position);
     }
 
+    /// <summary>A player's first entry into an area this level leaves a marker where they stand, in their colour.</summary>
+    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp]
+    internal static void AreaEntered(nint area, ulong player, Color color, Vector3 at)
+    {
+        if (!AreasEnabled.Value) return;
+        if (!visitedByPlayer.Add((area, player))) return; // this player already left a marker in this area this level
+        Drop(at, color);
+    }
+
     /// <summary>
     /// Creates the marker GameObject slightly above <paramref name="position"/>. It gets an unlit model and a small
     /// <c>EffectLight</c> in the marker color.
     /// </summary>
     [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp]
-    private static void Drop(Vector3 position)
+    private static void Drop(Vector3 position, Color? color = null)
     {
+        var markerColor = color ?? MarkerColor;
         // This runs inside Harmony postfixes on game code, so any failure is logged here and never
         // thrown back into the game's own call.
         try
@@ -108,10 +121,10 @@ internal static class Breadcrumbs
             // Raised 0.05 units so the marker is not buried in the floor at the exact hook
             // position.
             GameObject markerObject = new("GTFO.EZ.AbsurdItems Breadcrumb") { transform = { position = position + Vector3.up * 0.05f } };
-            BuildModel(markerObject.transform);
+            BuildModel(markerObject.transform, markerColor);
 
             EffectLight light = markerObject.AddComponent<EffectLight>();
-            light.Color = MarkerColor;
+            light.Color = markerColor;
             light.Range = Range;
             light.Intensity = Intensity;
             light.enabled = true;
@@ -127,7 +140,7 @@ internal static class Breadcrumbs
     /// Because it is unlit, it stays visible whatever the level lighting.
     /// </summary>
     [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp]
-    private static void BuildModel(Transform parent)
+    private static void BuildModel(Transform parent, Color color)
     {
         GameObject capsule = GameObject.CreatePrimitive(PrimitiveType.Capsule);
         // Without its collider the capsule cannot block players, bullets or other physics.
@@ -143,7 +156,7 @@ internal static class Breadcrumbs
         // default look.
         if (capsuleRenderer != null)
         {
-            capsuleRenderer.material = new Material(Shader.Find("Unlit/Color")) { color = MarkerColor };
+            capsuleRenderer.material = new Material(Shader.Find("Unlit/Color")) { color = color };
         }
     }
 }

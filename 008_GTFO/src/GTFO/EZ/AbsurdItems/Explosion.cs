@@ -50,6 +50,18 @@ internal static class Explosion
             Plugin.Logger.LogWarning($"GTFO.EZ.AbsurdItems grenade explosion effect unavailable: {e.Message}");
         }
     }
+
+    /// <summary>A grenade's blast: the frag's is the one above; the plasma's is the same sound with a flash in its own colour.</summary>
+    internal static void Show(Vector3 position, GrenadeKind kind)
+    {
+        if (kind == GrenadeKind.Frag)
+        {
+            Show(position);
+            return;
+        }
+        CellSound.Post(AK.EVENTS.FRAGGRENADEEXPLODE, position);
+        BurstFlash.Spawn(position + Vector3.up * 0.3f, HaloGrenade.FlashColor(kind), range: 10f, intensity: 10f, seconds: 0.35f);
+    }
 }
 
 /// <summary>
@@ -93,6 +105,38 @@ internal static class AreaDamage
                 false, staggerMulti, 1f, gearCategoryId);
         }
         LockDamage.Radius(center, radius, damage, source);
+    }
+
+    /// <summary>
+    /// Halo's blast: full damage out to <paramref name="innerRadius"/>, falling linearly to <paramref name="edgeShare"/>
+    /// of it at <paramref name="outerRadius"/>, none beyond; per enemy its closest limb in sight; then weak locks.
+    /// </summary>
+    internal static void Apply(Vector3 at, float innerRadius, float outerRadius, float damage, float edgeShare,
+        float stagger, Agents.Agent source, uint gearId)
+    {
+        var hits = new System.Collections.Generic.Dictionary<IntPtr, (Dam_EnemyDamageLimb Limb, Vector3 Point, float Distance)>();
+        foreach (var collider in Physics.OverlapSphere(at, outerRadius, LayerManager.MASK_ENEMY_DAMAGABLE))
+        {
+            var limb = collider.GetComponent<Dam_EnemyDamageLimb>();
+            var agent = limb?.m_base?.Owner;
+            if (limb == null || agent == null || !agent.Alive)
+                continue;
+            var point = collider.ClosestPoint(at);
+            var distance = Vector3.Distance(at, point);
+            if (!hits.TryGetValue(agent.Pointer, out var found) || found.Distance > distance)
+                hits[agent.Pointer] = (limb, point, distance);
+        }
+        var origin = at + Vector3.up * 0.2f;
+        foreach (var hit in hits.Values)
+        {
+            if (Physics.Linecast(origin, hit.Point, LayerManager.MASK_WORLD))
+                continue;
+            var share = hit.Distance <= innerRadius ? 1f
+                : Mathf.Lerp(1f, edgeShare, (hit.Distance - innerRadius) / Mathf.Max(0.0001f, outerRadius - innerRadius));
+            var direction = (hit.Point - at).sqrMagnitude > 0.0001f ? (hit.Point - at).normalized : Vector3.up;
+            hit.Limb.BulletDamage(damage * share, source, hit.Point, direction, -direction, false, stagger, 1f, gearId);
+        }
+        LockDamage.Radius(at, outerRadius, damage, source);
     }
 }
 

@@ -29,4 +29,16 @@ internal static class Formulas
         // Quadratic in t, so blinking speeds up slowly at first and sharply near the end.
         return 0.5f + (0.06f - 0.5f) * t * t;
     }
+
+    /// <summary>
+    /// How many grenades a pickup holds, from min to max: a fixed hash of the level's seed, so every client counts the
+    /// same. A max below the min gives the min.
+    /// </summary>
+    internal static int GrenadePickupCount(int seed, int min, int max)
+    {
+        if (max <= min) return min;
+        uint h = unchecked((uint)seed * 0x9E3779B1u);
+        h ^= h >> 15;
+        return min + (int)(h % (uint)(max - min + 1));
+    }
 }

@@ -1,5 +1,6 @@
 using AssetShards;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace GTFO.EZ.AbsurdItems;
 
@@ -18,6 +19,21 @@ internal static class GrenadeModel
     };
 
     private static bool logged;
+
+    /// <summary>The Frag Grenade is the melter's shape; the Plasma Grenade a small sphere in the shared glow material.</summary>
+    internal static void Build(Transform parent, GrenadeKind kind)
+    {
+        if (kind == GrenadeKind.Frag)
+        {
+            Build(parent);
+            return;
+        }
+        var sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        Object.Destroy(sphere.GetComponent<Collider>());
+        sphere.transform.SetParent(parent, false);
+        sphere.transform.localScale = new Vector3(0.12f, 0.12f, 0.12f);
+        (sphere.GetComponent<Renderer>() ?? sphere.AddComponent<MeshRenderer>()).sharedMaterial = HaloGrenade.GlowMaterial();
+    }
 
     /// <summary>Copies the melter's meshes into <paramref name="parent"/>, or adds the fallback capsule if unavailable.</summary>
     internal static void Build(Transform parent)

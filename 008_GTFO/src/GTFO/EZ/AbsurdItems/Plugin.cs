@@ -7,6 +7,7 @@ namespace GTFO.EZ.AbsurdItems;
 
 [BepInPlugin(GUID, NAME, VERSION)]
 [BepInProcess("GTFO.exe")]
+[BepInDependency("dev.gtfomodding.gtfo-api", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency(GtfoEzGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BasePlugin
 {
@@ -35,7 +36,7 @@ public class Plugin : BasePlugin
         ArtifactGlow.Bind(Config);
         Breadcrumbs.Bind(Config);
         ConsumablesAreKits.Bind(Config);
-        HandGrenade.Bind(Config);
+        Grenades.Bind(Config);
         StimPack.Bind(Config);
         Sounds.Bind(Config);
 
@@ -45,13 +46,17 @@ public class Plugin : BasePlugin
         // Types must be registered with Il2Cpp before any AddComponent for them, including the two
         // below.
         Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<BurstFlash>();
-        Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<HandGrenadeFuse>();
+        Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<HaloGrenade>();
+        Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<GlowstickGrenadeFuse>();
+        Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<GrenadeSupply>();
         Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<ArtifactGlow>();
+
+        HaloGrenade.Init();
 
         // Patches run after the config binds because the patch methods read those entries.
         new HarmonyLib.Harmony(GUID).PatchAll();
 
-        AddComponent<HandGrenadeSupply>();
+        AddComponent<GrenadeSupply>();
         AddComponent<ArtifactGlow>();
 
         Logger.LogInfo($"{NAME} v{VERSION} loaded.");
