@@ -34,11 +34,20 @@ namespace Host
                 case "press": Engine.Press(Key(arg)); Engine.Frame(); return true;
                 case "hold": Engine.Hold(Key(arg)); Engine.Frame(); return true;
                 case "release": Engine.Release(Key(arg)); Engine.Frame(); return true;
+                case "pickup": Act(PlayerActions.PickUp); return true;
+                case "use": Act(PlayerActions.Use); return true;
                 default: return false;
             }
         }
 
         private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+
+        /// <summary>A player's action, by the local player, then a frame.</summary>
+        private static void Act(Func<PlayerAgent, bool> action)
+        {
+            if (PlayerManager.GetLocalPlayerAgent() is { } player && !action(player)) Console.WriteLine("nothing to do");
+            Engine.Frame();
+        }
 
         /// <summary>The elevator ride from the lobby, in the game's order, then the level.</summary>
         public void Drop()
