@@ -36,11 +36,13 @@ namespace Host
                 case "release": Engine.Release(Key(arg)); Engine.Frame(); return true;
                 case "pickup": Act(PlayerActions.PickUp); return true;
                 case "use": Act(PlayerActions.Use); return true;
+                case "walk": Act(p => { p.transform.position = new Vector3(Number(arg), 0f, Number(words.ElementAtOrDefault(2) ?? "")); return true; }); return true;
                 default: return false;
             }
         }
 
         private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+        private static float Number(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>A player's action, by the local player, then a frame.</summary>
         private static void Act(Func<PlayerAgent, bool> action)
