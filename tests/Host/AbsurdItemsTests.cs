@@ -188,6 +188,25 @@ public class AbsurdItemsTests : IDisposable
             NetworkEvents(sent).Where(e => e.Contains("Grenade")));
     }
 
+    /// <summary>A teammate's throw plays here on its own fuse, a little behind the thrower's, and hurts no one; their late detonation shows no second blast.</summary>
+    [Fact]
+    public void ATeammatesGrenadePlaysHereButOnlyItsThrowerDealsDamage()
+    {
+        var tank = Enemy(4, new Vector3(2, 0, 10));
+        static byte[] Packet(string name, params object[] fields) => NetworkAPI.Packet("WelraDor.GTFO.EZ.AbsurdItems." + name,
+            fields.SelectMany(f => f switch { uint u => BitConverter.GetBytes(u), byte b => new byte[] { b, 0, 0, 0 }, _ => BitConverter.GetBytes((float)f) }).ToArray());
+        SNet_Transport.Deliver(77, Packet("GrenadeThrow", 0x03000001u, (byte)0, 0f, 1f, 10f, 0f, -5f, 0f));
+        var blasts = CellSound.Posted.Count(p => p.Event == AK.EVENTS.FRAGGRENADEEXPLODE.ToString());
+        host.Game.Run("wait 1.9");
+        Assert.Single(Engine.Live<HaloGrenade>()); // the thrower's fuse (1.3 s) plus the grace
+        host.Game.Run("wait 0.3");
+        Assert.Empty(Engine.Live<HaloGrenade>());
+        Assert.Equal(blasts + 1, CellSound.Posted.Count(p => p.Event == AK.EVENTS.FRAGGRENADEEXPLODE.ToString()));
+        Assert.Equal(1000f, tank.Damage.Health);
+        SNet_Transport.Deliver(77, Packet("GrenadeDetonate", 0x03000001u, 0f, 0f, 10f));
+        Assert.Equal(blasts + 1, CellSound.Posted.Count(p => p.Event == AK.EVENTS.FRAGGRENADEEXPLODE.ToString()));
+    }
+
     [Fact]
     public void StimPackHealsAboveMaxThenDrainsAndBoostsDamage()
     {
