@@ -228,7 +228,6 @@ namespace Player
             var item = type == AmmoType.CurrentConsumable && _backpack.TryGetBackpackItem(InventorySlot.Consumable, out var b) ? GameData.ItemDataBlock.GetBlock(b!.ItemID) : null;
             a.BulletsMaxCap = item != null ? item.ConsumableAmmoMax : (int)(a.AmmoMaxCap / a.CostOfBullet);
             a.AmmoMaxCap = a.BulletsMaxCap * a.CostOfBullet;
-            SetAmmo(type, a.AmmoInPack);
         }
     }
 }

@@ -31,6 +31,7 @@ public class AbsurdItemsTests : IDisposable
 
     public void Dispose()
     {
+        host.Set(Guid, "Frag Grenade", "MaxCarried", 20);
         HostLevelSettings.Clear();
         host.Game.Run("leave");
     }
@@ -143,16 +144,16 @@ public class AbsurdItemsTests : IDisposable
     {
         var sent = SNet_Transport.Sent.Count;
         var spot = new Vector3(-8, 0, 5);
+        host.Set(Guid, "Frag Grenade", "MaxCarried", 3);
         Take(1203, spot);
-        var carried = Ammo.GetBulletsInPack(AmmoType.CurrentConsumable);
-        Assert.InRange(carried, 2, 5);
-        Assert.Equal(20, Ammo.ConsumableAmmo.BulletsMaxCap); // MaxCarried, not the pickup's 5
+        Take(1203, spot); // two pickups of 2 or more: 3 carried at most, not the item's 5
+        Assert.Equal((3, 3), (Ammo.GetBulletsInPack(AmmoType.CurrentConsumable), Ammo.ConsumableAmmo.BulletsMaxCap));
         var near = Enemy(4, spot + new Vector3(3, 0, 0));
         var far = Enemy(4, spot + new Vector3(0, 0, 15));
         Local.FPSCamera.transform.rotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
 
         host.Game.Run("use");
-        Assert.Equal(carried - 1, Ammo.GetBulletsInPack(AmmoType.CurrentConsumable));
+        Assert.Equal(2, Ammo.GetBulletsInPack(AmmoType.CurrentConsumable));
         host.Game.Run("wait 1.1");
         Assert.Equal(1000f, near.Damage.Health); // bounced, fuse still burning
         host.Game.Run("wait 0.3");
