@@ -18,7 +18,11 @@ public static class CellSound
 {
     private static readonly Dictionary<uint, float> GlobalRtpcs = new();
 
-    public static void Post(string eventName, Vector3 position) { }
+    /// <summary>Every event posted, by id or name, with where.</summary>
+    public static List<(string Event, Vector3 Position)> Posted { get; } = new();
+
+    public static uint Post(uint eventID, Vector3 pos) { Posted.Add((eventID.ToString(), pos)); return eventID; }
+    public static uint Post(string eventName, Vector3 pos) { Posted.Add((eventName, pos)); return 0u; }
     public static float GetGlobalRTPCValue(uint id) => GlobalRtpcs.TryGetValue(id, out var value) ? value : 0f;
     public static void SetGlobalRTPCValue(uint id, float value) => GlobalRtpcs[id] = value;
 }

@@ -58,7 +58,7 @@ namespace LevelGeneration
         public LG_SecurityDoor(IntPtr pointer) : base(pointer) { }
 
         public LG_Gate Gate { get; set; } = null!;
-        public eDoorStatus LastStatus { get; private set; }
+        public eDoorStatus LastStatus { get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
 
         /// <summary>The game's sync of the door's state; a closed door's collider blocks sight.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -104,10 +104,6 @@ namespace LevelGeneration
             door.OnSyncDoorStatusChange(new pDoorState { status = eDoorStatus.Closed_LockedWithChainedPuzzle_Alarm }, false);
             SecurityDoors.Add(door);
 
-            // The floor, just below the walkable height so sight lines to points on it stay clear.
-            var floor = new GameObject("Floor");
-            floor.transform.position = new Vector3(0f, -0.55f, 0f);
-            floor.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             var repeller = new GameObject("FogRepeller").AddComponent<FogRepeller_Sphere>();
             repeller.transform.position = new Vector3(-40, 0, 0);
             (repeller.Density, repeller.Range, repeller.GrowDuration) = (-2f, 15f, 3f);
@@ -116,6 +112,7 @@ namespace LevelGeneration
             terminals.Register("TERMINAL_301", 301, new Vector3(0, 0, -45)).gameObject.AddComponent<LG_ComputerTerminal>();
             terminals.Register("SEC_DOOR_12", 12, gate.Position);
             terminals.Register("RESOURCES_105", 105, new Vector3(80, 0, -40));
+            LG_Distribution.Distribute(Zones);
         }
 
         private static LG_Area Area(LG_Zone zone, Vector3 centre)

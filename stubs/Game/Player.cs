@@ -14,7 +14,7 @@ namespace Agents
     {
         public Agent(IntPtr pointer) : base(pointer) { }
         public virtual bool Alive => this;
-        public AIG_CourseNode? CourseNode { get; set; }
+        public virtual AIG_CourseNode? CourseNode { get; set; }
         public Vector3 Position => transform.position;
     }
 }
@@ -42,8 +42,22 @@ namespace Player
         public string PlayerName => Owner?.NickName ?? "";
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Setup(int characterID) => CharacterID = characterID;
+        public void Setup(int characterID) { CharacterID = characterID; (Damage as Dam_PlayerDamageLocal)?.Setup(this); }
         public int CharacterID { get; private set; }
+        public PlayerSync Sync { get; } = new();
+
+        public override AIG_CourseNode? CourseNode { get => base.CourseNode; [MethodImpl(MethodImplOptions.NoInlining)] set => base.CourseNode = value; }
+
+        /// <summary>How easily enemies notice this player (1 standing still in the open).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetDetectionMod() => 1f;
+
+        /// <summary>The agent's course node follows it: the nearest node's, as it moves.</summary>
+        private void Update()
+        {
+            var node = AIG_CourseNode.s_allNodes.OrderBy(n => (n.Position - Position).sqrMagnitude).FirstOrDefault();
+            if (node != null && node != CourseNode) CourseNode = node;
+        }
     }
 
     public static class PlayerManager
@@ -56,7 +70,7 @@ namespace Player
             return agent != null;
         }
 
-        public const uint SentryItemID = 140;
+        public const uint SentryItemID = 144;
 
         public static PlayerAgent? GetLocalPlayerAgent() => TryGetLocalPlayerAgent(out var a) ? a : null;
 
@@ -128,6 +142,7 @@ namespace Player
 
     public class InventorySlotAmmo
     {
+        public int BulletsMaxCap { get; set; }
         public AmmoType AmmoType { get; set; }
         public float AmmoInPack { get; set; }
         public float AmmoMaxCap { get; set; }
@@ -170,7 +185,7 @@ namespace Player
     }
 
     /// <summary>The reserves of the three weapon slots and the consumable, in ammo units; clips live on the weapons.</summary>
-    public class PlayerAmmoStorage
+    public class PlayerAmmoStorage : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         private readonly PlayerBackpack _backpack;
         private readonly Dictionary<AmmoType, InventorySlotAmmo> _ammo = new();
@@ -232,15 +247,19 @@ namespace Player
         public Dictionary<InventorySlot, int> ClipInSlot { get; } = new();
 
         public void UpdateAllAmmoUI() => UIRefreshes++;
-    }
-}
 
-/// <summary>Health that is kept in sync between players.</summary>
-public class Dam_SyncedDamageBase : MonoBehaviour
-{
-    public Dam_SyncedDamageBase(IntPtr pointer) : base(pointer) { }
-    public float HealthMax { get; set; } = 25f;
-    public float Health { get; set; } = 25f;
+        public int GetBulletsInPack(AmmoType ammoType) => _ammo[ammoType].BulletsInPack;
+
+        /// <summary>Sets a slot's caps for the item now in it: a consumable holds up to its item's ConsumableAmmoMax.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetupAmmoType(AmmoType type)
+        {
+            var a = _ammo[type];
+            var item = type == AmmoType.CurrentConsumable && _backpack.TryGetBackpackItem(InventorySlot.Consumable, out var b) ? GameData.ItemDataBlock.GetBlock(b!.ItemID) : null;
+            a.BulletsMaxCap = item != null ? item.ConsumableAmmoMax : (int)(a.AmmoMaxCap / a.CostOfBullet);
+            a.AmmoMaxCap = a.BulletsMaxCap * a.CostOfBullet;
+        }
+    }
 }
 
 public class Dam_PlayerDamageBase : Dam_SyncedDamageBase
@@ -258,16 +277,18 @@ public class Dam_PlayerDamageRemote : Dam_PlayerDamageBase
 /// <summary>A player's health; each Receive* call takes the damage it is given.</summary>
 public class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
 {
+    public const float StartHealth = 25f;
+
     public Dam_PlayerDamageLocal(IntPtr pointer) : base(pointer) { }
 
     private void Take(float damage) => Health = Mathf.Max(0f, Health - damage);
 
-    /// <summary>Set up for its player at spawn, at full health.</summary>
+    /// <summary>Set up for its player: full health, at the starting max.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Player.PlayerAgent owner)
     {
         Owner = owner;
-        Health = HealthMax;
+        HealthMax = Health = StartHealth;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }

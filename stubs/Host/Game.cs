@@ -38,6 +38,9 @@ namespace Host
                 case "release": Engine.Release(Key(arg)); Engine.Frame(); return true;
                 case "wield": Wield(Enum.Parse<InventorySlot>(arg, true)); return true;
                 case "terminal": Terminal(line.Trim()[words[0].Length..].Trim()); return true;
+                case "pickup": Act(PlayerActions.PickUp); return true;
+                case "use": Act(PlayerActions.Use); return true;
+                case "walk": Act(p => { p.transform.position = new Vector3(Number(arg), 0f, Number(words.ElementAtOrDefault(2) ?? "")); return true; }); return true;
                 default: return false;
             }
         }
@@ -59,6 +62,15 @@ namespace Host
         {
             var terminal = Engine.Live<LG_ComputerTerminal>().FirstOrDefault() ?? throw new ArgumentException("no terminal in this level");
             terminal.m_command.EvaluateInput(text);
+            Engine.Frame();
+        }
+
+        private static float Number(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>A player's action, by the local player, then a frame.</summary>
+        private static void Act(Func<PlayerAgent, bool> action)
+        {
+            if (PlayerManager.GetLocalPlayerAgent() is { } player && !action(player)) Console.WriteLine("nothing to do");
             Engine.Frame();
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Il2CppInterop.Runtime.InteropTypes.Arrays: an IL2CPP array, made from a managed one and enumerated like it.
+// Stand-in for Il2CppInterop.Runtime.InteropTypes.Arrays: IL2CPP arrays, made from managed ones and used like them.
 using System.Collections;
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
@@ -13,5 +13,14 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Il2CppReferenceArray<T> where T : Il2CppObjectBase
+    {
+        private readonly T[] _items;
+        public Il2CppReferenceArray(T[] items) => _items = items;
+        public int Length => _items.Length;
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public static implicit operator Il2CppReferenceArray<T>(T[] items) => new(items);
     }
 }

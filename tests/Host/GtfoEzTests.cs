@@ -257,8 +257,23 @@ public class GtfoEzTests : IDisposable
     [Fact]
     public void ALootTableWithEveryWeightDisabledSpawnsNothing()
     {
-        Assert.Equal(0, ConsumableDistributionDataBlock.GetBlock("Consumables_None")!.SpawnsPerZone);
-        Assert.Equal(4, ConsumableDistributionDataBlock.GetBlock("Consumables_Default")!.SpawnsPerZone);
+        // AbsurdItems' kits fill every table at start-up; a reapply of the level values puts the vanilla tables back,
+        // and the empty-loot pass runs again on them.
+        var mark = host.Log.Mark();
+        using var loot = HostFixture.KeepLootTables();
+        host.Set(Guid, "Expedition Resources", "HealthPerZone", 2f);
+        try
+        {
+            host.Game.Run("wait 1.1");
+            Assert.Equal(0, ConsumableDistributionDataBlock.GetBlock("Consumables_None")!.SpawnsPerZone);
+            Assert.Equal(4, ConsumableDistributionDataBlock.GetBlock("Consumables_Default")!.SpawnsPerZone);
+            Assert.Contains("[Info   :GTFO.EZ] Loot: 1 consumable table(s) with every item disabled spawn nothing.", host.Log.Since(mark));
+        }
+        finally
+        {
+            host.Set(Guid, "Expedition Resources", "HealthPerZone", 1f);
+            host.Game.Run("wait 1.1");
+        }
     }
 
     [Fact]

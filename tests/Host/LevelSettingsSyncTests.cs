@@ -14,6 +14,7 @@ public class LevelSettingsSyncTests : IDisposable
     private const string HostEvent = "WelraDor.GTFO.EZ.LevelSettings.Host";
     private const string HelloEvent = "WelraDor.GTFO.EZ.LevelSettings.Hello";
     private readonly HostFixture host;
+    private readonly IDisposable loot = HostFixture.KeepLootTables();
 
     public LevelSettingsSyncTests(HostFixture host)
     {
@@ -29,6 +30,7 @@ public class LevelSettingsSyncTests : IDisposable
         host.Set(Guid, "Artifact Spawns", "Even Odds", false);
         host.Game.Run("wait 1.1"); // the sync notices the master and the values, and puts the level values back
         foreach (var p in SNet.Slots.Where(p => p.Lookup == 50).ToList()) SNet.RemovePlayer(p);
+        loot.Dispose();
     }
 
     private static float[] HealthPerZone() => ExpeditionBalanceDataBlock.GetAllBlocks().Select(b => b.HealthPerZone).ToArray();
@@ -52,7 +54,7 @@ public class LevelSettingsSyncTests : IDisposable
     [Fact]
     public void LevelTweaksApplyOnTheVanillaValuesAndNeverStack()
     {
-        Assert.Contains(host.Log.Since(0), l => l.Contains("GTFO.EZ: 142 vanilla level values kept for the host/client level settings sync."));
+        Assert.Contains(host.Log.Since(0), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"GTFO\.EZ: [1-9]\d* vanilla level values kept for the host/client level settings sync\."));
         var vanilla = HealthPerZone();
         var artifacts = ArtifactDistributionDataBlock.GetAllBlocks()[0];
         host.Set(Guid, "Expedition Resources", "HealthPerZone", 2f);

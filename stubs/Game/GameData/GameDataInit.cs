@@ -7,18 +7,12 @@ namespace GameData
     {
         public static bool Initialized { get; private set; }
 
-        /// <summary>Loads the game's data blocks (a few enemies, each with its balancing block and, when enabled, a prefab).</summary>
+        /// <summary>Loads the game's data blocks: items, loot tables, expedition balance, artifacts, a rundown, a few enemies (each with its balancing block and, when enabled, a prefab).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Initialize()
         {
             if (Initialized) return;
             Initialized = true;
-            ConsumableDistributionDataBlock.AddBlock(new ConsumableDistributionDataBlock { persistentID = 1, name = "Consumables_Default", SpawnsPerZone = 4,
-                SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 1f }, new ConsumableSpawnData { ItemID = 30, Weight = 1f } } });
-            ConsumableDistributionDataBlock.AddBlock(new ConsumableDistributionDataBlock { persistentID = 2, name = "Consumables_None", SpawnsPerZone = 3,
-                SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 0f } } });
-            ExpeditionBalanceDataBlock.AddBlock(new ExpeditionBalanceDataBlock { persistentID = 1, name = "Balance_Default" });
-            ExpeditionBalanceDataBlock.AddBlock(new ExpeditionBalanceDataBlock { persistentID = 2, name = "Balance_Hard", HealthPerZone = 2f, EnemyPopulationPerZone = 15 });
             ArtifactDistributionDataBlock.AddBlock(new ArtifactDistributionDataBlock { persistentID = 1, name = "Artifacts_Default" });
             BigPickupDistributionDataBlock.AddBlock(new BigPickupDistributionDataBlock { persistentID = 1, name = "BigPickups_Default" });
             RundownDataBlock.AddBlock(new RundownDataBlock
@@ -37,6 +31,9 @@ namespace GameData
                 EnemyDataBlock.AddBlock(new EnemyDataBlock { persistentID = id, name = name, internalEnabled = enabled, BalancingDataId = id });
                 if (enabled) Enemies.EnemyPrefabManager.AddPrefab(id);
             }
+            ItemBlocks.Load();
+            ConsumableDistributionDataBlock.AddBlock(new ConsumableDistributionDataBlock { persistentID = 3, name = "Consumables_None", SpawnsPerZone = 6,
+                SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 0f } } });
         }
     }
 }
