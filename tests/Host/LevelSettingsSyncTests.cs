@@ -141,4 +141,40 @@ public class LevelSettingsSyncTests : IDisposable
         }
         finally { SNet.RemovePlayer(SNet.Slots.Single(p => p.Lookup == 51)); }
     }
+
+    [Fact]
+    public void AbsurdItemsLevelSettingsTravelAndReachItsHostHook()
+    {
+        SNet.AddPlayer(50, "Remote", false);
+        var sent = SNet_Transport.Sent.Count;
+        host.Game.Run("wait 0.1");
+        var payload = SNet_Transport.Sent.Skip(sent).Select(p => GTFO.API.NetworkAPI.Unpack(p.Bytes)).Last(p => p.EventName == HostEvent).Payload;
+        Assert.True(LevelSettingsCodec.TryDecodeHost(payload, out _, out var hosts));
+        Assert.Contains(hosts, s => s.Key == "GTFO.EZ.AbsurdItems|Loot/Kit Loot (%)");
+        Assert.Contains(hosts, s => s.Key == "GTFO.EZ.AbsurdItems|Stim Pack/Stim Pack Enabled");
+        Assert.DoesNotContain(hosts, s => s.Key.StartsWith("GTFO.EZ.AbsurdItems|Sounds/"));
+
+        SNet.Master = SNet.Slots.Single(p => p.Lookup == 50);
+        host.Game.Run("wait 0.1");
+        SNet_Transport.Deliver(50, HostValues(("GTFO.EZ.AbsurdItems|Loot/Kit Loot (%)", 55f)));
+        Assert.True(GTFO.EZ.AbsurdItems.HostLevelSettings.Active);
+        SNet.Master = SNet.LocalPlayer;
+        host.Game.Run("wait 1.1");
+        Assert.False(GTFO.EZ.AbsurdItems.HostLevelSettings.Active); // back to its own with the lobby
+
+        var plugins = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins;
+        var items = plugins["WelraDor.GTFO.EZ.AbsurdItems"];
+        plugins.Remove("WelraDor.GTFO.EZ.AbsurdItems"); // a client without AbsurdItems
+        try
+        {
+            var mods = MyFingerprints();
+            var index = mods.FindIndex(m => m.Name == "GTFO.EZ.AbsurdItems");
+            mods[index] = new ModFingerprint("GTFO.EZ.AbsurdItems", true, 5, 7);
+            SNet.Master = SNet.Slots.Single(p => p.Lookup == 50);
+            host.Game.Run("wait 0.1");
+            SNet_Transport.Deliver(50, GTFO.API.NetworkAPI.Packet(HostEvent, LevelSettingsCodec.EncodeHost(mods, new List<LevelSetting>())));
+            Assert.Contains(EventLog, l => l.StartsWith("GTFO.EZ.AbsurdItems: installed for the host but not here") && l.EndsWith(" - your level may differ from the host's"));
+        }
+        finally { plugins["WelraDor.GTFO.EZ.AbsurdItems"] = items; }
+    }
 }
