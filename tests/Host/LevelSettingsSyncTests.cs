@@ -147,7 +147,7 @@ public class LevelSettingsSyncTests : IDisposable
     {
         SNet.AddPlayer(50, "Remote", false);
         var sent = SNet_Transport.Sent.Count;
-        host.Game.Run("wait 0.1");
+        host.Game.Run("wait 5.1"); // the lobby's heartbeat
         var payload = SNet_Transport.Sent.Skip(sent).Select(p => GTFO.API.NetworkAPI.Unpack(p.Bytes)).Last(p => p.EventName == HostEvent).Payload;
         Assert.True(LevelSettingsCodec.TryDecodeHost(payload, out _, out var hosts));
         Assert.Contains(hosts, s => s.Key == "GTFO.EZ.AbsurdItems|Loot/Kit Loot (%)");
