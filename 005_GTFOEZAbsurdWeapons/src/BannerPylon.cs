@@ -37,7 +37,7 @@ internal sealed class BannerPylon : MonoBehaviour
     private const string HeldModelName = "GTFO.EZ.AbsurdWeapons Held Flag";
 
     private ulong ownerLookup;
-    private BannerSettings settings = null!;
+    private BannerSettings settings = default;
     private bool retired;
 
     private float placedAt;
@@ -298,7 +298,7 @@ internal sealed class BannerPylon : MonoBehaviour
         }
         // The banner counts as still held only while the gear slot's base-item comp ID matches
         // this value.
-        return item.GearIDRange.GetCompID(Gear.eGearComponent.BaseItem) == 1202u;
+        return item.GearIDRange.GetCompID(Gear.eGearComponent.Category) == 1202u;
     }
 
     [HideFromIl2Cpp]

@@ -12,7 +12,7 @@ internal enum BeamHit : byte
     /// <summary>
     /// Zero value, so a default BeamHit means nothing was struck.
     /// </summary>
-    None,
+    Miss,
     Surface,
     Enemy,
 }

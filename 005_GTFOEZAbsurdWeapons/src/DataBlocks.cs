@@ -13,6 +13,9 @@ internal static class DataBlocks {
     // GTFO.EZ.AbsurdWeapons weapons from vanilla ones.
     internal static readonly HashSet<uint> AddedCategories = [];
 
+    // Category id -> whether the loadout offers it, for weapons that are built but can be switched off.
+    internal static readonly Dictionary<uint, Func<bool>> InLoadout = new();
+
     internal static T Lookup<T>(string name) where T : GameDataBlockBase<T> {
         // An unknown name throws here instead of handing back null.
         T block = GameDataBlockBase<T>.GetBlock(GameDataBlockBase<T>.GetBlockID(name));

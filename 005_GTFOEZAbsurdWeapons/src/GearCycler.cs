@@ -225,7 +225,7 @@ internal sealed class GearCycler : MonoBehaviour
         Player.InventorySlot wasWielded = player.Inventory.WieldedSlot;
         foreach ((Player.InventorySlot slot, Gear.GearIDRange gear) in starting)
         {
-            uint original = gear.GetCompID(Gear.eGearComponent.CategoryData);
+            uint original = gear.GetCompID(Gear.eGearComponent.Category);
             // A pending category counts as held, because the backpack may still show the old gear.
             uint holding = pending.TryGetValue(slot, out uint p) ? p : CategoryIn(slot);
             if (holding != original)
@@ -261,7 +261,7 @@ internal sealed class GearCycler : MonoBehaviour
         // a slot cycled for the first time is snapshotted first
         var ours = new List<Gear.GearIDRange>();
         foreach (Gear.GearIDRange gear in GearManager.GetAllGearForSlot(slot))
-            if (IsOurs(gear.GetCompID(Gear.eGearComponent.CategoryData)))
+            if (IsOurs(gear.GetCompID(Gear.eGearComponent.Category)))
                 ours.Add(gear);
         // Checked before snapshotting, so a slot with none of our weapons is never recorded in
         // starting.
@@ -285,15 +285,15 @@ internal sealed class GearCycler : MonoBehaviour
         // as [1/4].
         var entries = new List<Gear.GearIDRange>();
         // the series passes through the level's own gear - unless it's ours
-        if (starting.TryGetValue(slot, out Gear.GearIDRange original) && !IsOurs(original.GetCompID(Gear.eGearComponent.CategoryData)))
+        if (starting.TryGetValue(slot, out Gear.GearIDRange original) && !IsOurs(original.GetCompID(Gear.eGearComponent.Category)))
             entries.Add(original);
         entries.AddRange(ours);
 
         // FindIndex gives -1 when the held category is not in the series. entries is never empty
         // here, since ours holds at least one.
-        int index = Formulas.CycleIndex(entries.FindIndex(g => g.GetCompID(Gear.eGearComponent.CategoryData) == current), step, entries.Count);
+        int index = Formulas.CycleIndex(entries.FindIndex(g => g.GetCompID(Gear.eGearComponent.Category) == current), step, entries.Count);
         Gear.GearIDRange chosen = entries[index];
-        uint chosenId = chosen.GetCompID(Gear.eGearComponent.CategoryData);
+        uint chosenId = chosen.GetCompID(Gear.eGearComponent.Category);
 
         // before the equip: the old weapon's ammo, or a shared backpack slot would read the new one's
         if (!pending.ContainsKey(slot))
@@ -322,7 +322,7 @@ internal sealed class GearCycler : MonoBehaviour
     {
         PlayerBackpackManager.EquipLocalGear(gear);
         // A second swap into the same slot before the build finishes replaces the wanted category.
-        pending[slot] = gear.GetCompID(Gear.eGearComponent.CategoryData);
+        pending[slot] = gear.GetCompID(Gear.eGearComponent.Category);
         wieldSlot = slot;
         // FinishPending checks nothing for 0.4 s and stops waiting 5 s after this swap.
         pendingFrom = Time.time + 0.4f;
@@ -350,7 +350,7 @@ internal sealed class GearCycler : MonoBehaviour
             saved.Reserve = backpack.AmmoStorage.GetAmmoInPack(ammoType);
         }
         // Overwrites any earlier save for the same category.
-        ammo[item.GearIDRange.GetCompID(Gear.eGearComponent.CategoryData)] = saved;
+        ammo[item.GearIDRange.GetCompID(Gear.eGearComponent.Category)] = saved;
     }
 
     /// <summary>Once the swapped gear is built, sets its ammo and wields the slot.</summary>
@@ -370,7 +370,7 @@ internal sealed class GearCycler : MonoBehaviour
             if (!backpack.TryGetBackpackItem(slot, out BackpackItem item) || item == null || !item.IsLoaded || item.Instance == null)
             { ready = false; continue; }
             Gear.GearIDRange gearID = item.GearIDRange;
-            if (gearID == null || gearID.GetCompID(Gear.eGearComponent.CategoryData) != wanted)
+            if (gearID == null || gearID.GetCompID(Gear.eGearComponent.Category) != wanted)
                 ready = false;
         }
         // wait for the gear to build, up to the give-up time
@@ -385,7 +385,7 @@ internal sealed class GearCycler : MonoBehaviour
             backpack.TryGetBackpackItem(slot, out BackpackItem item);
             // After the give-up, a slot still holding other gear is skipped and gets no ammo;
             // pending is cleared regardless, so it is not retried.
-            if (item?.GearIDRange == null || item.GearIDRange.GetCompID(Gear.eGearComponent.CategoryData) != wanted)
+            if (item?.GearIDRange == null || item.GearIDRange.GetCompID(Gear.eGearComponent.Category) != wanted)
                 continue;
 
             // a weapon carried before gets its saved ammo back; one of ours new to this level starts full
@@ -440,7 +440,7 @@ internal sealed class GearCycler : MonoBehaviour
     /// <summary>
     /// 0 when the slot is empty or there is no backpack.
     /// </summary>
-    private static uint CategoryIn(Player.InventorySlot slot) => GearIn(slot)?.GetCompID(Gear.eGearComponent.CategoryData) ?? 0;
+    private static uint CategoryIn(Player.InventorySlot slot) => GearIn(slot)?.GetCompID(Gear.eGearComponent.Category) ?? 0;
 
     private static bool IsOurs(uint categoryId) => DataBlocks.AddedCategories.Contains(categoryId);
 

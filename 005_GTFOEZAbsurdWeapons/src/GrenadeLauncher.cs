@@ -2,7 +2,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using GTFO.API;
 using WelraDor.GTFO.Shared;
-using Shards;
 using Enemies;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Attributes;

@@ -53,6 +53,65 @@ internal static class InfiniteAmmo
         return reserve != null && ammo.GetBulletsInPack(reserve.AmmoType) > 0;
     }
 
+    // Spends the wielded stream gun's clip by the time fire is held: a full clip per
+    // MagazineSeconds, the fraction of a round owed to the next call on the same gun. Armed, an
+    // empty clip is refilled from the reserve with no reload. False when nothing is left.
+    internal static bool Drain(PlayerAgent player, float seconds, bool armed)
+    {
+        if (On)
+        {
+            return true;
+        }
+        var gun = player.Inventory?.WieldedItem?.TryCast<BulletWeapon>();
+        if (gun == null)
+        {
+            return false;
+        }
+        if (gun.Pointer != owedGun)
+        {
+            owedGun = gun.Pointer;
+            owed = 0f;
+        }
+        owed += seconds * gun.ClipSize / Mathf.Max(0.01f, MagazineSeconds.Value);
+        int spend = (int)owed;
+        owed -= spend;
+        int clip = gun.GetCurrentClip();
+        if (clip <= 0 && armed)
+        {
+            clip = Refill(player, gun);
+        }
+        if (clip <= 0)
+        {
+            return false;
+        }
+        if (spend > 0)
+        {
+            SetClip(gun, clip - spend);
+        }
+        else if (clip != gun.GetCurrentClip())
+        {
+            SetClip(gun, clip);
+        }
+        return true;
+    }
+
+    // Moves up to a clip's worth of rounds from the wielded slot's reserve; the rounds moved.
+    private static int Refill(PlayerAgent player, BulletWeapon gun)
+    {
+        PlayerAmmoStorage? storage = PlayerBackpackManager.LocalBackpack?.AmmoStorage;
+        InventorySlotAmmo? reserve = storage?.GetInventorySlotAmmo(player.Inventory.WieldedSlot);
+        if (storage == null || reserve == null)
+        {
+            return 0;
+        }
+        int rounds = Mathf.Min(gun.ClipSize, storage.GetBulletsInPack(reserve.AmmoType));
+        if (rounds > 0)
+        {
+            storage.UpdateBulletsInPack(reserve.AmmoType, -rounds);
+        }
+        return rounds;
+    }
+
     // Set a clip the way the game does (SetCurrentClip, then the backpack display and its
     // sync flag), clamped to the weapon's own magazine size.
     internal static void SetClip(BulletWeapon gun, int clip)

@@ -8,7 +8,6 @@ using Globals;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Localization;
 using GameData;
-using GlobalFramework;
 
 namespace GTFO.EZ.AbsurdWeapons
 {

@@ -46,7 +46,7 @@ internal sealed class ShrinkBeamDriver : MonoBehaviour
             var fire = Time.time >= nextTick;
             if (fire) nextTick = Time.time + dt;
             ShrinkBeam.Tick(player, fpc.Position, fpc.Forward, weapon.MuzzleAlign, dt,
-                weaponId: weapon.ArchetypeData.persistentID, scan: fire);
+                gearCategoryId: weapon.ArchetypeData.persistentID, applyShrink: fire);
         }
         catch (Exception ex)
         {

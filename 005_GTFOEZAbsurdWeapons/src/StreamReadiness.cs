@@ -1,6 +1,5 @@
 using System;
 using BepInEx.Configuration;
-using GlobalFramework;
 using Player;
 
 namespace GTFO.EZ.AbsurdWeapons

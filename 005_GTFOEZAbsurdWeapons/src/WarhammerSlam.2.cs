@@ -4,6 +4,7 @@ using Gear;
 using HarmonyLib;
 using Il2CppInterop.Runtime.Attributes;
 using UnityEngine;
+using Random = UnityEngine.Random;
 
 namespace GTFO.EZ.AbsurdWeapons;
 

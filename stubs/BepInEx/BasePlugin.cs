@@ -33,7 +33,7 @@ namespace BepInEx.Unity.IL2CPP
             if (_manager == null)
             {
                 _manager = new GameObject("BepInEx_Manager");
-                UnityEngine.Object.DontDestroyOnLoad(_manager);
+                global::UnityEngine.Object.DontDestroyOnLoad(_manager);
             }
             ClassInjector.RegisterTypeInIl2Cpp(typeof(T));
             return (T)(object)_manager.AddComponent(typeof(T));

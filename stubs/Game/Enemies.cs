@@ -6,18 +6,28 @@ using UnityEngine;
 
 namespace Enemies
 {
-    public class EnemyAI : MonoBehaviour
+    public partial class EnemyAI : MonoBehaviour
     {
         public EnemyAI(IntPtr pointer) : base(pointer) { }
         public AgentMode Mode { get; set; }
+        public Agent? Target { get; private set; }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void SetDetectedAgent(Agent agent, AgentTargetDetectionType detectionType = AgentTargetDetectionType.None) => Target = agent;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void SetTarget(Agent agent) => Target = agent;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void InjectPropagatedTarget(Agent agent) => Target = agent;
     }
 
-    public class Dam_EnemyDamageBase : MonoBehaviour
+    public partial class Dam_EnemyDamageBase : MonoBehaviour
     {
         public Dam_EnemyDamageBase(IntPtr pointer) : base(pointer) { }
         public float HealthMax { get; set; }
         public float Health { get; set; }
     }
+
+    public enum AgentTargetDetectionType { None, DamageDetection, Sight, Noise }
 
     public class EnemyReplicator
     {
@@ -28,7 +38,7 @@ namespace Enemies
 
     public class EnemyGroup { }
 
-    public class EnemyAgent : Agent
+    public partial class EnemyAgent : Agent
     {
         public EnemyAgent(IntPtr pointer) : base(pointer) { }
 

@@ -48,10 +48,13 @@ public class PlayerGuiLayer : MonoBehaviour
     public PUI_WardenIntel m_wardenIntel { get; set; } = null!;
 }
 
-public class InteractionGuiLayer : MonoBehaviour
+public partial class InteractionGuiLayer : MonoBehaviour
 {
     public InteractionGuiLayer(IntPtr pointer) : base(pointer) { }
     public string? TimedMessage { get; private set; }
+    public string? InteractPrompt { get; private set; }
+    public bool InteractPromptVisible { get; set; }
+    public void SetInteractPrompt(string text, string button, ePUIMessageStyle style) => InteractPrompt = text;
     public float TimedMessageUntil { get; private set; }
     public void SetTimedMessage(string text, float duration, ePUIMessageStyle style, int priority)
     {

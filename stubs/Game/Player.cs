@@ -24,7 +24,7 @@ namespace Player
 
     public enum InventorySlot { None, GearStandard, GearSpecial, GearClass, GearMelee, ResourcePack, Consumable, Pickup, InLevelCarry, HackingTool, Count }
 
-    public class PlayerAgent : Agent
+    public partial class PlayerAgent : Agent
     {
         public PlayerAgent(IntPtr pointer) : base(pointer) { }
 
@@ -44,7 +44,7 @@ namespace Player
 
     public static class PlayerManager
     {
-        public static List<PlayerAgent> PlayerAgentsInLevel { get; } = new();
+        public static Il2CppSystem.Collections.Generic.List<PlayerAgent> PlayerAgentsInLevel { get; } = new();
 
         public static bool TryGetLocalPlayerAgent(out PlayerAgent? agent)
         {
@@ -87,7 +87,7 @@ namespace Player
         }
     }
 
-    public class PlayerInventoryBase
+    public partial class PlayerInventoryBase
     {
         public ItemEquippable? WieldedItem { get; private set; }
         public InventorySlot WieldedSlot { get; private set; }
@@ -99,7 +99,7 @@ namespace Player
         }
     }
 
-    public class InventorySlotAmmo
+    public partial class InventorySlotAmmo
     {
         public AmmoType AmmoType { get; set; }
         public float AmmoInPack { get; set; }
@@ -108,7 +108,7 @@ namespace Player
         public int BulletsInPack => (int)(AmmoInPack / CostOfBullet);
     }
 
-    public class BackpackItem
+    public partial class BackpackItem
     {
         public ItemEquippable? Instance { get; set; }
         public uint ItemID { get; set; }
@@ -129,7 +129,7 @@ namespace Player
         public bool TryGetBackpackItem(InventorySlot slot, out BackpackItem? item) => Slots.TryGetValue(slot, out item);
     }
 
-    public static class PlayerBackpackManager
+    public static partial class PlayerBackpackManager
     {
         public static Dictionary<ulong, PlayerBackpack> Backpacks { get; } = new();
 
@@ -139,7 +139,7 @@ namespace Player
     }
 
     /// <summary>The reserves of the three weapon slots and the consumable, in ammo units; clips live on the weapons.</summary>
-    public class PlayerAmmoStorage
+    public partial class PlayerAmmoStorage
     {
         private readonly PlayerBackpack _backpack;
         private readonly Dictionary<AmmoType, InventorySlotAmmo> _ammo = new();
@@ -205,7 +205,7 @@ namespace Player
 }
 
 /// <summary>A player's health; each Receive* call takes the damage it is given.</summary>
-public class Dam_PlayerDamageLocal : MonoBehaviour
+public partial class Dam_PlayerDamageLocal : MonoBehaviour
 {
     public Dam_PlayerDamageLocal(IntPtr pointer) : base(pointer) { }
 
@@ -234,7 +234,7 @@ public class Dam_PlayerDamageLocal : MonoBehaviour
 }
 
 /// <summary>The player's first-person camera: where it is and where it looks.</summary>
-public class FPSCamera : MonoBehaviour
+public partial class FPSCamera : MonoBehaviour
 {
     public FPSCamera(IntPtr pointer) : base(pointer) { }
 }

@@ -58,6 +58,14 @@ namespace UnityEngine
             var m = d.magnitude;
             return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta;
         }
+        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
+        {
+            var angle = Angle(current, target) * Mathf.Deg2Rad;
+            if (angle <= maxRadiansDelta || angle < 1e-6f) return target.normalized * current.magnitude;
+            var axis = Cross(current, target);
+            if (axis.sqrMagnitude < 1e-12f) axis = Cross(current, Mathf.Abs(current.y) < 0.99f ? up : right);
+            return Quaternion.AngleAxis(maxRadiansDelta * Mathf.Rad2Deg, axis) * current;
+        }
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector3 Project(Vector3 v, Vector3 onNormal)
         {
@@ -261,6 +269,15 @@ namespace UnityEngine
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
+        /// <summary>Smooth value noise in [0, 1] over the plane.</summary>
+        public static float PerlinNoise(float x, float y)
+        {
+            static float Hash(int i, int j) { var h = (uint)(i * 374761393 + j * 668265263); h = (h ^ (h >> 13)) * 1274126177u; return (h ^ (h >> 16)) / (float)uint.MaxValue; }
+            int xi = (int)MathF.Floor(x), yi = (int)MathF.Floor(y);
+            float fx = x - xi, fy = y - yi, sx = fx * fx * (3 - 2 * fx), sy = fy * fy * (3 - 2 * fy);
+            float a = Hash(xi, yi) + (Hash(xi + 1, yi) - Hash(xi, yi)) * sx, b = Hash(xi, yi + 1) + (Hash(xi + 1, yi + 1) - Hash(xi, yi + 1)) * sx;
+            return a + (b - a) * sy;
+        }
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;

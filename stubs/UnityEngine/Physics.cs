@@ -2,7 +2,7 @@
 // (boxes and spheres, axis-aligned, scaled by their transform). No simulation.
 namespace UnityEngine
 {
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public Collider() { }
         public Collider(IntPtr pointer) : base(pointer) { }
@@ -56,6 +56,14 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
+        public void Encapsulate(Vector3 point)
+        {
+            var lo = Vector3.Min(min, point);
+            var hi = Vector3.Max(max, point);
+            center = (lo + hi) * 0.5f;
+            size = hi - lo;
+        }
+
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
         internal float? IntersectRay(Vector3 origin, Vector3 dir, float maxDistance)
@@ -88,7 +96,7 @@ namespace UnityEngine
         public Transform transform => collider.transform;
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         private static IEnumerable<Collider> Colliders(int layerMask)
             => StandIn.Engine.Live<Collider>().Where(c => c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);

@@ -14,6 +14,13 @@ namespace GameData
         public static T? GetBlock(string name) => Blocks.FirstOrDefault(b => b.name == name);
         public static bool HasBlock(uint id) => GetBlock(id) != null;
         public static void AddBlock(T block) => Blocks.Add(block);
+        /// <summary>Adds the block under the id given (-1 keeps its own).</summary>
+        public static void AddBlock(T block, int overridePersistentID)
+        {
+            if (overridePersistentID >= 0) block.persistentID = (uint)overridePersistentID;
+            Blocks.Add(block);
+        }
+        public static uint GetBlockID(string name) => GetBlock(name)?.persistentID ?? 0;
         public static void ClearBlocks() => Blocks.Clear();
     }
 

@@ -1,0 +1,93 @@
+// Stand-in for the game's player parts the weapons use: position, wield sync, the first-person item holder,
+// locomotion, health sync, ammo reads and the local gear the loadout equips.
+using System.Runtime.CompilerServices;
+using Agents;
+using Gear;
+using UnityEngine;
+
+public enum FPItemStateName { Idle, Wield, PutAway, PutDown, Aim, Sprint }
+
+namespace Player
+{
+    public partial class PlayerAgent
+    {
+        public Vector3 Position => transform.position;
+        public PlayerSync Sync { get; set; } = null!;
+        public FirstPersonItemHolder? FPItemHolder { get; set; }
+        public PlayerLocomotion Locomotion { get; set; } = new();
+        public PlayerCharacterController? PlayerCharacterController { get; set; }
+    }
+
+    public class PlayerLocomotion
+    {
+        public bool IsRunning { get; set; }
+    }
+
+    public class PlayerCharacterController
+    {
+        private readonly PlayerAgent _owner;
+        public PlayerCharacterController(PlayerAgent owner) => _owner = owner;
+        public void Move(Vector3 motion) => _owner.transform.position += motion;
+    }
+
+    /// <summary>The wield the player asks for: the slot's item is wielded, and the holder shows it.</summary>
+    public class PlayerSync
+    {
+        private readonly PlayerAgent _owner;
+        public PlayerSync(PlayerAgent owner) => _owner = owner;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void WantsToWieldSlot(InventorySlot slot, bool broadcastOnly = false)
+        {
+            if (!PlayerBackpackManager.TryGetBackpack(_owner.Owner, out var backpack) || !backpack!.TryGetBackpackItem(slot, out var item)) return;
+            _owner.Inventory.Wield(slot, item!.Instance);
+            if (_owner.FPItemHolder != null) _owner.FPItemHolder.WieldedItem = item.Instance;
+            item.Instance?.OnWield();
+        }
+    }
+
+    public partial class InventorySlotAmmo
+    {
+        public bool IsFull => AmmoInPack >= AmmoMaxCap;
+    }
+
+    public partial class BackpackItem
+    {
+        public GearIDRange? GearIDRange { get; set; }
+        public bool IsLoaded => Instance != null;
+    }
+
+    public partial class PlayerAmmoStorage
+    {
+        public static AmmoType GetAmmoTypeFromSlot(InventorySlot slot) => AmmoTypeOf(slot);
+        public float GetAmmoInPack(AmmoType ammoType) => _ammo.TryGetValue(ammoType, out var a) ? a.AmmoInPack : 0f;
+        public int GetBulletsInPack(AmmoType ammoType) => _ammo.TryGetValue(ammoType, out var a) ? a.BulletsInPack : 0;
+        public void UpdateSlotAmmoUI(InventorySlotAmmo ammo, int clip = 0) => UIRefreshes++;
+    }
+
+    public static partial class PlayerBackpackManager
+    {
+        /// <summary>Puts the gear into the local backpack's slot for it, and makes its item.</summary>
+        public static void EquipLocalGear(GearIDRange gear)
+        {
+            var local = PlayerManager.GetLocalPlayerAgent();
+            if (local == null || LocalBackpack is not { } backpack) return;
+            var slot = gear.Slot;
+            if (backpack.TryGetBackpackItem(slot, out var old) && old?.Instance != null) Object.Destroy(old.Instance.gameObject);
+            backpack.Slots[slot] = new BackpackItem { GearIDRange = gear, Instance = GearManager.MakeItem(gear, local) };
+        }
+    }
+}
+
+public partial class Dam_PlayerDamageLocal
+{
+    public void AddHealth(float health, Agent source) => Health = Mathf.Min(HealthMax, Health + health);
+    public void SendSetHealth(float health) => Health = Mathf.Clamp(health, 0f, HealthMax);
+}
+
+public partial class FPSCamera
+{
+    public Vector3 Position => transform.position;
+    public Vector3 Forward => transform.forward;
+    public Camera? m_itemCamera { get; set; }
+}

@@ -1,0 +1,200 @@
+// Stand-in for the game's weapons: Weapon and its ray, bullet weapons' archetypes and synced (remote) forms, shotguns, the glue gun, the gear manager and item holders.
+using System.Runtime.CompilerServices;
+using GameData;
+using Player;
+using UnityEngine;
+
+public class Weapon : ItemEquippable
+{
+    public Weapon(IntPtr pointer) : base(pointer) { }
+
+    public class WeaponHitData
+    {
+        public uint gearCategoryId { get; set; }
+        public float maxRayDist { get; set; }
+        public PlayerAgent? owner { get; set; }
+        public Vector3 fireDir { get; set; }
+        public float damage { get; set; }
+        public float staggerMulti { get; set; } = 1f;
+        public float precisionMulti { get; set; } = 1f;
+        public float randomSpread { get; set; }
+        public float angOffsetX { get; set; }
+        public float angOffsetY { get; set; }
+    }
+
+    /// <summary>The weapon's ray from the aim; true and the hit when it meets a collider in range.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool CastWeaponRay(Transform alignTransform, ref WeaponHitData weaponRayData, Vector3 originPos, int altRayCastMask = -1)
+        => Physics.Raycast(originPos, alignTransform.forward, out _, weaponRayData.maxRayDist, altRayCastMask);
+}
+
+public class GlueGun : ItemEquippable
+{
+    public GlueGun(IntPtr pointer) : base(pointer) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FireBurst() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FireSingle() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void OnWield() { }
+}
+
+public class FirstPersonItemHolder : MonoBehaviour
+{
+    public FirstPersonItemHolder(IntPtr pointer) : base(pointer) { }
+
+    public ItemEquippable? WieldedItem { get; set; }
+    public bool ItemAimTrigger { get; set; }
+    public int m_itemDownCounter { get; set; }
+    public FPItemStateName m_currentState { get; set; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateAimInput() => ItemAimTrigger = InputMapper.GetButtonKeyMouse(InputAction.Aim, eFocusState.FPS);
+}
+
+public class GearPartHolder : MonoBehaviour
+{
+    public GearPartHolder(IntPtr pointer) : base(pointer) { }
+
+    public GearCategoryDataBlock? CategoryData { get; set; }
+    public GameObject? MeleeHeadPart { get; set; }
+    public GameObject? MeleeHandlePart { get; set; }
+    public GameObject? MeleeNeckPart { get; set; }
+    public Transform? m_aRightHand { get; set; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnAllPartsSpawned() { }
+}
+
+public class ProjectileManager : MonoBehaviour
+{
+    public ProjectileManager(IntPtr pointer) : base(pointer) { }
+
+    /// <summary>A projectile of the type, in the level.</summary>
+    public static GameObject SpawnProjectileType(ProjectileType type, Vector3 pos, Quaternion rot)
+    {
+        var go = new GameObject(type.ToString());
+        go.transform.SetPositionAndRotation(pos, rot);
+        go.AddComponent<ProjectileBase>();
+        go.AddComponent<ProjectileTargeting>().m_light = go.AddComponent<EffectLight>();
+        return go;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void WantToFireGlue(PlayerAgent owner, Vector3 pos, Vector3 velocity, float glueStrengthMulti = 1f, bool isLocal = true) { }
+}
+
+public class ProjectileBase : MonoBehaviour
+{
+    public ProjectileBase(IntPtr pointer) : base(pointer) { }
+    public CellSoundPlayer? m_soundPlayer { get; set; }
+    public void OnFire(Agents.Agent? owner) => m_soundPlayer = new CellSoundPlayer(transform.position);
+}
+
+public class ProjectileTargeting : MonoBehaviour
+{
+    public ProjectileTargeting(IntPtr pointer) : base(pointer) { }
+    public EffectLight? m_light { get; set; }
+}
+
+/// <summary>The game's explosion: damage to every enemy limb in reach that the blockers don't hide, falling off to the edge.</summary>
+public static class DamageUtil
+{
+    public static void DoExplosionDamage(Vector3 sourcePos, float radius, float damage, int layerMask, int layerMaskBlockers, bool addForce = false, float force = 0f)
+    {
+        foreach (var enemy in Physics.OverlapSphere(sourcePos, radius, layerMask).Select(c => c.GetComponent<Dam_EnemyDamageLimb>()?.m_base).Where(b => b != null).Distinct().ToList())
+        {
+            var at = enemy!.Owner.AimTarget.position;
+            if (Physics.Linecast(sourcePos, at, layerMaskBlockers)) continue;
+            enemy.ExplosionDamage(damage * Mathf.Clamp01(1f - Vector3.Distance(sourcePos, at) / radius), sourcePos, Vector3.zero);
+        }
+    }
+}
+
+namespace Gear
+{
+    public class BulletWeaponArchetype : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public ArchetypeDataBlock? m_archetypeData { get; set; }
+        public BulletWeapon? m_weapon { get; set; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnFireShot() => m_weapon?.Fire();
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnStartFiring() { }
+    }
+
+    public class BWA_Auto : BulletWeaponArchetype
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void OnFireShot() => m_weapon?.Fire();
+    }
+
+    public class BulletWeaponSynced : BulletWeapon
+    {
+        public BulletWeaponSynced(IntPtr pointer) : base(pointer) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void Fire(bool resetRecoilSimilarity = true) => base.Fire(resetRecoilSimilarity);
+    }
+
+    public class Shotgun : BulletWeapon
+    {
+        public Shotgun(IntPtr pointer) : base(pointer) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void Fire(bool resetRecoilSimilarity = true) => base.Fire(resetRecoilSimilarity);
+    }
+
+    public class ShotgunSynced : Shotgun
+    {
+        public ShotgunSynced(IntPtr pointer) : base(pointer) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void Fire(bool resetRecoilSimilarity = true) => base.Fire(resetRecoilSimilarity);
+    }
+
+    public enum eGearComponent { None, FireMode, Category, BaseItem, ItemFPSSettings }
+
+    /// <summary>A gear row as the loadout holds it: its JSON's wrapped components ({"c": n, "v": x}) and the slot its base item goes in.</summary>
+    public class GearIDRange : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public GearIDRange(string json) => PlayfabItemJson = json;
+
+        public string PlayfabItemJson { get; }
+
+        public uint GetCompID(eGearComponent component)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(PlayfabItemJson, $"\"c\"\\s*:\\s*{(int)component}\\s*,\\s*\"v\"\\s*:\\s*(\\d+)");
+            return m.Success ? uint.Parse(m.Groups[1].Value) : 0;
+        }
+
+        public InventorySlot Slot => ItemDataBlock.GetBlock(GetCompID(eGearComponent.BaseItem))?.inventorySlot ?? InventorySlot.None;
+    }
+
+    public class GearManager : MonoBehaviour
+    {
+        public GearManager(IntPtr pointer) : base(pointer) { }
+
+        /// <summary>The gear the loadout offers for a slot: every offline gear row whose base item goes there.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GearIDRange> GetAllGearForSlot(InventorySlot slot)
+            => new(PlayerOfflineGearDataBlock.GetAllBlocks().Where(b => b.internalEnabled).Select(b => new GearIDRange(b.GearJSON)).Where(g => g.Slot == slot).ToArray());
+
+        /// <summary>The item a gear row makes, held by the player: a melee weapon, the glue gun (tools) or a bullet weapon with its archetype's clip.</summary>
+        public static ItemEquippable MakeItem(GearIDRange gear, PlayerAgent owner)
+        {
+            var category = GearCategoryDataBlock.GetBlock(gear.GetCompID(eGearComponent.Category));
+            var go = new GameObject(category?.name ?? "Gear");
+            go.transform.SetParent(owner.transform, false);
+            ItemEquippable item;
+            if (category?.MeleeArchetype is > 0) item = go.AddComponent<MeleeWeaponFirstPerson>();
+            else if (gear.Slot == InventorySlot.GearClass) item = go.AddComponent<GlueGun>();
+            else
+            {
+                var mode = (eWeaponFireMode)gear.GetCompID(eGearComponent.FireMode);
+                var archetype = ArchetypeDataBlock.GetBlock(mode switch { eWeaponFireMode.Auto => category?.AutoArchetype ?? 0, eWeaponFireMode.Burst => category?.BurstArchetype ?? 0, eWeaponFireMode.SemiBurst => category?.SemiBurstArchetype ?? 0, _ => category?.SemiArchetype ?? 0 });
+                var weapon = archetype?.ShotgunBulletCount > 1 ? go.AddComponent<Shotgun>() : go.AddComponent<BulletWeapon>();
+                weapon.ArchetypeData = archetype;
+                weapon.ClipSize = archetype?.DefaultClipSize ?? weapon.ClipSize;
+                weapon.SetCurrentClip(weapon.ClipSize);
+                item = weapon;
+            }
+            item.Owner = owner;
+            item.GearCategoryData = category;
+            if (item is MeleeWeaponFirstPerson melee) melee.MeleeArchetypeData = MeleeArchetypeDataBlock.GetBlock(category!.MeleeArchetype);
+            return item;
+        }
+    }
+}
