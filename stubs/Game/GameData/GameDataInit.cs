@@ -7,7 +7,7 @@ namespace GameData
     {
         public static bool Initialized { get; private set; }
 
-        /// <summary>Loads the game's data blocks (a few enemies, each with its balancing block and, when enabled, a prefab).</summary>
+        /// <summary>Loads the game's data blocks (a few enemies, each with its balancing block and, when enabled, a prefab; the gear).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Initialize()
         {
@@ -21,6 +21,7 @@ namespace GameData
                 EnemyDataBlock.AddBlock(new EnemyDataBlock { persistentID = id, name = name, internalEnabled = enabled, BalancingDataId = id });
                 if (enabled) Enemies.EnemyPrefabManager.AddPrefab(id);
             }
+            GearData.Load();
         }
     }
 }

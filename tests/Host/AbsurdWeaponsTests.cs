@@ -1,0 +1,104 @@
+using GameData;
+using Gear;
+using HarmonyLib;
+using Player;
+using SNetwork;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Host;
+
+[Collection("Host")]
+public class AbsurdWeaponsTests : IDisposable
+{
+    private const string Guid = "WelraDor.GTFO.EZ.AbsurdWeapons";
+    private static readonly uint[] Guns = { 1101, 1102, 1103, 1104, 1105, 1106, 1107, 1108, 1109, 1115, 1116, 1118, 1119 };
+    private static readonly uint[] Melee = { 1002, 1003, 1005, 1006 };
+    private readonly HostFixture host;
+
+    public AbsurdWeaponsTests(HostFixture host) => this.host = host;
+
+    public void Dispose()
+    {
+        SNet.Master = SNet.LocalPlayer;
+        host.Game.Run("leave");
+    }
+
+    private void Set<T>(string section, string key, T value) => host.Set(Guid, section, key, value);
+
+    /// <summary>The game's data loaded afresh (as a reload does), with another mod's block under an id given, then Initialize's patches run.</summary>
+    private static void ReloadGameData(uint takenArchetypeId = 0)
+    {
+        ArchetypeDataBlock.ClearBlocks(); GearCategoryDataBlock.ClearBlocks(); PlayerOfflineGearDataBlock.ClearBlocks(); ItemDataBlock.ClearBlocks();
+        ItemFPSSettingsDataBlock.ClearBlocks(); RecoilDataBlock.ClearBlocks(); MeleeArchetypeDataBlock.ClearBlocks(); MeleeAnimationSetDataBlock.ClearBlocks();
+        GearData.Load();
+        if (takenArchetypeId != 0) ArchetypeDataBlock.AddBlock(new ArchetypeDataBlock { persistentID = takenArchetypeId, name = "OtherMods" });
+        GameDataInit.Initialize();
+    }
+
+    [Fact]
+    public void StartUpInjectsEveryWeaponWithItsSettings()
+    {
+        foreach (var id in Guns)
+        {
+            Assert.NotNull(GearCategoryDataBlock.GetBlock(id));
+            Assert.NotNull(PlayerOfflineGearDataBlock.GetBlock(id));
+        }
+        Assert.NotNull(PlayerOfflineGearDataBlock.GetBlock(1202));
+        Assert.All(Melee, id => Assert.Equal(id, MeleeArchetypeDataBlock.GetBlock(id)!.persistentID));
+        var railgun = ArchetypeDataBlock.GetBlock(1108)!;
+        Assert.Equal((9999f, 1.5f, 5), (railgun.Damage, railgun.ShotDelay, railgun.DefaultClipSize));
+        Assert.Equal(1108u, new GearIDRange(PlayerOfflineGearDataBlock.GetBlock(1108)!.GearJSON).GetCompID(eGearComponent.Category));
+
+        // A melee weapon switched off stays in the data but leaves the loadout.
+        Assert.Contains(GearManager.GetAllGearForSlot(InventorySlot.GearMelee), g => g.GetCompID(eGearComponent.Category) == 1006);
+        Set("Shadow Dagger", "Shadow Dagger Enabled", false);
+        try { Assert.DoesNotContain(GearManager.GetAllGearForSlot(InventorySlot.GearMelee), g => g.GetCompID(eGearComponent.Category) == 1006); }
+        finally { Set("Shadow Dagger", "Shadow Dagger Enabled", true); }
+    }
+
+    [Fact]
+    public void AReloadSkipsASwitchedOffGunAndATakenId()
+    {
+        var mark = host.Log.Mark();
+        Set("Plasma Guns", "Plasma Pistol Enabled", false);
+        Set("Railgun", "Damage", 50f);
+        try
+        {
+            ReloadGameData(takenArchetypeId: 1102);
+            Assert.Null(GearCategoryDataBlock.GetBlock(1101));
+            Assert.Null(GearCategoryDataBlock.GetBlock(1102));
+            Assert.Equal(50f, ArchetypeDataBlock.GetBlock(1108)!.Damage);
+            var lines = host.Log.Since(mark);
+            Assert.Contains(lines, l => l.Contains("Plasma Pistol disabled in the config - not adding it."));
+            Assert.Contains(lines, l => l.StartsWith("[Error") && l.Contains("id 1102 is already taken by another mod's datablock - not adding the Hive Pistol."));
+        }
+        finally
+        {
+            Set("Plasma Guns", "Plasma Pistol Enabled", true);
+            Set("Railgun", "Damage", 9999f);
+            ReloadGameData();
+        }
+        Assert.NotNull(GearCategoryDataBlock.GetBlock(1101));
+    }
+
+    [Fact]
+    public void MasterSwitchOffLoadsNothing()
+    {
+        var root = Path.Combine(host.Root, "absurd-off");
+        var cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
+        File.WriteAllText(cfg, "[0. Mod]\nEnabled = false\n");
+        var loaded = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid];
+        var copy = HostFixture.FreshCopy(typeof(GTFO.EZ.AbsurdWeapons.Plugin));
+        static int Patches() => Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).Sum(i => i!.Prefixes.Count + i.Postfixes.Count + i.Finalizers.Count);
+        var patched = Patches();
+        try
+        {
+            var plugin = global::Host.PluginLoader.LoadAll(root, new[] { copy }).Single();
+            Assert.Equal(new[] { "0. Mod/Enabled" }, plugin.Config.Keys.Select(k => k.Section + "/" + k.Key));
+            Assert.Equal(patched, Patches());
+        }
+        finally { BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid] = loaded; }
+    }
+}
