@@ -85,5 +85,9 @@ public static class GuiManager
 public class GS_InLevel
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Enter() => FocusStateManager.ChangeState(eFocusState.FPS);
+    public void Enter()
+    {
+        FocusStateManager.ChangeState(eFocusState.FPS);
+        GameStateManager.CurrentStateName = eGameStateName.InLevel;
+    }
 }

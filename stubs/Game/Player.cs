@@ -79,6 +79,7 @@ namespace Player
                 backpack.Slots[slot] = new BackpackItem { Instance = weapon };
             }
             backpack.Slots[InventorySlot.Consumable] = new BackpackItem { ItemID = 1 };
+            PlayerGear.Setup(agent, backpack);
             agent.Inventory = new PlayerInventoryBase();
             agent.Inventory.Wield(InventorySlot.GearStandard, backpack.Slots[InventorySlot.GearStandard].Instance);
             PlayerAgentsInLevel.Add(agent);

@@ -41,7 +41,6 @@ namespace Player
         {
             if (!PlayerBackpackManager.TryGetBackpack(_owner.Owner, out var backpack) || !backpack!.TryGetBackpackItem(slot, out var item)) return;
             _owner.Inventory.Wield(slot, item!.Instance);
-            if (_owner.FPItemHolder != null) _owner.FPItemHolder.WieldedItem = item.Instance;
             item.Instance?.OnWield();
         }
     }
@@ -63,6 +62,24 @@ namespace Player
         public float GetAmmoInPack(AmmoType ammoType) => _ammo.TryGetValue(ammoType, out var a) ? a.AmmoInPack : 0f;
         public int GetBulletsInPack(AmmoType ammoType) => _ammo.TryGetValue(ammoType, out var a) ? a.BulletsInPack : 0;
         public void UpdateSlotAmmoUI(InventorySlotAmmo ammo, int clip = 0) => UIRefreshes++;
+    }
+
+    public static class PlayerGear
+    {
+        /// <summary>The parts of a new player the weapons use, and the first gear row of each weapon slot the data holds.</summary>
+        public static void Setup(PlayerAgent agent, PlayerBackpack backpack)
+        {
+            agent.Sync = new PlayerSync(agent);
+            agent.PlayerCharacterController = new PlayerCharacterController(agent);
+            agent.FPItemHolder = agent.FPSCamera.gameObject.AddComponent<FirstPersonItemHolder>();
+            foreach (var slot in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearClass, InventorySlot.GearMelee })
+            {
+                var gear = GameData.PlayerOfflineGearDataBlock.GetAllBlocks().Select(b => new GearIDRange(b.GearJSON)).FirstOrDefault(g => g.Slot == slot);
+                if (gear == null) continue;
+                if (backpack.TryGetBackpackItem(slot, out var old) && old?.Instance != null) Object.Destroy(old.Instance.gameObject);
+                backpack.Slots[slot] = new BackpackItem { GearIDRange = gear, Instance = GearManager.MakeItem(gear, agent) };
+            }
+        }
     }
 
     public static partial class PlayerBackpackManager

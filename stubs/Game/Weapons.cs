@@ -42,13 +42,15 @@ public class FirstPersonItemHolder : MonoBehaviour
 {
     public FirstPersonItemHolder(IntPtr pointer) : base(pointer) { }
 
-    public ItemEquippable? WieldedItem { get; set; }
+    public ItemEquippable? WieldedItem => GetComponentInParent<Player.PlayerAgent>()?.Inventory?.WieldedItem;
     public bool ItemAimTrigger { get; set; }
     public int m_itemDownCounter { get; set; }
     public FPItemStateName m_currentState { get; set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAimInput() => ItemAimTrigger = InputMapper.GetButtonKeyMouse(InputAction.Aim, eFocusState.FPS);
+
+    private void Update() => UpdateAimInput();
 }
 
 public class GearPartHolder : MonoBehaviour

@@ -34,11 +34,23 @@ namespace Host
                 case "press": Engine.Press(Key(arg)); Engine.Frame(); return true;
                 case "hold": Engine.Hold(Key(arg)); Engine.Frame(); return true;
                 case "release": Engine.Release(Key(arg)); Engine.Frame(); return true;
+                case "gear": ChooseGear(arg); Engine.Frame(); return true;
                 default: return false;
             }
         }
 
-        private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+        /// <summary>A key by KeyCode name, or the key an InputAction is bound to.</summary>
+        private static KeyCode Key(string name) => Enum.TryParse<InputAction>(name, true, out var action) ? InputMapper.KeyOf(action) : Enum.Parse<KeyCode>(name, true);
+
+        /// <summary>The local player picks a gear row of the loadout (by name or id) for its slot and wields it.</summary>
+        private static void ChooseGear(string name)
+        {
+            var block = PlayerOfflineGearDataBlock.GetBlock(name) ?? (uint.TryParse(name, out var id) ? PlayerOfflineGearDataBlock.GetBlock(id) : null)
+                ?? throw new ArgumentException($"No gear named {name}.");
+            var gear = new Gear.GearIDRange(block.GearJSON);
+            PlayerBackpackManager.EquipLocalGear(gear);
+            PlayerManager.GetLocalPlayerAgent()?.Sync.WantsToWieldSlot(gear.Slot);
+        }
 
         /// <summary>The elevator ride from the lobby, in the game's order, then the level.</summary>
         public void Drop()
@@ -70,6 +82,7 @@ namespace Host
             AIGraph.AIG_CourseNode.s_allNodes.Clear();
             Engine.UnloadLevel();
             FocusStateManager.ChangeState(eFocusState.MainMenu);
+            GameStateManager.CurrentStateName = eGameStateName.Lobby;
         }
 
         private static void RunWhile(Func<bool> condition)

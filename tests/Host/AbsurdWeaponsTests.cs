@@ -82,6 +82,37 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.NotNull(GearCategoryDataBlock.GetBlock(1101));
     }
 
+    private static PlayerAgent Local => PlayerManager.GetLocalPlayerAgent()!;
+    private static uint WieldedCategory => Local.Inventory.WieldedItem!.GearCategoryData!.persistentID;
+    private static List<string> SentEvents(int from) => SNet_Transport.Sent.Skip(from).Select(p => GTFO.API.NetworkAPI.Unpack(p.Bytes).EventName).ToList();
+
+    [Fact]
+    public void GearCyclingStepsThroughOurGunsAndRestores()
+    {
+        host.Game.Run("drop");
+        var start = WieldedCategory;
+        var gun = (BulletWeapon)Local.Inventory.WieldedItem!;
+        gun.SetCurrentClip(5);
+        Local.Damage.Health = 20f;
+        var sent = SNet_Transport.Sent.Count;
+        host.Game.Run("press End");
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.AbsurdToggle.v2", SentEvents(sent));
+        host.Game.Run("press SelectStandard");
+        host.Game.Run("wait 0.5");
+        var first = WieldedCategory;
+        Assert.True(first > 1100, $"category {first}");
+        Assert.Equal(Local.Inventory.WieldedItem!.Cast<BulletWeapon>().ClipSize, Local.Inventory.WieldedItem.GetCurrentClip());
+        host.Game.Run("press SelectStandard");
+        host.Game.Run("wait 0.5");
+        Assert.NotEqual(first, WieldedCategory);
+        Local.Damage.Health = 3f;
+        host.Game.Run("press End");
+        host.Game.Run("wait 0.5");
+        Assert.Equal(start, WieldedCategory);
+        Assert.Equal(5, Local.Inventory.WieldedItem!.GetCurrentClip());
+        Assert.Equal(20f, Local.Damage.Health);
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
