@@ -69,6 +69,7 @@ namespace Enemies
             agent.Damage = go.AddComponent<Dam_EnemyDamageBase>();
             agent.Damage.HealthMax = agent.Damage.Health = EnemyBalancingDataBlock.GetBlock(block.BalancingDataId)?.Health.HealthMax ?? 1f;
             agent.m_replicator = new EnemyReplicator(agent);
+            Dam_EnemyDamageLimb.AddTo(agent);
             return agent;
         }
     }

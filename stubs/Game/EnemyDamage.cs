@@ -12,6 +12,17 @@ public class Dam_EnemyDamageLimb : MonoBehaviour
     public Dam_EnemyDamageBase m_base { get; set; } = null!;
     public float m_health { get; set; } = 100f;
 
+    /// <summary>The enemy's body: a sphere a metre up on the enemy layer, which is also where shots aim.</summary>
+    public static void AddTo(EnemyAgent agent)
+    {
+        var body = new GameObject("AimTarget") { layer = LayerManager.LAYER_ENEMY_DAMAGABLE };
+        body.transform.SetParent(agent.transform, false);
+        body.transform.localPosition = Vector3.up;
+        body.AddComponent<SphereCollider>().radius = 0.5f;
+        body.AddComponent<Dam_EnemyDamageLimb>().m_base = agent.Damage;
+        agent.Damage.Owner = agent;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BulletDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, Vector3 normal, bool allowDirectionalBonus = false, float staggerMulti = 1f, float precisionMulti = 1f, uint gearCategoryId = 0)
     {

@@ -30,16 +30,33 @@ namespace Gear
         public Feedback.FeedbackPlayer? m_vfxTracer { get; set; }
         public void SetCurrentClip(int clip) => _clip = Math.Clamp(clip, 0, ClipSize);
 
-        /// <summary>One shot: a round from the clip, the fire audio, the weapon ray from the owner's eye.</summary>
+        public BulletWeaponArchetype? m_archetype { get; set; }
+
+        /// <summary>One shot: a round from the clip, the fire audio, a weapon ray from the owner's eye per pellet (a shotgun's fanned out), each hit limb damaged.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Fire(bool resetRecoilSimilarity = true)
         {
             if (_clip <= 0) return;
             _clip--;
             TriggerSingleFireAudio();
-            var data = new WeaponHitData { owner = Owner, gearCategoryId = GearCategoryData?.persistentID ?? 0, maxRayDist = 100f };
             var aim = Owner != null ? Owner.FPSCamera.transform : transform;
-            CastWeaponRay(aim, ref data, aim.position);
+            var pellets = Math.Max(1, ArchetypeData?.ShotgunBulletCount ?? 1);
+            for (var i = 0; i < pellets; i++)
+            {
+                var data = new WeaponHitData
+                {
+                    owner = Owner, gearCategoryId = GearCategoryData?.persistentID ?? 0, maxRayDist = 100f, damage = ArchetypeData?.Damage ?? 0f,
+                    fireDir = aim.forward, angOffsetX = pellets > 1 ? (i - pellets / 2) * (ArchetypeData?.ShotgunConeSize ?? 0) / (float)pellets : 0f,
+                };
+                if (CastWeaponRay(aim, ref data, aim.position) && data.rayHit.collider.GetComponent<Dam_EnemyDamageLimb>() is { } limb)
+                    limb.BulletDamage(data.damage, Owner!, data.rayHit.point, data.fireDir, data.rayHit.normal, true, data.staggerMulti, data.precisionMulti, data.gearCategoryId);
+            }
+        }
+
+        /// <summary>The wielded gun of the local player reads its trigger through its archetype each frame.</summary>
+        private void Update()
+        {
+            if (Owner != null && Owner.IsLocallyOwned && Owner.Inventory?.WieldedItem == this) m_archetype?.Update();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerSingleFireAudio() { }

@@ -13,6 +13,7 @@ public class Weapon : ItemEquippable
         public uint gearCategoryId { get; set; }
         public float maxRayDist { get; set; }
         public PlayerAgent? owner { get; set; }
+        public RaycastHit rayHit { get; set; }
         public Vector3 fireDir { get; set; }
         public float damage { get; set; }
         public float staggerMulti { get; set; } = 1f;
@@ -25,7 +26,12 @@ public class Weapon : ItemEquippable
     /// <summary>The weapon's ray from the aim; true and the hit when it meets a collider in range.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CastWeaponRay(Transform alignTransform, ref WeaponHitData weaponRayData, Vector3 originPos, int altRayCastMask = -1)
-        => Physics.Raycast(originPos, alignTransform.forward, out _, weaponRayData.maxRayDist, altRayCastMask);
+    {
+        var dir = Quaternion.AngleAxis(weaponRayData.angOffsetX, alignTransform.up) * (weaponRayData.fireDir.sqrMagnitude > 0.01f ? weaponRayData.fireDir : alignTransform.forward);
+        var hit = Physics.Raycast(originPos, dir, out var rayHit, weaponRayData.maxRayDist, altRayCastMask == -1 ? LayerManager.MASK_BULLETWEAPON_RAY : altRayCastMask);
+        weaponRayData.rayHit = rayHit;
+        return hit;
+    }
 }
 
 public class GlueGun : ItemEquippable
@@ -118,8 +124,19 @@ namespace Gear
     {
         public ArchetypeDataBlock? m_archetypeData { get; set; }
         public BulletWeapon? m_weapon { get; set; }
+        public float m_nextShotTimer { get; set; }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+        /// <summary>The trigger: auto and burst guns shoot while fire is held, others once a press, each at most once a shot delay.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Update()
+        {
+            var pressed = InputMapper.GetButtonDownKeyMouse(InputAction.Fire, eFocusState.FPS);
+            if (pressed) OnStartFiring();
+            var auto = m_archetypeData?.FireMode is eWeaponFireMode.Auto or eWeaponFireMode.Burst;
+            if (!(auto ? InputMapper.GetButtonKeyMouse(InputAction.Fire, eFocusState.FPS) : pressed) || Time.time < m_nextShotTimer) return;
+            m_nextShotTimer = Time.time + (m_archetypeData?.ShotDelay ?? 0.1f);
+            OnFireShot();
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnFireShot() => m_weapon?.Fire();
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnStartFiring() { }
     }
@@ -189,6 +206,7 @@ namespace Gear
                 var archetype = ArchetypeDataBlock.GetBlock(mode switch { eWeaponFireMode.Auto => category?.AutoArchetype ?? 0, eWeaponFireMode.Burst => category?.BurstArchetype ?? 0, eWeaponFireMode.SemiBurst => category?.SemiBurstArchetype ?? 0, _ => category?.SemiArchetype ?? 0 });
                 var weapon = archetype?.ShotgunBulletCount > 1 ? go.AddComponent<Shotgun>() : go.AddComponent<BulletWeapon>();
                 weapon.ArchetypeData = archetype;
+                weapon.m_archetype = mode == eWeaponFireMode.Auto ? new BWA_Auto { m_archetypeData = archetype, m_weapon = weapon } : new BulletWeaponArchetype { m_archetypeData = archetype, m_weapon = weapon };
                 weapon.ClipSize = archetype?.DefaultClipSize ?? weapon.ClipSize;
                 weapon.SetCurrentClip(weapon.ClipSize);
                 item = weapon;

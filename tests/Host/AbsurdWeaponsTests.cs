@@ -113,6 +113,37 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.Equal(20f, Local.Damage.Health);
     }
 
+    /// <summary>An enemy of the level, that far ahead of the local player, who looks at it.</summary>
+    private static Enemies.EnemyAgent EnemyAhead(float meters, uint type = 4)
+    {
+        var enemy = Enemies.EnemyAllocator.Current.SpawnEnemy(type, Local.CourseNode!, Agents.AgentMode.Agressive, Local.Position + Vector3.forward * meters, Quaternion.identity);
+        Local.FPSCamera.transform.LookAt(enemy.AimTarget.position);
+        return enemy;
+    }
+
+    private void Shoot(string gear, float seconds)
+    {
+        host.Game.Run("gear " + gear);
+        host.Game.Run("wait 0.5");
+        host.Game.Run("hold Fire");
+        host.Game.Run($"wait {seconds}");
+        host.Game.Run("release Fire");
+    }
+
+    [Theory]
+    [InlineData("PlasmaPistol")]
+    [InlineData("HiveRifle")]
+    public void SeekerGunsHitTheEnemyAhead(string gear)
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(10f);
+        var sent = SNet_Transport.Sent.Count;
+        Shoot(gear, 1f);
+        host.Game.Run("wait 1");
+        Assert.True(enemy.Damage.Health < enemy.Damage.HealthMax, $"{enemy.Damage.Health}");
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.SeekerShot", SentEvents(sent));
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
