@@ -62,6 +62,20 @@ public class GPUC_Setup : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup() => Limits[m_type] = m_globalLimit;
+
+    /// <summary>The game's start-up sets up a pool of each tentacle type, 20 tentacles each.</summary>
+    public static void SetupPools()
+    {
+        foreach (var type in Enum.GetValues<GPUCurvyType>())
+        {
+            var go = new GameObject($"GPUC_Setup {type}");
+            Object.DontDestroyOnLoad(go);
+            var setup = go.AddComponent<GPUC_Setup>();
+            setup.m_type = type;
+            setup.m_globalLimit = 20;
+            setup.Setup();
+        }
+    }
 }
 
 /// <summary>A tentacle striker's attack, with its reach.</summary>

@@ -18,6 +18,7 @@ namespace Host
         {
             GameDataInit.Initialize();
             GuiManager.Setup();
+            GPUC_Setup.SetupPools();
         }
 
         /// <summary>Runs one command; false for a line it does not know.</summary>

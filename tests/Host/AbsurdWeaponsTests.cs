@@ -145,6 +145,21 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     [Fact]
+    public void TentacleCannonBitesTheEnemyAheadFromBiggerPools()
+    {
+        Assert.Equal(80, GPUC_Setup.Limits[GPUCurvyType.Type1]); // 20, times the default multiplier 4
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(6f);
+        var sent = SNet_Transport.Sent.Count;
+        Shoot("TentacleCannon", 1f);
+        var gun = Local.Inventory.WieldedItem!.Cast<BulletWeapon>();
+        Assert.InRange(gun.GetCurrentClip(), 1, gun.ClipSize - 1); // spent by the time held, not by the shot
+        host.Game.Run("wait 1");
+        Assert.True(enemy.Damage.Health < enemy.Damage.HealthMax, $"{enemy.Damage.Health}");
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.TentacleLash", SentEvents(sent));
+    }
+
+    [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
         var root = Path.Combine(host.Root, "absurd-off");
