@@ -159,6 +159,48 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.TentacleLash", SentEvents(sent));
     }
 
+    /// <summary>A weak lock (a padlock) or a wall of the level at a point.</summary>
+    private static T Place<T>(Vector3 at, Vector3 size) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.transform.position = at;
+        go.AddComponent<BoxCollider>().size = size;
+        return go.GetComponent<T>() ?? (T)go.AddComponent(typeof(T));
+    }
+
+    [Theory]
+    [InlineData("LaserPistol")]
+    [InlineData("LaserRifle")]
+    public void LasersBurnTheEnemyAheadAndDrainByTime(string gear)
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(10f);
+        var sent = SNet_Transport.Sent.Count;
+        Shoot(gear, 1f);
+        var gun = Local.Inventory.WieldedItem!.Cast<BulletWeapon>();
+        Assert.True(enemy.Damage.Health < enemy.Damage.HealthMax, $"{enemy.Damage.Health}");
+        Assert.InRange(gun.GetCurrentClip(), 1, gun.ClipSize - 1);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.LaserBeam", SentEvents(sent));
+    }
+
+    [Fact]
+    public void RailgunHitsEveryEnemyOnTheLineAndLocksUpToTheWall()
+    {
+        host.Game.Run("drop");
+        var near = EnemyAhead(6f, type: 3);
+        var far = Enemies.EnemyAllocator.Current.SpawnEnemy(3, Local.CourseNode!, Agents.AgentMode.Agressive, Local.Position + Vector3.forward * 9f, Quaternion.identity);
+        var open = Place<LevelGeneration.LG_WeakLockDamage>(new Vector3(0f, 0.4f, 12f), Vector3.one * 0.3f);
+        Place<Transform>(new Vector3(0f, 1f, 14f), new Vector3(10f, 4f, 0.5f));
+        var walled = Place<LevelGeneration.LG_WeakLockDamage>(new Vector3(0f, 0f, 16f), Vector3.one * 0.3f);
+        var sent = SNet_Transport.Sent.Count;
+        Shoot("Railgun", 0.1f);
+        Assert.False(near.Alive);
+        Assert.False(far.Alive);
+        Assert.True(open.IsBroken);
+        Assert.False(walled.IsBroken);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.RailShot", SentEvents(sent));
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
