@@ -202,6 +202,51 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     [Fact]
+    public void ChainLightningJumpsToTheNextEnemyAndTheWielderGlows()
+    {
+        host.Game.Run("drop");
+        var first = EnemyAhead(8f);
+        var second = Enemies.EnemyAllocator.Current.SpawnEnemy(4, Local.CourseNode!, Agents.AgentMode.Agressive, Local.Position + new Vector3(2f, 0f, 9f), Quaternion.identity);
+        var sent = SNet_Transport.Sent.Count;
+        Shoot("ChainLightningGun", 0.5f);
+        Assert.True(first.Damage.Health < first.Damage.HealthMax);
+        Assert.True(second.Damage.Health < second.Damage.HealthMax);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.ChainLightning", SentEvents(sent));
+        Assert.NotNull(Local.Inventory.WieldedItem!.GetComponentInChildren<EffectLight>());
+    }
+
+    [Fact]
+    public void GrenadeFliesIntoTheEnemyAheadAndBlows()
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(8f, type: 3);
+        Local.FPSCamera.transform.LookAt(enemy.Position + Vector3.up * 0.5f); // the lob rises into the body
+        var sent = SNet_Transport.Sent.Count;
+        Shoot("GrenadePistol", 0.1f);
+        host.Game.Run("wait 3");
+        Assert.True(enemy.Damage.Health < enemy.Damage.HealthMax);
+        var events = SentEvents(sent);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.GrenadeLaunch.v2", events);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.GrenadeLaunch", events);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.GrenadeDetonate", events);
+    }
+
+    [Fact]
+    public void RocketLauncherNeverAimsAndAimDetonatesTheOldestRocket()
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(60f, type: 3);
+        var sent = SNet_Transport.Sent.Count;
+        Shoot("RocketLauncher", 0.1f);
+        host.Game.Run("hold Aim");
+        Assert.False(Local.FPItemHolder!.ItemAimTrigger);
+        host.Game.Run("release Aim");
+        host.Game.Run("wait 1");
+        Assert.Equal(enemy.Damage.HealthMax, enemy.Damage.Health); // it went off short of the enemy
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.RocketDetonate", SentEvents(sent));
+    }
+
+    [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
         var root = Path.Combine(host.Root, "absurd-off");
