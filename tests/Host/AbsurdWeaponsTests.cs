@@ -247,6 +247,32 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     [Fact]
+    public void ShrinkBeamShrinksThenTheEnemyRegrows()
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(10f);
+        var sent = SNet_Transport.Sent.Count;
+        Shoot("ShrinkBeam", 1f);
+        Assert.InRange(enemy.transform.localScale.x, 0.6f, 0.9f);
+        Assert.True(enemy.Alive);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.ShrinkBeam.v2", SentEvents(sent));
+        host.Game.Run("wait 4");
+        Assert.Equal(1f, enemy.transform.localScale.x, 3);
+    }
+
+    [Theory]
+    [InlineData(10f, 3f)]  // shrunk to the minimum
+    [InlineData(1.8f, 1.5f)] // small enough, and underfoot
+    public void ShrinkBeamPops(float meters, float seconds)
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(meters);
+        Local.FPSCamera.transform.LookAt(enemy.Position + Vector3.up * 0.55f); // low enough to keep on it as it shrinks
+        Shoot("ShrinkBeam", seconds);
+        Assert.False(enemy.Alive);
+    }
+
+    [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
         var root = Path.Combine(host.Root, "absurd-off");
