@@ -149,13 +149,13 @@ internal static class ImpactBursts
     /// Warhammer's shockwave both end here - they differ only in the burst.
     /// </summary>
     internal static void Release(ImpactBurst burst, PlayerAgent owner, Vector3 center,
-        uint gearCategoryId)
+        uint gearCategoryId, EnemyAgent? spared = null)
     {
         // The time is recorded before damage is applied, so it is set even if anything below
         // throws.
         lastBurstTime = Time.time;
         var struck = AreaDamage.Apply(center, burst.Radius, burst.Damage, burst.EdgeDamageFraction,
-            burst.StaggerMulti, owner.Cast<Agents.Agent>(), null, gearCategoryId);
+            burst.StaggerMulti, owner.Cast<Agents.Agent>(), spared, gearCategoryId);
         // Only bursts with a positive area knock push enemies, so the thunderclap's zero default
         // skips this.
         if (burst.KnockArea > 0f)
@@ -165,6 +165,37 @@ internal static class ImpactBursts
 
         BurstFlash.Spawn(burst, center);
         NetworkAPI.InvokeEvent(BurstEvent, new BurstMessage(burst.Id, center));
+    }
+
+    /// <summary>
+    /// A landed hit of a melee weapon with a burst (a charged one, where the burst is charged
+    /// only) releases the burst at the hit, once per swing, and knocks the struck enemy by the
+    /// light or charged distance.
+    /// </summary>
+    [HarmonyPatch(typeof(MeleeWeaponFirstPerson), nameof(MeleeWeaponFirstPerson.DoAttackDamage))]
+    [HarmonyPostfix]
+    private static void AfterAttackDamage(MeleeWeaponFirstPerson __instance, MeleeWeaponDamageData data, bool isPush)
+    {
+        try
+        {
+            uint id = __instance.MeleeArchetypeData?.persistentID ?? 0;
+            if (isPush || data == null || ImpactBurst.ForWeapon(id) is not { } burst) return;
+            PlayerAgent owner = __instance.Owner;
+            if (owner == null || !owner.IsLocallyOwned) return;
+            bool charged = IsChargedAttack(__instance.CurrentStateName);
+            if (burst.ChargedOnly && !charged) return;
+            if (!Formulas.IsFirstHitOfSwing(Time.time, lastBurstTime, SwingSeconds)) return;
+
+            EnemyAgent? struck = data.damageGO != null ? data.damageGO.GetComponentInParent<EnemyAgent>() : null;
+            Release(burst, owner, data.hitPos, id, burst.SparesStruckEnemy ? struck : null);
+            if (struck != null)
+                Knockback.Push(struck, struck.Position - owner.Position,
+                    charged ? burst.KnockStruckCharged : burst.KnockStruckLight, burst.SlamDamagePerMeter, owner, id);
+        }
+        catch (Exception e)
+        {
+            Plugin.Logger.LogError($"GTFO.EZ.AbsurdWeapons impact burst failed: {e}");
+        }
     }
 
     /// <summary>Whether the swing's state is a charged release or a charged hit.</summary>

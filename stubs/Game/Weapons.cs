@@ -213,7 +213,11 @@ namespace Gear
             }
             item.Owner = owner;
             item.GearCategoryData = category;
-            if (item is MeleeWeaponFirstPerson melee) melee.MeleeArchetypeData = MeleeArchetypeDataBlock.GetBlock(category!.MeleeArchetype);
+            if (item is MeleeWeaponFirstPerson melee)
+            {
+                melee.MeleeArchetypeData = MeleeArchetypeDataBlock.GetBlock(category!.MeleeArchetype);
+                melee.WeaponAnimator = go.AddComponent<Animator>();
+            }
             return item;
         }
     }

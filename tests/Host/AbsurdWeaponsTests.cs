@@ -272,6 +272,88 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.False(enemy.Alive);
     }
 
+    private static Enemies.EnemyAgent EnemyAt(Vector3 offset, uint type = 4)
+        => Enemies.EnemyAllocator.Current.SpawnEnemy(type, Local.CourseNode!, Agents.AgentMode.Agressive, Local.Position + offset, Quaternion.identity);
+
+    /// <summary>The melee weapon wielded, fire held that long and let go, and the swing played out.</summary>
+    private void Swing(string gear, float hold)
+    {
+        host.Game.Run("gear " + gear);
+        host.Game.Run("wait 0.5");
+        host.Game.Run("hold Fire");
+        host.Game.Run($"wait {hold}");
+        host.Game.Run("release Fire");
+        host.Game.Run("wait 0.1");
+    }
+
+    [Fact]
+    public void KatanaFullChargeDashesThroughTheEnemiesAhead()
+    {
+        host.Game.Run("drop");
+        var start = Local.Position;
+        var enemy = EnemyAhead(4f, type: 3);
+        Swing("Katana", 1.2f);
+        host.Game.Run("wait 1");
+        Assert.True(Local.Position.z - start.z > 2f, $"moved to {Local.Position}");
+        Assert.True(enemy.Damage.Health < enemy.Damage.HealthMax);
+    }
+
+    [Fact]
+    public void MjolnirThunderclapSparesTheStruckEnemyAndFullChargeThrows()
+    {
+        host.Game.Run("drop");
+        var struck = EnemyAhead(1.5f);
+        var near = EnemyAt(new Vector3(2f, 0f, 2f));
+        var sent = SNet_Transport.Sent.Count;
+        Swing("Mjolnir", 0.05f);
+        host.Game.Run("wait 0.5");
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.ImpactBurst", SentEvents(sent));
+        Assert.True(near.Damage.Health < near.Damage.HealthMax);
+        Assert.Single(struck.Damage.Hits); // the swing alone
+        host.Game.Run("hold Fire");
+        host.Game.Run("wait 1.5");
+        host.Game.Run("release Fire");
+        host.Game.Run("wait 0.5");
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.MjolnirThrow.v2", SentEvents(sent));
+    }
+
+    [Fact]
+    public void WarhammerHitKnocksTheStruckEnemyBack()
+    {
+        host.Game.Run("drop");
+        var struck = EnemyAhead(1.5f);
+        var from = struck.Position;
+        Swing("Warhammer", 0.05f);
+        host.Game.Run("wait 2");
+        Assert.True(Vector3.Distance(from, struck.Position) > 2f, $"slid to {struck.Position}");
+    }
+
+    [Fact]
+    public void ShadowDaggerChargedHitHidesItsWielder()
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(1.5f);
+        Swing("ShadowDagger", 1.2f);
+        Assert.NotNull(Local.Inventory.WieldedItem!.GetComponentInChildren<EffectLight>());
+        enemy.AI.SetTarget(Local);
+        Assert.Null(enemy.AI.Target);
+        host.Game.Run("wait 5");
+        enemy.AI.SetTarget(Local);
+        Assert.Equal(Local, enemy.AI.Target);
+    }
+
+    [Fact]
+    public void ShadowDaggerLightSwingsAtItsTempo()
+    {
+        host.Game.Run("drop");
+        EnemyAhead(1.5f);
+        Swing("ShadowDagger", 0.05f);
+        var dagger = Local.Inventory.WieldedItem!.Cast<MeleeWeaponFirstPerson>();
+        Assert.Equal(2.5f, dagger.WeaponAnimator!.speed);
+        host.Game.Run("wait 1");
+        Assert.Equal(1f, dagger.WeaponAnimator.speed);
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
