@@ -354,6 +354,42 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.Equal(1f, dagger.WeaponAnimator.speed);
     }
 
+    private static GameObject? Banner => GameObject.Find("GTFO.EZ.AbsurdWeapons Victory Banner");
+
+    [Fact]
+    public void VictoryBannerPlantsAHealingPylonThatUsePicksUp()
+    {
+        host.Game.Run("drop");
+        host.Game.Run("gear VictoryBanner");
+        host.Game.Run("wait 0.2");
+        Local.Damage.Health = 10f;
+        var sent = SNet_Transport.Sent.Count;
+        host.Game.Run("press Fire");
+        Assert.NotNull(Banner);
+        Assert.Equal(InventorySlot.GearStandard, Local.Inventory.WieldedSlot);
+        Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.BannerPlant.v2", SentEvents(sent));
+        host.Game.Run("wait 2");
+        Assert.InRange(Local.Damage.Health, 12f, 25f);
+        Local.FPSCamera.transform.LookAt(Banner!.transform.position + Vector3.up * 1.1f);
+        host.Game.Run("press Use");
+        host.Game.Run("wait 0.1");
+        Assert.Null(Banner);
+        Assert.Equal(InventorySlot.GearClass, Local.Inventory.WieldedSlot);
+    }
+
+    [Fact]
+    public void VictoryBannerRetiresWhenTheToolLeavesTheSlot()
+    {
+        host.Game.Run("drop");
+        host.Game.Run("gear VictoryBanner");
+        host.Game.Run("press Fire");
+        host.Game.Run("wait 1");
+        Assert.NotNull(Banner); // the tool is still in its slot: the banner stays
+        host.Game.Run("gear Glue_distance");
+        host.Game.Run("wait 1");
+        Assert.Null(Banner);
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
