@@ -59,7 +59,9 @@ namespace Gear
             if (Owner != null && Owner.IsLocallyOwned && Owner.Inventory?.WieldedItem == this) m_archetype?.Update();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerSingleFireAudio() { }
+        /// <summary>How often the weapon's own fire audio played.</summary>
+        public int FireAudioPlays { get; private set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerSingleFireAudio() => FireAudioPlays++;
         [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerBurstFireAudio() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerBurstFireOneShotAudio() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerAutoFireStartAudio() { }

@@ -390,6 +390,19 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.Null(Banner);
     }
 
+    [Theory]
+    [InlineData("Railgun", "GAUSSPISTOLFIRE2D_RANDOM", 0)]
+    [InlineData("PistolSemi", null, 1)]
+    public void OverriddenGunsPlayTheirOwnShotSound(string gear, string? sound, int gameAudio)
+    {
+        host.Game.Run("drop");
+        CellSound.Posted.Clear();
+        Shoot(gear, 0.1f);
+        var gun = Local.Inventory.WieldedItem!.Cast<BulletWeapon>();
+        Assert.Equal(gameAudio, gun.FireAudioPlays);
+        if (sound != null) Assert.Contains(CellSound.Posted, p => p.Name == sound);
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
