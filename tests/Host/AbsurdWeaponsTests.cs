@@ -404,6 +404,27 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     [Fact]
+    public void AClientSaysHelloAndIsWarnedOnceWhenTheHostLacksTheMod()
+    {
+        var hostPlayer = SNet.AddPlayer(77, "Host", false);
+        SNet.Master = hostPlayer;
+        try
+        {
+            var mark = host.Log.Mark();
+            var sent = SNet_Transport.Sent.Count;
+            host.Game.Run("drop");
+            var enemy = EnemyAhead(10f);
+            host.Game.Run("wait 12");
+            Assert.Equal(3, SentEvents(sent).Count(e => e == "WelraDor.GTFO.EZ.AbsurdWeapons.Hello.v2")); // every 5 s
+
+            Shoot("ShrinkBeam", 0.5f);
+            Shoot("ShrinkBeam", 0.5f);
+            Assert.Single(host.Log.Since(mark), l => l.Contains("the host isn't running this mod"));
+        }
+        finally { SNet.RemovePlayer(hostPlayer); }
+    }
+
+    [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
         var root = Path.Combine(host.Root, "absurd-off");
