@@ -424,6 +424,28 @@ public class AbsurdWeaponsTests : IDisposable
         finally { SNet.RemovePlayer(hostPlayer); }
     }
 
+    /// <summary>A grenade launch as another player's game sends it: id, position, velocity, and (current form) gravity, bounciness, fuse.</summary>
+    private static void LaunchFrom(ulong sender, bool current, uint id)
+    {
+        var floats = current ? new[] { 0f, 1f, 5f, 0f, 0f, 10f, 18f, 0.5f, 2.5f } : new[] { 0f, 1f, 5f, 0f, 0f, 10f };
+        var payload = BitConverter.GetBytes(id).Concat(floats.SelectMany(BitConverter.GetBytes)).ToArray();
+        var name = "WelraDor.GTFO.EZ.AbsurdWeapons.GrenadeLaunch" + (current ? ".v2" : "");
+        SNet_Transport.Deliver(sender, GTFO.API.NetworkAPI.Packet(name, payload));
+    }
+
+    private static int Grenades => UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == "GTFO.EZ.AbsurdWeapons Launcher Grenade");
+
+    [Fact]
+    public void LegacyCopiesAreIgnoredOnceASenderIsHeardOnTheCurrentForm()
+    {
+        host.Game.Run("drop");
+        LaunchFrom(55, current: false, 1);
+        Assert.Equal(1, Grenades);
+        LaunchFrom(55, current: true, 2);
+        LaunchFrom(55, current: false, 2);
+        Assert.Equal(2, Grenades);
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
