@@ -191,6 +191,17 @@ namespace Gear
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GearIDRange> GetAllGearForSlot(InventorySlot slot)
             => new(PlayerOfflineGearDataBlock.GetAllBlocks().Where(b => b.internalEnabled).Select(b => new GearIDRange(b.GearJSON)).Where(g => g.Slot == slot).ToArray());
 
+        /// <summary>A model part of an item: a box mesh of that size at that spot.</summary>
+        private static GameObject Part(GameObject item, string name, Vector3 size, Vector3 at)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(item.transform, false);
+            part.transform.localPosition = at;
+            part.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, size) };
+            part.AddComponent<MeshRenderer>();
+            return part;
+        }
+
         /// <summary>The item a gear row makes, held by the player: a melee weapon, the glue gun (tools) or a bullet weapon with its archetype's clip.</summary>
         public static ItemEquippable MakeItem(GearIDRange gear, PlayerAgent owner)
         {
@@ -217,6 +228,11 @@ namespace Gear
             {
                 melee.MeleeArchetypeData = MeleeArchetypeDataBlock.GetBlock(category!.MeleeArchetype);
                 melee.WeaponAnimator = go.AddComponent<Animator>();
+                var parts = go.AddComponent<GearPartHolder>();
+                parts.CategoryData = category;
+                parts.MeleeHandlePart = Part(go, "Handle", new Vector3(0.04f, 0.3f, 0.04f), Vector3.zero);
+                parts.MeleeHeadPart = Part(go, "Head", new Vector3(0.05f, 0.6f, 0.02f), Vector3.up * 0.45f);
+                parts.OnAllPartsSpawned();
             }
             return item;
         }

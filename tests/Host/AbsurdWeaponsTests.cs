@@ -464,6 +464,19 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.Contains("Config Migration Version = 14", File.ReadAllText(path));
     }
 
+    [Theory]
+    [InlineData("Katana", 6.9f)]
+    [InlineData("Knife", 1f)]
+    public void BladesStretchByTheirSetting(string gear, float factor)
+    {
+        host.Game.Run("drop");
+        host.Game.Run("gear " + gear);
+        var holder = Local.Inventory.WieldedItem!.GetComponent<GearPartHolder>()!;
+        var head = holder.MeleeHeadPart!.transform;
+        Assert.Equal(factor, head.localScale.y, 3);
+        Assert.Equal(0.15f, head.localPosition.y - 0.3f * factor, 3); // the end at the handle stays put
+    }
+
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
