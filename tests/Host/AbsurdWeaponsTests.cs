@@ -130,6 +130,18 @@ public class AbsurdWeaponsTests : IDisposable
         host.Game.Run("release Fire");
     }
 
+    [Fact]
+    public void HiveGunsMarkTheEnemiesTheyLockOnto()
+    {
+        host.Game.Run("drop");
+        EnemyAhead(10f);
+        host.Game.Run("gear HivePistol");
+        host.Game.Run("wait 0.2");
+        Assert.NotNull(GameObject.Find("GTFO.EZ.AbsurdWeapons Hive Lock"));
+        host.Game.Run("gear PistolSemi");
+        Assert.Null(GameObject.Find("GTFO.EZ.AbsurdWeapons Hive Lock"));
+    }
+
     [Theory]
     [InlineData("PlasmaPistol")]
     [InlineData("HiveRifle")]
@@ -318,14 +330,34 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     [Fact]
-    public void WarhammerHitKnocksTheStruckEnemyBack()
+    public void WarhammerHitSlidesTheStruckEnemyIntoTheWall()
     {
         host.Game.Run("drop");
         var struck = EnemyAhead(1.5f);
-        var from = struck.Position;
+        Place<Transform>(new Vector3(0f, 1f, 4f), new Vector3(10f, 4f, 0.5f));
         Swing("Warhammer", 0.05f);
         host.Game.Run("wait 2");
-        Assert.True(Vector3.Distance(from, struck.Position) > 2f, $"slid to {struck.Position}");
+        Assert.InRange(struck.Position.z, 2.5f, 3.75f); // slid 4 m, stopped by the wall
+        Assert.Equal(3, struck.Damage.Hits.Count);      // the swing, the shockwave, the slam
+    }
+
+    [Fact]
+    public void AClientsWarhammerAsksTheHostToKnock()
+    {
+        var hostPlayer = SNet.AddPlayer(77, "Host", false);
+        SNet.Master = hostPlayer;
+        try
+        {
+            host.Game.Run("drop");
+            var struck = EnemyAhead(1.5f);
+            var from = struck.Position;
+            var sent = SNet_Transport.Sent.Count;
+            Swing("Warhammer", 0.05f);
+            host.Game.Run("wait 1");
+            Assert.Equal(from, struck.Position);
+            Assert.Contains(SNet_Transport.Sent.Skip(sent), p => p.To == hostPlayer && GTFO.API.NetworkAPI.Unpack(p.Bytes).EventName == "WelraDor.GTFO.EZ.AbsurdWeapons.Knockback.v2");
+        }
+        finally { SNet.RemovePlayer(hostPlayer); }
     }
 
     [Fact]
