@@ -196,6 +196,29 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     [Fact]
+    public void AnEmptyStreamGunRefillsFromTheReserveAndStopsWhenBothAreOut()
+    {
+        host.Game.Run("drop");
+        var enemy = EnemyAhead(10f);
+        host.Game.Run("gear LaserPistol");
+        host.Game.Run("wait 0.5");
+        var gun = Local.Inventory.WieldedItem!.Cast<BulletWeapon>();
+        var ammo = PlayerBackpackManager.LocalBackpack!.AmmoStorage;
+        gun.SetCurrentClip(0);
+        ammo.SetAmmo(AmmoType.Standard, 10f);
+        host.Game.Run("hold Fire");
+        host.Game.Run("wait 0.2");
+        Assert.Equal(0f, ammo.StandardAmmo.AmmoInPack);
+        Assert.InRange(gun.GetCurrentClip(), 1, 10);
+        host.Game.Run("wait 1.5");
+        var health = enemy.Damage.Health;
+        host.Game.Run("wait 0.5");
+        host.Game.Run("release Fire");
+        Assert.Equal(0, gun.GetCurrentClip());
+        Assert.Equal(health, enemy.Damage.Health);
+    }
+
+    [Fact]
     public void RailgunHitsEveryEnemyOnTheLineAndLocksUpToTheWall()
     {
         host.Game.Run("drop");
