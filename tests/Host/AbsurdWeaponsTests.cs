@@ -392,6 +392,11 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.NotNull(Local.Inventory.WieldedItem!.GetComponentInChildren<EffectLight>());
         enemy.AI.SetTarget(Local);
         Assert.Null(enemy.AI.Target);
+        enemy.Damage.Health = 1f; // a kill while hidden stacks the bonus
+        var mark = host.Log.Mark();
+        host.Game.Run("press Fire");
+        host.Game.Run("wait 0.6");
+        Assert.Contains(host.Log.Since(mark), l => l.Contains("Shadow Dagger: kill while hidden - damage +"));
         host.Game.Run("wait 5");
         enemy.AI.SetTarget(Local);
         Assert.Equal(Local, enemy.AI.Target);
