@@ -345,11 +345,15 @@ public class AbsurdWeaponsTests : IDisposable
         Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.ImpactBurst", SentEvents(sent));
         Assert.True(near.Damage.Health < near.Damage.HealthMax);
         Assert.Single(struck.Damage.Hits); // the swing alone
+        var far = EnemyAt(new Vector3(-4f, 0f, 8f));
+        Local.FPSCamera.transform.LookAt(far.AimTarget.position);
         host.Game.Run("hold Fire");
         host.Game.Run("wait 1.5");
         host.Game.Run("release Fire");
         host.Game.Run("wait 0.5");
         Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.MjolnirThrow.v2", SentEvents(sent));
+        host.Game.Run("wait 1");
+        Assert.True(far.Damage.Health < far.Damage.HealthMax);
     }
 
     [Fact]
