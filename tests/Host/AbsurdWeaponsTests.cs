@@ -452,6 +452,16 @@ public class AbsurdWeaponsTests : IDisposable
         host.Game.Run("gear Glue_distance");
         host.Game.Run("wait 1");
         Assert.Null(Banner);
+        Set("Victory Banner", "SafetyLifetimeSeconds", 1f);
+        try
+        {
+            host.Game.Run("gear VictoryBanner");
+            host.Game.Run("press Fire");
+            Assert.NotNull(Banner);
+            host.Game.Run("wait 1.2");
+            Assert.Null(Banner); // outlived its lifetime
+        }
+        finally { Set("Victory Banner", "SafetyLifetimeSeconds", 600f); }
     }
 
     [Theory]
