@@ -369,6 +369,19 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     [Fact]
+    public void WarhammerFullChargeSlamsTheGroundAndKnocksEveryoneAround()
+    {
+        host.Game.Run("drop");
+        Local.FPSCamera.transform.forward = Vector3.forward;
+        var nearby = EnemyAt(new Vector3(3f, 0f, 3f));
+        var from = nearby.Position;
+        Swing("Warhammer", 1.5f);
+        host.Game.Run("wait 2");
+        Assert.True(nearby.Damage.Health < nearby.Damage.HealthMax);
+        Assert.True(Vector3.Distance(from, nearby.Position) > 2f, $"slid to {nearby.Position}");
+    }
+
+    [Fact]
     public void AClientsWarhammerAsksTheHostToKnock()
     {
         var hostPlayer = SNet.AddPlayer(77, "Host", false);
