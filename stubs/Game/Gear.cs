@@ -1,4 +1,4 @@
-// Stand-in for the game's gear: wieldable items, bullet weapons with a clip, deployed sentries with ammo.
+// Stand-in for the game's gear: wieldable items, bullet weapons with a clip that fire weapon rays, deployed sentries with ammo.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
