@@ -541,12 +541,11 @@ public class AbsurdWeaponsTests : IDisposable
         var config = new BepInEx.Configuration.ConfigFile(path, false);
         var damage = config.Bind("Railgun", "Damage", 9999f, "");
         var minScale = config.Bind("Shrink Beam", "MinScale", 0.45f, "");
-        var apply = AccessTools.Method(typeof(GTFO.EZ.AbsurdWeapons.Plugin).Assembly.GetType("GTFO.EZ.AbsurdWeapons.ConfigMigrations"), "Apply");
-        apply.Invoke(null, new object[] { config });
+        GTFO.EZ.AbsurdWeapons.ConfigMigrations.Apply(config);
         Assert.Equal(9999f, damage.Value);  // 150 was the old default
         Assert.Equal(0.5f, minScale.Value); // chosen by the player
         damage.Value = 150f;
-        apply.Invoke(null, new object[] { config });
+        GTFO.EZ.AbsurdWeapons.ConfigMigrations.Apply(config);
         Assert.Equal(150f, damage.Value);   // once only
         Assert.Contains("Config Migration Version = 14", File.ReadAllText(path));
     }
