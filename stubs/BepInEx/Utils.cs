@@ -7,8 +7,3 @@ namespace BepInEx.Unity.IL2CPP.Utils.Collections
     }
 }
 
-namespace BepInEx.Core.Logging.Interpolation
-{
-    /// <summary>BepInEx's interpolated log message; the stand-in log takes plain strings.</summary>
-    public sealed class BepInExLogInterpolatedStringHandler { }
-}

@@ -11,7 +11,7 @@ public class Dam_SyncedDamageBase : MonoBehaviour
 
     /// <summary>Heals, up to max health.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddHealth(float addHealth) => Health = Mathf.Min(HealthMax, Health + Mathf.Max(0f, addHealth));
+    public void AddHealth(float addHealth, Agents.Agent? sourceAgent = null) => Health = Mathf.Min(HealthMax, Health + Mathf.Max(0f, addHealth));
 
     /// <summary>Sets the health outright, as the owner tells the others.</summary>
     public void SendSetHealth(float health) => Health = Mathf.Max(0f, health);

@@ -8,20 +8,20 @@ using UnityEngine;
 
 namespace Enemies
 {
-    public class EnemyAI : MonoBehaviour
+    public partial class EnemyAI : MonoBehaviour
     {
         public EnemyAI(IntPtr pointer) : base(pointer) { }
         public AgentMode Mode { get; set; }
         public EnemyAgent m_enemyAgent { get; set; } = null!;
         public INavigation m_navMeshAgent { get; set; } = null!;
         public Agent? Target { get; private set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SetDetectedAgent(Agent agent) => Target = agent;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SetDetectedAgent(Agent agent, AgentTargetDetectionType detectionType = AgentTargetDetectionType.None) => Target = agent;
         [MethodImpl(MethodImplOptions.NoInlining)] public void SetTarget(Agent agent) => Target = agent;
         [MethodImpl(MethodImplOptions.NoInlining)] public void InjectPropagatedTarget(Agent agent) => Target = agent;
         public void NavmeshAgentWarp(Vector3 position) => transform.position = position;
     }
 
-    public class Dam_EnemyDamageBase : MonoBehaviour
+    public partial class Dam_EnemyDamageBase : MonoBehaviour
     {
         public Dam_EnemyDamageBase(IntPtr pointer) : base(pointer) { }
         public float HealthMax { get; set; }
@@ -29,6 +29,8 @@ namespace Enemies
         public EnemyAgent Owner { get; set; } = null!;
         public Il2CppReferenceArray<Dam_EnemyDamageLimb> DamageLimbs { get; set; } = Array.Empty<Dam_EnemyDamageLimb>();
     }
+
+    public enum AgentTargetDetectionType { None, DamageDetection, Sight, Noise }
 
     public class EnemyReplicator
     {
@@ -39,7 +41,7 @@ namespace Enemies
 
     public class EnemyGroup { }
 
-    public class EnemyAgent : Agent
+    public partial class EnemyAgent : Agent
     {
         public EnemyAgent(IntPtr pointer) : base(pointer) { }
 

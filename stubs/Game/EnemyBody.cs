@@ -1,22 +1,31 @@
-// Stand-in for the game's enemy body and AI parts: damageable limbs (colliders on the enemy layer), locomotion states,
+// Stand-in for the game's enemy body and AI parts: a damageable limb (a collider on the enemy layer), locomotion states,
 // navigation that keeps its destination, behaviour and detection. Nothing walks; the states and targets are held.
 using System.Runtime.CompilerServices;
 using Agents;
 using UnityEngine;
 
+/// <summary>A hit box of an enemy: its own health, and the damage it takes passed to the enemy's.</summary>
 public class Dam_EnemyDamageLimb : MonoBehaviour
 {
     public Dam_EnemyDamageLimb(IntPtr pointer) : base(pointer) { }
 
     public Enemies.Dam_EnemyDamageBase m_base { get; set; } = null!;
-
-    private void Take(float dam) => m_base.Health = Mathf.Max(0f, m_base.Health - dam);
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BulletDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, Vector3 normal, bool allowDirectionalBonus, float staggerMulti, float precisionMulti, uint gearCategoryId) => Take(dam);
+    public float m_health { get; set; } = 100f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void MeleeDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, float staggerMulti = 1f, float precisionMulti = 1f) => Take(dam);
+    public void BulletDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, Vector3 normal, bool allowDirectionalBonus = false, float staggerMulti = 1f, float precisionMulti = 1f, uint gearCategoryId = 0)
+    {
+        m_health = Mathf.Max(0f, m_health - dam);
+        m_base.BulletDamage(dam, sourceAgent, position, direction, normal, allowDirectionalBonus, staggerMulti, precisionMulti, gearCategoryId);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MeleeDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, float staggerMulti = 1f, float precisionMulti = 1f)
+    {
+        m_health = Mathf.Max(0f, m_health - dam);
+        m_base.Hits.Add((dam, sourceAgent, position));
+        m_base.Health = Mathf.Max(0f, m_base.Health - dam);
+    }
 }
 
 namespace Enemies
@@ -35,6 +44,7 @@ namespace Enemies
 
     public class EnemyLocomotion
     {
+        public float m_maxMovementSpeed { get; set; } = 4f;
         public ES_Base PathMove { get; } = new ES_PathMove();
         public ES_StateEnum CurrentStateEnum { get; private set; } = ES_StateEnum.StandStill;
         public void ChangeState(ES_StateEnum state) => CurrentStateEnum = state;
@@ -74,7 +84,7 @@ namespace Enemies
         public EnemyAI m_ai { get; set; } = null!;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IsTargetValid(Agent target) => target != null && target.Alive;
+        public bool IsTargetValid(AgentTarget agentTarget) => agentTarget?.m_agent != null && agentTarget.m_agent.Alive;
     }
 
     /// <summary>What a spawned enemy gets besides its health: one limb at its chest, locomotion, navigation, behaviour and detection.</summary>
@@ -85,10 +95,11 @@ namespace Enemies
         public static void Build(EnemyAgent agent)
         {
             agent.GlobalID = ++_nextId;
-            var limbObject = new GameObject("Limb_Chest") { layer = LayerManager.LAYER_ENEMY_DAMAGABLE };
+            // The chest limb, which is also where shots aim.
+            var limbObject = new GameObject("AimTarget") { layer = LayerManager.LAYER_ENEMY_DAMAGABLE };
             limbObject.transform.SetParent(agent.transform, false);
             limbObject.transform.localPosition = Vector3.up;
-            limbObject.AddComponent<SphereCollider>().radius = 0.4f;
+            limbObject.AddComponent<SphereCollider>().radius = 0.5f;
             var limb = limbObject.AddComponent<Dam_EnemyDamageLimb>();
             limb.m_base = agent.Damage;
             agent.Damage.DamageLimbs = new[] { limb };

@@ -1,5 +1,5 @@
 // Stand-in for the game's state manager: the name of the state the game is in.
-public enum eGameStateName { NoLobby, Lobby, Generating, ReadyToStopElevatorRide, InLevel, ExpeditionSuccess, ExpeditionFail }
+public enum eGameStateName { NoLobby, Lobby, Generating, ReadyToStopElevatorRide, InLevel, ExpeditionSuccess, ExpeditionFail, AfterLevel }
 
 public static class GameStateManager
 {

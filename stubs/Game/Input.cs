@@ -2,7 +2,7 @@
 // bindings (an axis from its two keys), only in the focus state asked for.
 using UnityEngine;
 
-public enum InputAction { None, Fire, FireMouse, Fire_Charge, Aim, Jump, Crouch, Run, Interact, Use, SelectMelee, SelectStandard, SelectSpecial, SelectTool, MoveVertical, MoveHorizontal }
+public enum InputAction { None, Fire, FireMouse, Fire_Charge, Aim, Jump, Crouch, Run, Interact, Use, Reload, SelectMelee, SelectStandard, SelectSpecial, SelectTool, MoveVertical, MoveHorizontal }
 
 public static class InputMapper
 {
@@ -11,12 +11,13 @@ public static class InputMapper
     {
         [InputAction.Fire] = KeyCode.Mouse0, [InputAction.FireMouse] = KeyCode.Mouse0, [InputAction.Fire_Charge] = KeyCode.Mouse0,
         [InputAction.Aim] = KeyCode.Mouse1, [InputAction.Jump] = KeyCode.Space, [InputAction.Crouch] = KeyCode.LeftControl,
-        [InputAction.Run] = KeyCode.LeftShift, [InputAction.Interact] = KeyCode.E, [InputAction.Use] = KeyCode.E,
+        [InputAction.Run] = KeyCode.LeftShift, [InputAction.Interact] = KeyCode.E, [InputAction.Use] = KeyCode.E, [InputAction.Reload] = KeyCode.R,
         [InputAction.SelectStandard] = KeyCode.Alpha1, [InputAction.SelectSpecial] = KeyCode.Alpha2, [InputAction.SelectTool] = KeyCode.Alpha3,
         [InputAction.SelectMelee] = KeyCode.Alpha4, [InputAction.MoveVertical] = KeyCode.W, [InputAction.MoveHorizontal] = KeyCode.D,
     };
 
     public static KeyCode KeyFor(InputAction action) => Bindings.TryGetValue(action, out var key) ? key : KeyCode.None;
+    public static KeyCode KeyOf(InputAction action) => KeyFor(action);
 
     private static KeyCode NegativeKeyFor(InputAction action)
         => action == InputAction.MoveVertical ? KeyCode.S : action == InputAction.MoveHorizontal ? KeyCode.A : KeyCode.None;

@@ -109,8 +109,10 @@ namespace Player
     }
 
     /// <summary>What the player's agent tells the others; kept in order.</summary>
-    public class PlayerSync
+    public partial class PlayerSync
     {
+        private readonly PlayerAgent _owner;
+        public PlayerSync(PlayerAgent owner) => _owner = owner;
         public List<pPlayerThrowStatus.StatusEnum> ThrowStatuses { get; } = new();
         public void SendThrowStatus(pPlayerThrowStatus.StatusEnum status, bool applyLocally) => ThrowStatuses.Add(status);
     }
@@ -148,7 +150,7 @@ namespace Gear
 }
 
 /// <summary>A wielded syringe: the injection is a coroutine that waits a moment, then heals its owner by HealShare of max health and spends one.</summary>
-public class SyringeFirstPerson : Gear.ItemEquippable
+public class SyringeFirstPerson : ItemEquippable
 {
     public SyringeFirstPerson(IntPtr pointer) : base(pointer) { }
 

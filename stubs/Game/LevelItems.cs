@@ -58,21 +58,31 @@ namespace LevelGeneration
         public void OnSyncDoorStateChange(pDoorState state, bool isRecall) => LastStatus = state.status;
     }
 
-    /// <summary>A weak door's lock: damage wears its health down, and at none the door is unlocked.</summary>
+    /// <summary>A weak lock (on a door or a box): damage wears its health down, and at none it breaks (a door's is unlocked).</summary>
     public class LG_WeakLockDamage : MonoBehaviour
     {
         public LG_WeakLockDamage(IntPtr pointer) : base(pointer) { }
 
+        public float HealthMax { get; set; } = 20f;
         public float Health { get; set; } = 20f;
-        public LG_WeakDoor m_door { get; set; } = null!;
+        public bool IsBroken => Health <= 0f;
+        public GameObject? m_lock { get; set; }
+        public LG_WeakDoor? m_door { get; set; }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void BulletDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, Vector3 normal, bool allowDirectionalBonus, float staggerMulti, float precisionMulti, uint gearCategoryId)
+        private void Take(float dam)
         {
             if (Health <= 0f) return;
             Health = Mathf.Max(0f, Health - dam);
-            if (Health <= 0f) m_door.OnSyncDoorStateChange(new pDoorState { status = eDoorStatus.Unlocked }, false);
+            if (Health <= 0f) m_door?.OnSyncDoorStateChange(new pDoorState { status = eDoorStatus.Unlocked }, false);
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BulletDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, Vector3 normal, bool allowDirectionalBonus = false, float staggerMulti = 1f, float precisionMulti = 1f, uint gearCategoryId = 0)
+            => Take(dam);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void MeleeDamage(float dam, Agent sourceAgent, Vector3 position, Vector3 direction, float staggerMulti = 1f, float precisionMulti = 1f, float environmentMulti = 1f, float backstabberMulti = 1f, float sleeperMulti = 1f, bool skipLimbDestruction = false, int damageNoiseLevel = 0, uint gearCategoryId = 0)
+            => Take(dam);
     }
 
     /// <summary>The level's distribution: a floor, each zone's loot rolled from the first consumable table (in boxes or

@@ -117,22 +117,4 @@ namespace Player
             transform.position = new Vector3(p.x, Mathf.Max(0f, y), p.z);
         }
     }
-
-    /// <summary>The local player's first-person view of the wielded item: the run pose eases in while IsRunning.</summary>
-    public class FirstPersonItemHolder : MonoBehaviour
-    {
-        public FirstPersonItemHolder(IntPtr pointer) : base(pointer) { }
-
-        public PlayerAgent m_owner { get; set; } = null!;
-        public Gear.ItemEquippable? WieldedItem => m_owner.Inventory?.WieldedItem;
-        public bool IsRunning { get; set; }
-        public float RunInertia { get; set; }
-        public float m_runWeight { get; set; }
-        public int m_itemDownCounter { get; set; }
-
-        public void PlayJumpAnimation() { }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Update() => m_runWeight = Mathf.MoveTowards(m_runWeight, IsRunning ? 1f : 0f, Time.deltaTime * 4f);
-    }
 }

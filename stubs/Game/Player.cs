@@ -25,7 +25,7 @@ namespace Player
 
     public enum InventorySlot { None, GearStandard, GearSpecial, GearClass, GearMelee, ResourcePack, Consumable, Pickup, InLevelCarry, HackingTool, Count }
 
-    public class PlayerAgent : Agent
+    public partial class PlayerAgent : Agent
     {
         public PlayerAgent(IntPtr pointer) : base(pointer) { }
 
@@ -44,7 +44,8 @@ namespace Player
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Setup(int characterID) { CharacterID = characterID; (Damage as Dam_PlayerDamageLocal)?.Setup(this); }
         public int CharacterID { get; private set; }
-        public PlayerSync Sync { get; } = new();
+        public PlayerSync Sync => _sync ??= new PlayerSync(this);
+        private PlayerSync? _sync;
 
         public override AIG_CourseNode? CourseNode { get => base.CourseNode; [MethodImpl(MethodImplOptions.NoInlining)] set => base.CourseNode = value; }
 
@@ -62,7 +63,7 @@ namespace Player
 
     public static class PlayerManager
     {
-        public static List<PlayerAgent> PlayerAgentsInLevel { get; } = new();
+        public static Il2CppSystem.Collections.Generic.List<PlayerAgent> PlayerAgentsInLevel { get; } = new();
 
         public static bool TryGetLocalPlayerAgent(out PlayerAgent? agent)
         {
@@ -104,7 +105,7 @@ namespace Player
                 weapon.transform.SetParent(go.transform, false);
                 weapon.ClipSize = clip;
                 weapon.SetCurrentClip(clip);
-                weapon.m_archeType = new BulletWeaponArchetype { m_owner = agent, m_weapon = weapon };
+                weapon.m_archetype = new BulletWeaponArchetype { m_owner = agent, m_weapon = weapon };
                 backpack.Slots[slot] = new BackpackItem { Instance = weapon };
             }
             var sentry = new GameObject("SentryGunFirstPerson").AddComponent<SentryGunFirstPerson>();
@@ -120,6 +121,7 @@ namespace Player
                 bot.Agent = agent;
                 bot.Backpack = backpack;
             }
+            PlayerGear.Setup(agent, backpack);
             agent.Inventory = new PlayerInventoryBase();
             agent.Inventory.Wield(InventorySlot.GearStandard, backpack.Slots[InventorySlot.GearStandard].Instance);
             PlayerAgentsInLevel.Add(agent);
@@ -128,7 +130,7 @@ namespace Player
         }
     }
 
-    public class PlayerInventoryBase
+    public partial class PlayerInventoryBase
     {
         public ItemEquippable? WieldedItem { get; private set; }
         public InventorySlot WieldedSlot { get; private set; }
@@ -140,7 +142,7 @@ namespace Player
         }
     }
 
-    public class InventorySlotAmmo
+    public partial class InventorySlotAmmo
     {
         public int BulletsMaxCap { get; set; }
         public AmmoType AmmoType { get; set; }
@@ -150,7 +152,7 @@ namespace Player
         public int BulletsInPack => (int)(AmmoInPack / CostOfBullet);
     }
 
-    public class BackpackItem
+    public partial class BackpackItem
     {
         public ItemEquippable? Instance { get; set; }
         public uint ItemID { get; set; }
@@ -175,7 +177,7 @@ namespace Player
         public bool TryGetBackpackItem(InventorySlot slot, out BackpackItem? item) => Slots.TryGetValue(slot, out item);
     }
 
-    public static class PlayerBackpackManager
+    public static partial class PlayerBackpackManager
     {
         public static Dictionary<ulong, PlayerBackpack> Backpacks { get; } = new();
 
@@ -185,7 +187,7 @@ namespace Player
     }
 
     /// <summary>The reserves of the three weapon slots and the consumable, in ammo units; clips live on the weapons.</summary>
-    public class PlayerAmmoStorage : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    public partial class PlayerAmmoStorage : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         private readonly PlayerBackpack _backpack;
         private readonly Dictionary<AmmoType, InventorySlotAmmo> _ammo = new();
@@ -275,7 +277,7 @@ public class Dam_PlayerDamageRemote : Dam_PlayerDamageBase
 }
 
 /// <summary>A player's health; each Receive* call takes the damage it is given.</summary>
-public class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
+public partial class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
 {
     public const float StartHealth = 25f;
 
@@ -310,7 +312,7 @@ public class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
 }
 
 /// <summary>The player's first-person camera: where it is and where it looks.</summary>
-public class FPSCamera : MonoBehaviour
+public partial class FPSCamera : MonoBehaviour
 {
     public FPSCamera(IntPtr pointer) : base(pointer) { }
     public Vector3 Position => transform.position;

@@ -104,7 +104,8 @@ public static class LayerManager
     public const int LAYER_NOCOLLISION_BLOCKGRAPH = 10;
     public const int LAYER_INTERACTION = 11;
     public const int LAYER_ENEMY_DAMAGABLE = 12;
-    public const int LAYER_PLAYER = 13;
+    public const int LAYER_PLAYER_SYNCED = 13;
+    public const int LAYER_PLAYER_MOVER = 15;
     public const int LAYER_DYNAMIC = 14;
 
     public static int MASK_WORLD { get; } = 1 << LAYER_DEFAULT | 1 << LAYER_DEFAULT_NOGRAPH | 1 << LAYER_DYNAMIC;
@@ -115,10 +116,13 @@ public static class LayerManager
     public static int MASK_BULLETWEAPON_RAY { get; } = MASK_WORLD | 1 << LAYER_ENEMY_DAMAGABLE | 1 << LAYER_DEBRIS;
     public static int MASK_BULLETWEAPON_PIERCING_PASS { get; } = 1 << LAYER_ENEMY_DAMAGABLE;
     public static int MASK_ENEMY_DAMAGABLE { get; } = 1 << LAYER_ENEMY_DAMAGABLE;
+    public static int MASK_EXPLOSION_TARGETS { get; } = MASK_ENEMY_DAMAGABLE | 1 << LAYER_PLAYER_SYNCED;
+    public static int MASK_EXPLOSION_BLOCKERS { get; } = MASK_WORLD;
+    public static int MASK_PROJECTILE_BLOCKERS { get; } = MASK_WORLD;
 
     static LayerManager()
     {
-        foreach (var (layer, name) in new[] { (LAYER_DEFAULT, "Default"), (LAYER_DEFAULT_NOGRAPH, "Default_NoGraph"), (LAYER_DEBRIS, "Debris"), (LAYER_NOCOLLISION_BLOCKGRAPH, "NoCollision_BlockGraph"), (LAYER_INTERACTION, "Interaction"), (LAYER_ENEMY_DAMAGABLE, "EnemyDamagable"), (LAYER_PLAYER, "PlayerSynced"), (LAYER_DYNAMIC, "Dynamic") })
+        foreach (var (layer, name) in new[] { (LAYER_DEFAULT, "Default"), (LAYER_DEFAULT_NOGRAPH, "Default_NoGraph"), (LAYER_DEBRIS, "Debris"), (LAYER_NOCOLLISION_BLOCKGRAPH, "NoCollision_BlockGraph"), (LAYER_INTERACTION, "Interaction"), (LAYER_ENEMY_DAMAGABLE, "EnemyDamagable"), (LAYER_PLAYER_SYNCED, "PlayerSynced"), (LAYER_PLAYER_MOVER, "PlayerMover"), (LAYER_DYNAMIC, "Dynamic") })
             LayerMask.SetName(layer, name);
     }
 }

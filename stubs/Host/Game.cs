@@ -20,6 +20,7 @@ namespace Host
             CellSettingsManager.Setup();
             CellMenu.CM_PageRundown_New.Setup();
             GuiManager.Setup();
+            GPUC_Setup.SetupPools();
         }
 
         /// <summary>Runs one command; false for a line it does not know.</summary>
@@ -41,6 +42,7 @@ namespace Host
                 case "pickup": Act(PlayerActions.PickUp); return true;
                 case "use": Act(PlayerActions.Use); return true;
                 case "walk": Act(p => { p.transform.position = new Vector3(Number(arg), 0f, Number(words.ElementAtOrDefault(2) ?? "")); return true; }); return true;
+                case "gear": ChooseGear(arg); Engine.Frame(); return true;
                 default: return false;
             }
         }
@@ -72,6 +74,16 @@ namespace Host
         {
             if (PlayerManager.GetLocalPlayerAgent() is { } player && !action(player)) Console.WriteLine("nothing to do");
             Engine.Frame();
+        }
+
+        /// <summary>The local player picks a gear row of the loadout (by name or id) for its slot and wields it.</summary>
+        private static void ChooseGear(string name)
+        {
+            var block = PlayerOfflineGearDataBlock.GetBlock(name) ?? (uint.TryParse(name, out var id) ? PlayerOfflineGearDataBlock.GetBlock(id) : null)
+                ?? throw new ArgumentException($"No gear named {name}.");
+            var gear = new Gear.GearIDRange(block.GearJSON);
+            PlayerBackpackManager.EquipLocalGear(gear);
+            PlayerManager.GetLocalPlayerAgent()?.Sync.WantsToWieldSlot(gear.Slot);
         }
 
         /// <summary>The elevator ride from the lobby, in the game's order, then the level.</summary>

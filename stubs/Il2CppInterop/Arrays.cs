@@ -15,12 +15,20 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Il2CppReferenceArray<T> where T : Il2CppObjectBase
+    public class Il2CppReferenceArray<T> : List<T> where T : class
     {
-        private readonly T[] _items;
-        public Il2CppReferenceArray(T[] items) => _items = items;
-        public int Length => _items.Length;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public Il2CppReferenceArray(T[] items) : base(items) { }
+        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => new(items);
+        public static implicit operator T[](Il2CppReferenceArray<T> array) => array.ToArray();
+        public int Length => Count;
+    }
+
+    public class Il2CppStructArray<T> : List<T> where T : struct
+    {
+        public Il2CppStructArray(T[] items) : base(items) { }
+        public Il2CppStructArray(long size) : base(new T[size]) { }
+        public static implicit operator Il2CppStructArray<T>(T[] items) => new(items);
+        public int Length => Count;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI's NavMesh: there is no baked mesh, so a sampled point is the point itself.
+// Stand-in for UnityEngine.AI's NavMesh: there is no baked mesh, so a sampled point is the point itself, and only the world's colliders stop a ray.
 namespace UnityEngine.AI
 {
     public struct NavMeshHit
@@ -18,11 +18,13 @@ namespace UnityEngine.AI
             return true;
         }
 
-        /// <summary>No edge stops a ray: false, with the target as where it ends.</summary>
+        /// <summary>True when the world stands between the points; the hit is where it starts.</summary>
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
         {
-            hit = new NavMeshHit { position = targetPosition };
-            return false;
+            var up = Vector3.up * 0.5f;
+            var blocked = Physics.Linecast(sourcePosition + up, targetPosition + up, out var wall, LayerManager.MASK_WORLD);
+            hit = new NavMeshHit { position = blocked ? wall.point - up : targetPosition, distance = blocked ? wall.distance : Vector3.Distance(sourcePosition, targetPosition), hit = blocked };
+            return blocked;
         }
     }
 }

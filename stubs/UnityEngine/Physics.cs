@@ -2,7 +2,7 @@
 // (boxes and spheres, axis-aligned, scaled by their transform). No simulation.
 namespace UnityEngine
 {
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public Collider() { }
         public Collider(IntPtr pointer) : base(pointer) { }
@@ -72,6 +72,14 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
+        public void Encapsulate(Vector3 point)
+        {
+            var lo = Vector3.Min(min, point);
+            var hi = Vector3.Max(max, point);
+            center = (lo + hi) * 0.5f;
+            size = hi - lo;
+        }
+
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
         internal float? IntersectRay(Vector3 origin, Vector3 dir, float maxDistance)
@@ -106,7 +114,7 @@ namespace UnityEngine
         public Transform transform => collider.transform;
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
 

@@ -1,13 +1,65 @@
-// Stand-in for UnityEngine's rendering types (Renderer, Mesh, Material, Shader, Light) and Matrix4x4: they hold what they are given; nothing is drawn.
+// Stand-in for UnityEngine's rendering: materials, shaders, renderers, meshes, lines, lights, particles and cameras hold what they are given; nothing is drawn.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+}
+
 namespace UnityEngine
 {
+    public enum Space { World, Self }
+
+    public class Texture : Object { }
+
+    /// <summary>A shader by name; its properties are the colour and texture every material here has.</summary>
+    public class Shader : Object
+    {
+        private static readonly (string Name, Rendering.ShaderPropertyType Type)[] Properties = { ("_Color", Rendering.ShaderPropertyType.Color), ("_MainTex", Rendering.ShaderPropertyType.Texture) };
+        public static Shader Find(string name) => new() { name = name };
+        public int GetPropertyCount() => Properties.Length;
+        public string GetPropertyName(int index) => Properties[index].Name;
+        public Rendering.ShaderPropertyType GetPropertyType(int index) => Properties[index].Type;
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<string, Color> _colors = new();
+        private readonly HashSet<string> _keywords = new();
+        public Material(Shader? shader) => this.shader = shader;
+        public Material(Material source) : this(source.shader)
+        {
+            foreach (var (k, v) in source._colors) _colors[k] = v;
+            _keywords.UnionWith(source._keywords);
+            mainTexture = source.mainTexture;
+        }
+        public Shader? shader { get; set; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture? mainTexture { get; set; }
+        public bool HasProperty(string name) => name is "_Color" or "_MainTex" or "_EmissionColor" || _colors.ContainsKey(name);
+        public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
+        public void SetColor(string name, Color value) => _colors[name] = value;
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+    }
+
+    public class Mesh : Object
+    {
+        public Bounds bounds { get; set; } = new(Vector3.zero, Vector3.one);
+        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+    }
+
     public class Renderer : Component
     {
         public Renderer() { }
         public Renderer(IntPtr pointer) : base(pointer) { }
         public bool enabled { get; set; } = true;
-        public Material[] sharedMaterials { get; set; } = Array.Empty<Material>();
-        public Material? sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = value == null ? Array.Empty<Material>() : new[] { value }; }
+        public bool receiveShadows { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public Il2CppReferenceArray<Material> sharedMaterials { get; set; } = new(Array.Empty<Material>());
+        public Il2CppReferenceArray<Material> materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public Material? sharedMaterial { get => sharedMaterials.Count > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new(value == null ? Array.Empty<Material>() : new[] { value }); }
 
         /// <summary>This renderer's own copy of its first material, made on first use, as Unity does.</summary>
         public Material material
@@ -23,10 +75,31 @@ namespace UnityEngine
         private Material? _own;
     }
 
-    public class MeshRenderer : Renderer
+    public class MeshRenderer : Renderer { public MeshRenderer() { } public MeshRenderer(IntPtr pointer) : base(pointer) { } }
+    public class TrailRenderer : Renderer
     {
-        public MeshRenderer() { }
-        public MeshRenderer(IntPtr pointer) : base(pointer) { }
+        public TrailRenderer() { }
+        public TrailRenderer(IntPtr pointer) : base(pointer) { }
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+    }
+
+    public class LineRenderer : Renderer
+    {
+        private Vector3[] _positions = Array.Empty<Vector3>();
+        public LineRenderer() { }
+        public LineRenderer(IntPtr pointer) : base(pointer) { }
+        public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, value); }
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
+        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public class MeshFilter : Component
@@ -34,35 +107,6 @@ namespace UnityEngine
         public MeshFilter() { }
         public MeshFilter(IntPtr pointer) : base(pointer) { }
         public Mesh? sharedMesh { get; set; }
-    }
-
-    public class Mesh : Object { }
-
-    public class Shader : Object
-    {
-        /// <summary>Every shader name resolves; the shader is just its name.</summary>
-        public static Shader Find(string name) => new() { name = name };
-    }
-
-    public class Material : Object
-    {
-        private readonly Dictionary<string, Color> _colors = new();
-        private readonly HashSet<string> _keywords = new();
-
-        public Material(Shader? shader) => this.shader = shader;
-        public Material(Material source) : this(source.shader)
-        {
-            foreach (var (k, v) in source._colors) _colors[k] = v;
-            _keywords.UnionWith(source._keywords);
-        }
-
-        public Shader? shader { get; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public bool HasProperty(string name) => name is "_Color" or "_EmissionColor";
-        public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Light : Behaviour
@@ -73,41 +117,11 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
     }
-
-    public struct Vector4
+    public class ParticleSystem : Component { public ParticleSystem() { } public ParticleSystem(IntPtr pointer) : base(pointer) { } public void Stop() { } }
+    public class Animator : Behaviour
     {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-    }
-
-    /// <summary>A 4x4 matrix, row-major m[row, column], acting on column vectors as Unity's does.</summary>
-    public struct Matrix4x4
-    {
-        private float[,] _m;
-        private float[,] M => _m ??= new float[4, 4];
-
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-        {
-            var r = new Matrix4x4();
-            Vector3[] axes = { q * new Vector3(s.x, 0, 0), q * new Vector3(0, s.y, 0), q * new Vector3(0, 0, s.z), pos };
-            for (var c = 0; c < 4; c++)
-                for (var row = 0; row < 3; row++) r.M[row, c] = axes[c][row];
-            r.M[3, 3] = 1f;
-            return r;
-        }
-
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            var r = new Matrix4x4();
-            for (var i = 0; i < 4; i++)
-                for (var j = 0; j < 4; j++)
-                    for (var k = 0; k < 4; k++) r.M[i, j] += a.M[i, k] * b.M[k, j];
-            return r;
-        }
-
-        public Vector4 GetColumn(int i) => new(M[0, i], M[1, i], M[2, i], M[3, i]);
-        public Vector3 lossyScale => new(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-        public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
+        public Animator() { }
+        public Animator(IntPtr pointer) : base(pointer) { }
+        public float speed { get; set; } = 1f;
     }
 }

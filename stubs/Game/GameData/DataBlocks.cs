@@ -14,12 +14,14 @@ namespace GameData
         public static T? GetBlock(string name) => Blocks.FirstOrDefault(b => b.name == name);
         public static bool HasBlock(uint id) => GetBlock(id) != null;
         public static void AddBlock(T block) => Blocks.Add(block);
-        /// <summary>The game's form: -1 appends; a block with an id already present replaces it.</summary>
-        public static void AddBlock(T block, int index)
+        /// <summary>Adds the block under the id given (-1 keeps its own); a block already under that id is replaced.</summary>
+        public static void AddBlock(T block, int overridePersistentID)
         {
+            if (overridePersistentID >= 0) block.persistentID = (uint)overridePersistentID;
             Blocks.RemoveAll(b => b.persistentID == block.persistentID);
-            if (index < 0 || index > Blocks.Count) Blocks.Add(block); else Blocks.Insert(index, block);
+            Blocks.Add(block);
         }
+        public static uint GetBlockID(string name) => GetBlock(name)?.persistentID ?? 0;
         public static void ClearBlocks() => Blocks.Clear();
     }
 

@@ -34,6 +34,7 @@ namespace GameData
             ItemBlocks.Load();
             ConsumableDistributionDataBlock.AddBlock(new ConsumableDistributionDataBlock { persistentID = 3, name = "Consumables_None", SpawnsPerZone = 6,
                 SpawnData = new() { new ConsumableSpawnData { ItemID = 114, Weight = 0f } } });
+            GearData.Load();
         }
     }
 }

@@ -1,16 +1,5 @@
-// Stand-in for the game's item and consumable distribution data blocks, and the localized text
-// they carry; Load makes the few the game starts with (resource packs, a glowstick, the I2-LP, two loot tables).
+// Stand-in for the game's item and consumable distribution data blocks; Load makes the few the game starts with (resource packs, a glowstick, the I2-LP, two loot tables).
 using Player;
-
-namespace Localization
-{
-    public class LocalizedText
-    {
-        public uint Id { get; set; }
-        public string UntranslatedText { get; set; } = "";
-        public override string ToString() => UntranslatedText;
-    }
-}
 
 namespace GameData
 {

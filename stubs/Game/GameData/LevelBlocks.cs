@@ -105,6 +105,4 @@ namespace GameData
     {
         public int SpawnsPerZone { get; set; } = 1;
     }
-
-    public class GearCategoryDataBlock : GameDataBlockBase<GearCategoryDataBlock> { }
 }
