@@ -1,5 +1,5 @@
 // Stand-in for the game's level generation and AI graph: Builder.Build lays out a plain level of zones, areas and
-// course nodes, with enemy spawn points and an alarm-locked security door. No geometry but the door's collider.
+// course nodes, with enemy spawn points, an alarm-locked security door and two sleeping enemies ahead. No geometry but the door's collider.
 using System.Runtime.CompilerServices;
 using AIGraph;
 using UnityEngine;
@@ -113,6 +113,10 @@ namespace LevelGeneration
             terminals.Register("SEC_DOOR_12", 12, gate.Position);
             terminals.Register("RESOURCES_105", 105, new Vector3(80, 0, -40));
             LG_Distribution.Distribute(Zones);
+
+            // The level's own enemies: two sleepers ahead of the elevator.
+            foreach (var at in new[] { new Vector3(4f, 0f, 12f), new Vector3(-4f, 0f, 16f) })
+                Enemies.EnemyAllocator.Current.SpawnEnemy(1, AIG_CourseNode.s_allNodes[0], Agents.AgentMode.Hibernate, at, Quaternion.identity);
         }
 
         private static LG_Area Area(LG_Zone zone, Vector3 centre)

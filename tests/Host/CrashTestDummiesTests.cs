@@ -32,14 +32,23 @@ public class CrashTestDummiesTests : IDisposable
     }
 
     private void Set<T>(string section, string key, T value) => host.Set(Guid, section, key, value);
-    private static List<EnemyAgent> Enemies() => EnemyAgent.All.ToList();
+    private readonly HashSet<EnemyAgent> levelOwn = new();
+    private List<EnemyAgent> Enemies() => EnemyAgent.All.Where(e => !levelOwn.Contains(e)).ToList();
+
+    /// <summary>The drop; the enemies the level itself holds are left out of the counts.</summary>
+    private void Drop()
+    {
+        var before = EnemyAgent.All.ToList();
+        host.Game.Run("drop");
+        levelOwn.UnionWith(EnemyAgent.All.Except(before));
+    }
 
     [Fact]
     public void LevelStartScatterSpawnsHiddenSpacedDummiesInTheBand()
     {
         Set("Spawning", "EnemyNameFilter", "striker_hib"); // a new filter: the choice is made (and logged) afresh
         var mark = host.Log.Mark();
-        host.Game.Run("drop");
+        Drop();
         host.Game.Run("wait 1");
         Assert.Empty(Enemies()); // SpawnDelaySeconds not over yet
         host.Game.Run("wait 2");
@@ -66,7 +75,7 @@ public class CrashTestDummiesTests : IDisposable
         Set("Spawning", "EnemyNameFilter", "NoSuchEnemy");
         Set("General", "MaxTotalEnemies", 4);
         var mark = host.Log.Mark();
-        host.Game.Run("drop");
+        Drop();
         host.Game.Run("wait 3");
         Assert.Equal(4, Enemies().Count);
         var lines = host.Log.Since(mark);
@@ -80,7 +89,7 @@ public class CrashTestDummiesTests : IDisposable
         SNet.Master = SNet.AddPlayer(77, "Host", false);
         try
         {
-            host.Game.Run("drop");
+            Drop();
             host.Game.Run("wait 3");
             Assert.Empty(Enemies());
         }
@@ -92,7 +101,7 @@ public class CrashTestDummiesTests : IDisposable
     {
         Set("Spawning", "SpawnCount", 0);
         Set("Ambush", "AmbushCount", 6);
-        host.Game.Run("drop");
+        Drop();
         host.Game.Run("wait 3");
         var door = Builder.SecurityDoors.Single();
         door.OnSyncDoorStatusChange(new pDoorState { status = eDoorStatus.Open }, true);
@@ -112,7 +121,7 @@ public class CrashTestDummiesTests : IDisposable
     public void AlarmDoorWithoutFarSideSpawnsNothing()
     {
         Set("Spawning", "SpawnCount", 0);
-        host.Game.Run("drop");
+        Drop();
         var door = Builder.SecurityDoors.Single();
         door.Gate.m_linksTo = null!;
         var mark = host.Log.Mark();
@@ -130,7 +139,7 @@ public class CrashTestDummiesTests : IDisposable
         Set("Ambient", "AmbientIntervalSeconds", 0f); // floored to 1 s
         Set("Ambient", "AmbientCountMin", 2);
         Set("Ambient", "AmbientCountMax", 2);
-        host.Game.Run("drop");
+        Drop();
         host.Game.Run("wait 2.1"); // the initial scatter (none) after 2 s
         Assert.Empty(Enemies());
         host.Game.Run("wait 1");
@@ -138,7 +147,7 @@ public class CrashTestDummiesTests : IDisposable
         host.Game.Run("wait 1");
         Assert.Equal(4, Enemies().Count);
         host.Game.Run("leave");
-        host.Game.Run("drop");
+        Drop();
         host.Game.Run("wait 3.1");
         Assert.Equal(2, Enemies().Count); // one loop: this level's
         Set("Ambient", "AmbientSpawnEnabled", false);
@@ -153,7 +162,7 @@ public class CrashTestDummiesTests : IDisposable
         Set("Cleanup", "CleanupEnabled", true);
         Set("Cleanup", "CleanupCheckIntervalSeconds", 1f);
         Set("Cleanup", "CleanupAfterSeconds", 3f);
-        host.Game.Run("drop");
+        Drop();
         host.Game.Run("wait 2.5");
         var enemies = Enemies();
         Assert.Equal(5, enemies.Count);
@@ -170,14 +179,14 @@ public class CrashTestDummiesTests : IDisposable
     {
         Set("Spawning", "SpawnCount", 3);
         Set("General", "MaxTotalEnemies", 3);
-        host.Game.Run("drop");
+        Drop();
         host.Game.Run("wait 3");
         Assert.Equal(3, Enemies().Count);
         new GS_InLevel().Enter(); // entering again without a new build: the gate holds
         host.Game.Run("wait 3");
         Assert.Equal(3, Enemies().Count);
         var mark = host.Log.Mark();
-        host.Game.Run("drop"); // a new build while the last level's dummies still stand
+        Drop(); // a new build while the last level's dummies still stand
         host.Game.Run("wait 3");
         Assert.Equal(6, Enemies().Count);
         Assert.Contains(host.Log.Since(mark), l => l.Contains("done spawning (3/3 of the population cap alive)."));
