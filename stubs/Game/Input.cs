@@ -17,7 +17,6 @@ public static class InputMapper
     };
 
     public static KeyCode KeyFor(InputAction action) => Bindings.TryGetValue(action, out var key) ? key : KeyCode.None;
-    public static KeyCode KeyOf(InputAction action) => KeyFor(action);
 
     private static KeyCode NegativeKeyFor(InputAction action)
         => action == InputAction.MoveVertical ? KeyCode.S : action == InputAction.MoveHorizontal ? KeyCode.A : KeyCode.None;

@@ -207,7 +207,7 @@ namespace Player
         public InventorySlotAmmo ConsumableAmmo => _ammo[AmmoType.CurrentConsumable];
         public InventorySlotAmmo ResourcePackAmmo => _ammo[AmmoType.ResourcePackRel];
 
-        public static AmmoType AmmoTypeOf(InventorySlot slot) => slot switch
+        public static AmmoType GetAmmoTypeFromSlot(InventorySlot slot) => slot switch
         {
             InventorySlot.GearStandard => AmmoType.Standard,
             InventorySlot.GearSpecial => AmmoType.Special,
@@ -217,7 +217,7 @@ namespace Player
             _ => AmmoType.None,
         };
 
-        public InventorySlotAmmo? GetInventorySlotAmmo(InventorySlot slot) => _ammo.TryGetValue(AmmoTypeOf(slot), out var a) ? a : null;
+        public InventorySlotAmmo? GetInventorySlotAmmo(InventorySlot slot) => _ammo.TryGetValue(GetAmmoTypeFromSlot(slot), out var a) ? a : null;
 
         public void SetAmmo(AmmoType ammoType, float ammo)
         {

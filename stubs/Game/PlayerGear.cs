@@ -35,7 +35,6 @@ namespace Player
 
     public partial class PlayerAmmoStorage
     {
-        public static AmmoType GetAmmoTypeFromSlot(InventorySlot slot) => AmmoTypeOf(slot);
         public float GetAmmoInPack(AmmoType ammoType) => _ammo.TryGetValue(ammoType, out var a) ? a.AmmoInPack : 0f;
         public void UpdateSlotAmmoUI(InventorySlotAmmo ammo, int clip = 0) => UIRefreshes++;
     }

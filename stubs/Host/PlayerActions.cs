@@ -26,7 +26,7 @@ namespace Host
             }
             var block = item.ItemDataBlock!;
             var backpack = PlayerBackpackManager.Backpacks[player.Owner.Lookup];
-            var type = PlayerAmmoStorage.AmmoTypeOf(block.inventorySlot);
+            var type = PlayerAmmoStorage.GetAmmoTypeFromSlot(block.inventorySlot);
             if (!backpack.TryGetBackpackItem(block.inventorySlot, out var held) || held!.ItemID != block.persistentID)
             {
                 backpack.Slots[block.inventorySlot] = new BackpackItem { ItemID = block.persistentID };

@@ -26,7 +26,6 @@ namespace UnityEngine
         private static readonly Dictionary<int, string> Names = new();
         public static void SetName(int layer, string name) => Names[layer] = name;
         public static string LayerToName(int layer) => Names.TryGetValue(layer, out var n) ? n : "";
-        public static int NameToLayer(string name) => Names.FirstOrDefault(p => p.Value == name) is { Value: not null } p ? p.Key : -1;
     }
 
     public static class Resources

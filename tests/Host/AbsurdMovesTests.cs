@@ -266,19 +266,8 @@ public class AbsurdMovesTests(HostFixture host) : IDisposable
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
-        var root = Path.Combine(host.Root, "moves-off");
-        var cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
-        File.WriteAllText(cfg, "[0. Mod]\nEnabled = false\n");
-        var loaded = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid];
-        var update = AccessTools.Method(typeof(PlayerLocomotion), nameof(PlayerLocomotion.Update));
-        var postfixes = Harmony.GetPatchInfo(update)!.Postfixes.Count;
-        try
-        {
-            var plugin = global::Host.PluginLoader.LoadAll(root, new[] { HostFixture.FreshCopy(typeof(GTFO.EZ.AbsurdMoves.Plugin)) }).Single();
-            Assert.Equal(new[] { "0. Mod/Enabled" }, plugin.Config.Keys.Select(k => k.Section + "/" + k.Key));
-            Assert.Equal(postfixes, Harmony.GetPatchInfo(update)!.Postfixes.Count);
-        }
-        finally { BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid] = loaded; }
+        var (plugin, _, before, after) = host.LoadCopy(typeof(GTFO.EZ.AbsurdMoves.Plugin), "moves-off", HostFixture.SwitchedOff);
+        Assert.Equal(new[] { "0. Mod/Enabled" }, plugin.Config.Keys.Select(k => k.Section + "/" + k.Key));
+        Assert.Equal(before, after);
     }
 }

@@ -573,20 +573,8 @@ public class AbsurdWeaponsTests : IDisposable
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
-        var root = Path.Combine(host.Root, "absurd-off");
-        var cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
-        File.WriteAllText(cfg, "[0. Mod]\nEnabled = false\n");
-        var loaded = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid];
-        var copy = HostFixture.FreshCopy(typeof(GTFO.EZ.AbsurdWeapons.Plugin));
-        static int Patches() => Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).Sum(i => i!.Prefixes.Count + i.Postfixes.Count + i.Finalizers.Count);
-        var patched = Patches();
-        try
-        {
-            var plugin = global::Host.PluginLoader.LoadAll(root, new[] { copy }).Single();
-            Assert.Equal(new[] { "0. Mod/Enabled" }, plugin.Config.Keys.Select(k => k.Section + "/" + k.Key));
-            Assert.Equal(patched, Patches());
-        }
-        finally { BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid] = loaded; }
+        var (plugin, _, before, after) = host.LoadCopy(typeof(GTFO.EZ.AbsurdWeapons.Plugin), "absurd-off", HostFixture.SwitchedOff);
+        Assert.Equal(new[] { "0. Mod/Enabled" }, plugin.Config.Keys.Select(k => k.Section + "/" + k.Key));
+        Assert.Equal(before, after);
     }
 }

@@ -195,25 +195,13 @@ public class CrashTestDummiesTests : IDisposable
     [Fact]
     public void MasterSwitchOffLoadsNothingAndAnOldGeneralSwitchCarriesOver()
     {
-        foreach (var saved in new[] { "[0. Mod]\nEnabled = false\n", "[General]\nEnabled = false\n" })
+        foreach (var saved in new[] { HostFixture.SwitchedOff, "[General]\nEnabled = false\n" })
         {
-            var root = Path.Combine(host.Root, "switch-" + saved.Length);
-            var cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
-            Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
-            File.WriteAllText(cfg, saved);
-            var loaded = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid];
-            var copy = HostFixture.FreshCopy(typeof(GTFO.CrashTestDummies.Plugin));
-            var enter = AccessTools.Method(typeof(GS_InLevel), nameof(GS_InLevel.Enter));
-            var postfixes = Harmony.GetPatchInfo(enter)!.Postfixes.Count;
-            try
-            {
-                var plugin = global::Host.PluginLoader.LoadAll(root, new[] { copy }).Single();
-                Assert.Equal(new[] { "0. Mod/Enabled" }, plugin.Config.Keys.Select(k => k.Section + "/" + k.Key));
-                Assert.Contains("Enabled = false", File.ReadAllText(cfg));
-                Assert.DoesNotContain("[General]", File.ReadAllText(cfg));
-                Assert.Equal(postfixes, Harmony.GetPatchInfo(enter)!.Postfixes.Count);
-            }
-            finally { BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins[Guid] = loaded; }
+            var (plugin, cfg, before, after) = host.LoadCopy(typeof(GTFO.CrashTestDummies.Plugin), "switch-" + saved.Length, saved);
+            Assert.Equal(new[] { "0. Mod/Enabled" }, plugin.Config.Keys.Select(k => k.Section + "/" + k.Key));
+            Assert.Contains("Enabled = false", File.ReadAllText(cfg));
+            Assert.DoesNotContain("[General]", File.ReadAllText(cfg));
+            Assert.Equal(before, after);
         }
     }
 }

@@ -319,21 +319,10 @@ public class GtfoEzTests : IDisposable
     [Fact]
     public void MasterSwitchOffLoadsNothing()
     {
-        var root = Path.Combine(host.Root, "ez-off");
-        var cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
-        File.WriteAllText(cfg, "[0. Mod]\nEnabled = false\n");
-        var loaded = IL2CPPChainloader.Instance.Plugins[Guid];
-        var update = AccessTools.Method(typeof(Dam_PlayerDamageLocal), nameof(Dam_PlayerDamageLocal.Update));
-        var postfixes = Harmony.GetPatchInfo(update)!.Postfixes.Count;
-        try
-        {
-            var mark = host.Log.Mark();
-            var plugin = global::Host.PluginLoader.LoadAll(root, new[] { HostFixture.FreshCopy(typeof(GTFO.EZ.Plugin)) }).Single();
-            Assert.Single(plugin.Config.Keys);
-            Assert.Equal(postfixes, Harmony.GetPatchInfo(update)!.Postfixes.Count);
-            Assert.Contains("[Info   :GTFO.EZ] GTFO.EZ is switched off in its config ([0. Mod] Enabled) - not loading.", host.Log.Since(mark));
-        }
-        finally { IL2CPPChainloader.Instance.Plugins[Guid] = loaded; }
+        var mark = host.Log.Mark();
+        var (plugin, _, before, after) = host.LoadCopy(typeof(GTFO.EZ.Plugin), "ez-off", HostFixture.SwitchedOff);
+        Assert.Single(plugin.Config.Keys);
+        Assert.Equal(before, after);
+        Assert.Contains("[Info   :GTFO.EZ] GTFO.EZ is switched off in its config ([0. Mod] Enabled) - not loading.", host.Log.Since(mark));
     }
 }

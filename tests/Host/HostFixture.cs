@@ -36,6 +36,26 @@ public sealed class HostFixture : IDisposable
         => new System.Runtime.Loader.AssemblyLoadContext(Guid.NewGuid().ToString()).LoadFromAssemblyPath(plugin.Assembly.Location).GetType(plugin.FullName!)!;
 
     /// <summary>
+    /// A fresh copy of a plugin loaded once more under its own root, from this .cfg text (the loaded copy stays the
+    /// registered one); with the number of Harmony patches in the process before and after, and the .cfg path.
+    /// </summary>
+    public (BasePlugin Plugin, string Cfg, int PatchesBefore, int PatchesAfter) LoadCopy(Type plugin, string name, string cfgText)
+    {
+        var guid = plugin.GetCustomAttributes(typeof(BepInEx.BepInPlugin), false).Cast<BepInEx.BepInPlugin>().Single().GUID;
+        var root = Path.Combine(Root, name);
+        var cfg = Path.Combine(root, "BepInEx", "config", guid + ".cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
+        File.WriteAllText(cfg, cfgText);
+        static int Patches() => HarmonyLib.Harmony.GetAllPatchedMethods().Select(HarmonyLib.Harmony.GetPatchInfo).Sum(i => i!.Prefixes.Count + i.Postfixes.Count + i.Finalizers.Count);
+        var loaded = IL2CPPChainloader.Instance.Plugins[guid];
+        var before = Patches();
+        try { return (global::Host.PluginLoader.LoadAll(root, new[] { FreshCopy(plugin) }).Single(), cfg, before, Patches()); }
+        finally { IL2CPPChainloader.Instance.Plugins[guid] = loaded; }
+    }
+
+    public const string SwitchedOff = "[0. Mod]\nEnabled = false\n";
+
+    /// <summary>
     /// The loot tables as they stand now, put back on Dispose: a reapply of GTFO.EZ's level values restores the game's own
     /// tables, which takes AbsurdItems' start-up kits off them for the tests after.
     /// </summary>
