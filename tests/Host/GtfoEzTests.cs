@@ -257,23 +257,23 @@ public class GtfoEzTests : IDisposable
     [Fact]
     public void ALootTableWithEveryWeightDisabledSpawnsNothing()
     {
-        // AbsurdItems' kits fill every table at start-up; a reapply of the level values puts the vanilla tables back,
-        // and the empty-loot pass runs again on them.
+        // AbsurdItems' kits fill every table at start-up; with them off, a reapply puts the vanilla tables back.
         var mark = host.Log.Mark();
-        using var loot = HostFixture.KeepLootTables();
-        host.Set(Guid, "Expedition Resources", "HealthPerZone", 2f);
+        var none = ConsumableDistributionDataBlock.GetBlock("Consumables_None")!;
+        host.Set("WelraDor.GTFO.EZ.AbsurdItems", "Loot", "Consumables Are Kits", false);
         try
         {
             host.Game.Run("wait 1.1");
-            Assert.Equal(0, ConsumableDistributionDataBlock.GetBlock("Consumables_None")!.SpawnsPerZone);
+            Assert.Equal(0, none.SpawnsPerZone);
             Assert.Equal(4, ConsumableDistributionDataBlock.GetBlock("Consumables_Default")!.SpawnsPerZone);
             Assert.Contains("[Info   :GTFO.EZ] Loot: 1 consumable table(s) with every item disabled spawn nothing.", host.Log.Since(mark));
         }
         finally
         {
-            host.Set(Guid, "Expedition Resources", "HealthPerZone", 1f);
+            host.Set("WelraDor.GTFO.EZ.AbsurdItems", "Loot", "Consumables Are Kits", true);
             host.Game.Run("wait 1.1");
         }
+        Assert.NotEqual(0, none.SpawnsPerZone); // the kits are back on it
     }
 
     [Fact]

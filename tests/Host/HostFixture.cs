@@ -55,24 +55,6 @@ public sealed class HostFixture : IDisposable
 
     public const string SwitchedOff = "[0. Mod]\nEnabled = false\n";
 
-    /// <summary>
-    /// The loot tables as they stand now, put back on Dispose: a reapply of GTFO.EZ's level values restores the game's own
-    /// tables, which takes AbsurdItems' start-up kits off them for the tests after.
-    /// </summary>
-    public static IDisposable KeepLootTables() => new LootTables();
-
-    private sealed class LootTables : IDisposable
-    {
-        private readonly List<(GameData.ConsumableDistributionDataBlock Block, int Spawns, float Chance, List<GameData.ConsumableSpawnData> Data)> _kept
-            = GameData.ConsumableDistributionDataBlock.GetAllBlocks().Select(b => (b, b.SpawnsPerZone, b.ChanceToSpawnInResourceContainer,
-                b.SpawnData.Select(d => new GameData.ConsumableSpawnData { ItemID = d.ItemID, Weight = d.Weight }).ToList())).ToList();
-
-        public void Dispose()
-        {
-            foreach (var (block, spawns, chance, data) in _kept) (block.SpawnsPerZone, block.ChanceToSpawnInResourceContainer, block.SpawnData) = (spawns, chance, data);
-        }
-    }
-
     /// <summary>A plugin's private network struct, filled by field name and packed as GTFO.API sends it.</summary>
     public static byte[] Packet(Type owner, string structName, string eventName, params (string Field, object Value)[] fields)
     {

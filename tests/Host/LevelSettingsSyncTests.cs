@@ -14,7 +14,6 @@ public class LevelSettingsSyncTests : IDisposable
     private const string HostEvent = "WelraDor.GTFO.EZ.LevelSettings.Host";
     private const string HelloEvent = "WelraDor.GTFO.EZ.LevelSettings.Hello";
     private readonly HostFixture host;
-    private readonly IDisposable loot = HostFixture.KeepLootTables();
 
     public LevelSettingsSyncTests(HostFixture host)
     {
@@ -30,7 +29,6 @@ public class LevelSettingsSyncTests : IDisposable
         host.Set(Guid, "Artifact Spawns", "Even Odds", false);
         host.Game.Run("wait 1.1"); // the sync notices the master and the values, and puts the level values back
         foreach (var p in SNet.Slots.Where(p => p.Lookup == 50).ToList()) SNet.RemovePlayer(p);
-        loot.Dispose();
     }
 
     private static float[] HealthPerZone() => ExpeditionBalanceDataBlock.GetAllBlocks().Select(b => b.HealthPerZone).ToArray();
@@ -154,13 +152,17 @@ public class LevelSettingsSyncTests : IDisposable
         Assert.Contains(hosts, s => s.Key == "GTFO.EZ.AbsurdItems|Stim Pack/Stim Pack Enabled");
         Assert.DoesNotContain(hosts, s => s.Key.StartsWith("GTFO.EZ.AbsurdItems|Sounds/"));
 
+        var table = ConsumableDistributionDataBlock.GetBlock("Consumables_Default")!;
+        var own = table.SpawnsPerZone;
         SNet.Master = SNet.Slots.Single(p => p.Lookup == 50);
         host.Game.Run("wait 0.1");
         SNet_Transport.Deliver(50, HostValues(("GTFO.EZ.AbsurdItems|Loot/Kit Loot (%)", 55f)));
         Assert.True(GTFO.EZ.AbsurdItems.HostLevelSettings.Active);
+        Assert.True(table.SpawnsPerZone > own); // the host's 55% Kit Loot, not its own 20%
         SNet.Master = SNet.LocalPlayer;
         host.Game.Run("wait 1.1");
         Assert.False(GTFO.EZ.AbsurdItems.HostLevelSettings.Active); // back to its own with the lobby
+        Assert.Equal(own, table.SpawnsPerZone);
 
         var plugins = BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins;
         var items = plugins["WelraDor.GTFO.EZ.AbsurdItems"];

@@ -33,6 +33,10 @@ namespace GTFO.EZ.Patches
             LevelTweaks.Apply();
             AppliedLevelSignature = LevelSettings.EffectiveSignature();
             Plugin.Logger.LogInfo($"Level settings: level tweaks applied again from {why}.");
+            // AbsurdItems' kits were built on these tables after the tweaks at start-up: its postfix, found by owner, runs again.
+            Harmony.GetPatchInfo(AccessTools.Method(typeof(GameDataInit), nameof(GameDataInit.Initialize)))?.Postfixes
+                .FirstOrDefault(p => p.owner == "WelraDor.GTFO.EZ.AbsurdItems" && p.PatchMethod.DeclaringType?.Name == "ConsumablesAreKits")
+                ?.PatchMethod.Invoke(null, null);
             // It rewrote the same loot tables after the tweaks at start-up, so it runs again too.
             GameDataInit_EmptyDisabledLoot_Patch.Postfix();
         }
