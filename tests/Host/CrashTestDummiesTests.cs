@@ -140,6 +140,8 @@ public class CrashTestDummiesTests : IDisposable
         Set("Ambient", "AmbientCountMin", 2);
         Set("Ambient", "AmbientCountMax", 2);
         Drop();
+        host.Game.Run("leave"); // within the spawn delay: that sequence starts no loop
+        Drop();
         host.Game.Run("wait 2.1"); // the initial scatter (none) after 2 s
         Assert.Empty(Enemies());
         host.Game.Run("wait 1");

@@ -79,13 +79,15 @@ internal static class LevelPatches
     /// </summary>
     private static IEnumerator StartupSequence(PlayerAgent localAgent)
     {
+        int run = LevelRoutines.Current;
         // Ambient spawning and cleanup start only after the initial batch finishes, so they never
         // race its delay or its cap check.
         yield return EnemySpawner.SpawnRoutine(localAgent);
+        if (!LevelRoutines.IsCurrent(run)) yield break;
 
         // Handles are kept so the next Builder.Build can stop these loops.
-        _ambientRoutine = Plugin.CoroutineHostInstance.StartCoroutine(AmbientSpawner.Routine(LevelRoutines.Current).WrapToIl2Cpp());
-        _cleanupRoutine = Plugin.CoroutineHostInstance.StartCoroutine(EnemyCleanup.Routine(LevelRoutines.Current).WrapToIl2Cpp());
+        _ambientRoutine = Plugin.CoroutineHostInstance.StartCoroutine(AmbientSpawner.Routine(run).WrapToIl2Cpp());
+        _cleanupRoutine = Plugin.CoroutineHostInstance.StartCoroutine(EnemyCleanup.Routine(run).WrapToIl2Cpp());
     }
 
     /// <summary>
