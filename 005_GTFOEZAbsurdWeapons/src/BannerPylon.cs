@@ -296,7 +296,7 @@ internal sealed class BannerPylon : MonoBehaviour
         {
             return true; // nothing to check against - don't cancel over that
         }
-        // The banner counts as still held only while the gear slot's base-item comp ID matches
+        // The banner counts as still held only while the gear slot's category comp ID matches
         // this value.
         return item.GearIDRange.GetCompID(Gear.eGearComponent.Category) == 1202u;
     }

@@ -707,7 +707,7 @@ internal static class TeamTurretNet
                 _hostEnabled = false;
                 break;
         }
-        // AlreadyPlaced, Refused, Disabled and any unknown reason all go to OnRefused.
+        // Taken, Refused, Failed, Disabled and any unknown reason all go to OnRefused.
         if (outcome != TurretPlaceResult.Placed)
         {
             TeamTurrets.OnRefused(result.Bot, outcome);
