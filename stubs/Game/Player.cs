@@ -283,7 +283,12 @@ public partial class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
 
     public Dam_PlayerDamageLocal(IntPtr pointer) : base(pointer) { }
 
-    private void Take(float damage) => Health = Mathf.Max(0f, Health - damage);
+    /// <summary>Takes the damage; at no health the local player's game shows the death screen.</summary>
+    private void Take(float damage)
+    {
+        Health = Mathf.Max(0f, Health - damage);
+        if (Health <= 0f && Owner.IsLocallyOwned) FocusStateManager.ChangeState(eFocusState.Dead);
+    }
 
     /// <summary>Set up for its player: full health, at the starting max.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -308,7 +313,7 @@ public partial class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
     [MethodImpl(MethodImplOptions.NoInlining)] public void ReceiveStickyDamage(float damage) => Take(damage);
     [MethodImpl(MethodImplOptions.NoInlining)] public void ReceiveFallDamage(float damage) => Take(damage);
     [MethodImpl(MethodImplOptions.NoInlining)] public void ReceiveNoAirDamage(float damage) => Take(damage);
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ReceiveSetDead() => Health = 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ReceiveSetDead() => Take(Health);
 }
 
 /// <summary>The player's first-person camera: where it is and where it looks.</summary>

@@ -1,7 +1,9 @@
 // The host's player actions (a stand-in for the game's interaction and inventory, not the game): picking up the
-// nearest item in reach, and using the consumable (a throwable is thrown, a syringe injected).
+// nearest item in reach, opening the nearest box or door in reach, a fall, and using the consumable (a throwable is
+// thrown, a syringe injected).
 using GameData;
 using Gear;
+using LevelGeneration;
 using Player;
 using StandIn;
 using UnityEngine;
@@ -36,6 +38,30 @@ namespace Host
             backpack.AmmoStorage.UpdateAmmoInPack(type, item.GetCustomData().ammo);
             UnityEngine.Object.Destroy(item.gameObject);
             return true;
+        }
+
+        /// <summary>The nearest closed box or locker, or security door, in reach opens, as the game's Use interaction does.</summary>
+        public static bool Open(PlayerAgent player)
+        {
+            var near = Engine.Live<LG_WeakResourceContainer>().Where(c => c.Status == eResourceContainerStatus.Closed).Cast<MonoBehaviour>()
+                .Concat(Engine.Live<LG_SecurityDoor>().Where(d => d.LastStatus != eDoorStatus.Open))
+                .Where(o => Vector3.Distance(o.transform.position, player.Position) <= Reach)
+                .OrderBy(o => Vector3.Distance(o.transform.position, player.Position)).FirstOrDefault();
+            if (near is LG_WeakResourceContainer box) box.OnSyncStateChanged(eResourceContainerStatus.Opened, false);
+            else (near as LG_SecurityDoor)?.OnSyncDoorStatusChange(new pDoorState { status = eDoorStatus.Open }, false);
+            return near != null;
+        }
+
+        /// <summary>The player steps off a ledge that many metres high and falls until it lands.</summary>
+        public static bool Fall(PlayerAgent player, float metres)
+        {
+            player.transform.position += Vector3.up * metres;
+            for (var t = 0f; t < 60f; t += Engine.FrameSeconds)
+            {
+                Engine.Frame();
+                if (player.PlayerCharacterController.isGrounded && player.Locomotion.m_currentStateEnum != PlayerLocomotion.PLOC_State.Fall) return true;
+            }
+            return false;
         }
 
         /// <summary>Wields the consumable (its first-person item: a syringe, or else a throwable) and uses it.</summary>

@@ -57,7 +57,7 @@ namespace Host
             return ordered;
         }
 
-        /// <summary>Loads the plugins with their configs under root/BepInEx/config; one that throws is logged and the rest go on.</summary>
+        /// <summary>Loads the plugins with their configs under root/BepInEx/config; one that throws is logged and dropped, and the rest go on.</summary>
         public static List<BasePlugin> LoadAll(string root, IEnumerable<Type> plugins)
         {
             Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
@@ -76,6 +76,7 @@ namespace Host
                 catch (Exception e)
                 {
                     Log.LogError($"Error loading [{metadata.Name} {metadata.Version}]: {(e as TargetInvocationException)?.InnerException ?? e}");
+                    IL2CPPChainloader.Instance.Plugins.Remove(metadata.GUID);
                 }
             }
             return loaded;

@@ -49,8 +49,8 @@ public class AbsurdItemsTests : IDisposable
     private void Take(uint itemId, Vector3 back)
     {
         var pickup = Engine.Live<ConsumablePickup_Core>().First(p => p.ItemDataBlock?.persistentID == itemId);
-        pickup.GetComponentInParent<LG_WeakResourceContainer>()?.OnSyncStateChanged(eResourceContainerStatus.Opened, false);
         Local.transform.position = pickup.transform.position;
+        host.Game.Run("open");
         host.Game.Run("pickup");
         Local.transform.position = back;
         host.Game.Run("wait 0.1");

@@ -288,7 +288,7 @@ public class GtfoEzTests : IDisposable
             SNet_Transport.Deliver(50, HostFixture.Packet(shared, "State", "WelraDor.GTFO.InfiniteToggles.State.v2", ("Version", 2), ("Flags", 2)));
             Assert.True(AppDomain.CurrentDomain.GetData("WelraDor.GTFO.InfiniteAmmo") is true);
             Assert.Contains("Infinite ammo: ON for the whole team", EventLog);
-            FocusStateManager.ChangeState(eFocusState.Dead);
+            host.Game.Run("fall 30");
             var sent = SNet_Transport.Sent.Count;
             host.Game.Run("press Insert");
             var request = HostFixture.Sent(sent, shared, "Request", "WelraDor.GTFO.InfiniteToggles.Request.v2").Single();
@@ -309,7 +309,7 @@ public class GtfoEzTests : IDisposable
         try
         {
             host.Game.Run("drop");
-            FocusStateManager.ChangeState(eFocusState.Dead);
+            host.Game.Run("fall 30");
             host.Game.Run("press Delete");
             Assert.Contains("Infinite ammo: ON for the whole team - except Remote (GTFO.* mod missing/outdated)", EventLog);
         }
