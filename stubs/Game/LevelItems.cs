@@ -147,12 +147,10 @@ namespace LevelGeneration
             doorObject.transform.position = new Vector3(-8f, 0f, 8f);
             WeakDoor = doorObject.AddComponent<LG_WeakDoor>();
             WeakDoor.OnSyncDoorStateChange(new pDoorState { status = eDoorStatus.Closed_LockedWithNoKey }, true);
-            var lockObject = new GameObject("Lock") { layer = LayerManager.LAYER_INTERACTION };
+            var lockObject = new GameObject("Lock") { layer = LayerManager.LAYER_DEFAULT };
             lockObject.transform.SetParent(doorObject.transform, false);
             lockObject.transform.localPosition = Vector3.up;
-            var trigger = lockObject.AddComponent<BoxCollider>();
-            trigger.size = Vector3.one * 0.2f;
-            trigger.isTrigger = true;
+            lockObject.AddComponent<BoxCollider>().size = Vector3.one * 0.2f;
             WeakDoor.m_lock = lockObject.AddComponent<LG_WeakLockDamage>();
             WeakDoor.m_lock.m_door = WeakDoor;
         }

@@ -1,5 +1,5 @@
 // Stand-in for the game's melee weapons: the first-person melee weapon's swing (fire pressed charges, let go swings:
-// a tap is a light swing, a longer hold a charged one), its states, the hit from the camera and its attack damage.
+// a tap is a light swing, a longer hold a charged one), its states, the hit swept from the camera and its attack damage.
 using System.Runtime.CompilerServices;
 using GameData;
 using UnityEngine;
@@ -83,12 +83,12 @@ namespace Gear
             ChangeState(charged ? eMeleeWeaponState.AttackChargeReleaseLeft : eMeleeWeaponState.AttackMissLeft);
         }
 
-        /// <summary>The swing's hit: the first limb within reach of the camera.</summary>
+        /// <summary>The swing's hit: the first limb the attack sphere, swept from the camera, meets within reach.</summary>
         private void Hit()
         {
             var charged = CurrentStateName is eMeleeWeaponState.AttackChargeReleaseLeft or eMeleeWeaponState.AttackChargeReleaseRight;
             var cam = Owner!.FPSCamera.transform;
-            if (!Physics.Raycast(cam.position, cam.forward, out var hit, MeleeArchetypeData?.CameraDamageRayLength ?? 2f, LayerManager.MASK_ENEMY_DAMAGABLE | LayerManager.MASK_WORLD)
+            if (!Physics.SphereCast(cam.position, MeleeArchetypeData?.AttackSphereRadius ?? 0.5f, cam.forward, out var hit, MeleeArchetypeData?.CameraDamageRayLength ?? 2f, LayerManager.MASK_ENEMY_DAMAGABLE | LayerManager.MASK_WORLD)
                 || hit.collider.GetComponent<Dam_EnemyDamageLimb>() == null) return;
             ChangeState(charged ? eMeleeWeaponState.AttackChargeHitLeft : eMeleeWeaponState.AttackHitLeft);
             DoAttackDamage(new MeleeWeaponDamageData { damageGO = hit.collider.gameObject, hitPos = hit.point }, false);

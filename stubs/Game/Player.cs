@@ -108,12 +108,6 @@ namespace Player
                 weapon.m_archetype = new BulletWeaponArchetype { m_owner = agent, m_weapon = weapon };
                 backpack.Slots[slot] = new BackpackItem { Instance = weapon };
             }
-            var sentry = new GameObject("SentryGunFirstPerson").AddComponent<SentryGunFirstPerson>();
-            sentry.transform.SetParent(go.transform, false);
-            sentry.Owner = agent;
-            sentry.Backpack = backpack;
-            sentry.Setup(GameData.ItemDataBlock.GetBlock(SentryItemID)!);
-            backpack.Slots[InventorySlot.GearClass] = new BackpackItem { Instance = sentry, ItemID = SentryItemID };
             backpack.Slots[InventorySlot.Consumable] = new BackpackItem { ItemID = 1 };
             if (owner.IsBot)
             {

@@ -44,7 +44,7 @@ namespace Player
         /// <summary>The parts of a new player the weapons use, and the first gear row of each weapon slot the data holds.</summary>
         public static void Setup(PlayerAgent agent, PlayerBackpack backpack)
         {
-            foreach (var slot in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearMelee }) // the Tool slot keeps its sentry
+            foreach (var slot in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearClass, InventorySlot.GearMelee })
             {
                 var gear = GameData.PlayerOfflineGearDataBlock.GetAllBlocks().Select(b => new GearIDRange(b.GearJSON)).FirstOrDefault(g => g.Slot == slot);
                 if (gear == null) continue;

@@ -116,7 +116,8 @@ public class ProjectileTargeting : MonoBehaviour
     public EffectLight? m_light { get; set; }
 }
 
-/// <summary>The game's explosion: damage to every enemy limb in reach that the blockers don't hide, falling off to the edge.</summary>
+/// <summary>The game's explosion: damage to every enemy limb and every player (this game's own, through their damage receivers)
+/// in reach that the blockers don't hide, each once, falling off to the edge.</summary>
 public static class DamageUtil
 {
     public static void DoExplosionDamage(Vector3 sourcePos, float radius, float damage, int layerMask, int layerMaskBlockers, bool addForce = false, float force = 0f)
@@ -126,6 +127,13 @@ public static class DamageUtil
             var at = enemy!.Owner.AimTarget.position;
             if (Physics.Linecast(sourcePos, at, layerMaskBlockers)) continue;
             enemy.ExplosionDamage(damage * Mathf.Clamp01(1f - Vector3.Distance(sourcePos, at) / radius), sourcePos, Vector3.zero);
+        }
+        if ((layerMask & 1 << LayerManager.LAYER_PLAYER_SYNCED) == 0) return;
+        foreach (var player in PlayerManager.PlayerAgentsInLevel.ToList())
+        {
+            var at = player.Position + Vector3.up;
+            if (player.Damage is not Dam_PlayerDamageLocal receiver || Vector3.Distance(sourcePos, at) > radius || Physics.Linecast(sourcePos, at, layerMaskBlockers)) continue;
+            receiver.ReceiveExplosionDamage(damage * (1f - Vector3.Distance(sourcePos, at) / radius));
         }
     }
 }
@@ -218,7 +226,7 @@ namespace Gear
             return part;
         }
 
-        /// <summary>The item a gear row makes, held by the player: a melee weapon, the glue gun (tools) or a bullet weapon with its archetype's clip.</summary>
+        /// <summary>The item a gear row makes, held by the player: a melee weapon, the sentry (its base item), the glue gun (other tools) or a bullet weapon with its archetype's clip.</summary>
         public static ItemEquippable MakeItem(GearIDRange gear, PlayerAgent owner)
         {
             var category = GearCategoryDataBlock.GetBlock(gear.GetCompID(eGearComponent.Category));
@@ -226,6 +234,7 @@ namespace Gear
             go.transform.SetParent(owner.transform, false);
             ItemEquippable item;
             if (category?.MeleeArchetype is > 0) item = go.AddComponent<MeleeWeaponFirstPerson>();
+            else if (gear.GetCompID(eGearComponent.BaseItem) == PlayerManager.SentryItemID) item = go.AddComponent<SentryGunFirstPerson>();
             else if (gear.Slot == InventorySlot.GearClass) item = go.AddComponent<GlueGun>();
             else
             {
@@ -240,6 +249,11 @@ namespace Gear
             }
             item.Owner = owner;
             item.GearCategoryData = category;
+            if (item is SentryGunFirstPerson sentry)
+            {
+                (sentry.Owner, sentry.Backpack) = (owner, PlayerBackpackManager.Backpacks[owner.Owner.Lookup]);
+                sentry.Setup(ItemDataBlock.GetBlock(PlayerManager.SentryItemID)!);
+            }
             if (item is MeleeWeaponFirstPerson melee)
             {
                 melee.MeleeArchetypeData = MeleeArchetypeDataBlock.GetBlock(category!.MeleeArchetype);

@@ -23,7 +23,7 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var dir = direction.normalized;
-            return Colliders(layerMask).Select(c => (c, t: c.Hit(origin, dir, maxDistance))).Where(h => h.t != null)
+            return Colliders(layerMask, queryTriggerInteraction == QueryTriggerInteraction.Collide).Select(c => (c, t: c.Hit(origin, dir, maxDistance))).Where(h => h.t != null)
                 .Select(h => new RaycastHit { point = origin + dir * h.t!.Value, distance = h.t.Value, collider = h.c, normal = -dir }).ToArray();
         }
 

@@ -21,7 +21,7 @@ namespace GameData
                 TierA = new() { new ExpeditionInTierData(), new ExpeditionInTierData { SecondaryLayerData = new LayerData() } },
                 TierB = new() { new ExpeditionInTierData { SecondaryLayerData = new LayerData(), ThirdLayerData = new LayerData() } },
             });
-            ItemDataBlock.AddBlock(new ItemDataBlock { persistentID = Player.PlayerManager.SentryItemID, name = "GEAR_SentryGun" });
+            ItemDataBlock.AddBlock(new ItemDataBlock { persistentID = Player.PlayerManager.SentryItemID, name = "GEAR_SentryGun", inventorySlot = Player.InventorySlot.GearClass });
             PlayerDataBlock.AddBlock(new PlayerDataBlock { persistentID = 1, name = "Default" });
             uint id = 0;
             foreach (var (name, health, enabled) in new[] { ("Striker_Hibernate", 20f, true), ("Shooter_Hibernate", 30f, true), ("Striker_Big_Hibernate", 120f, true), ("Tank", 1000f, true), ("Scout", 10f, false) })

@@ -1,6 +1,6 @@
 // Stand-in for the game's gear data as start-up loads it: items for each slot, weapon categories with an archetype,
 // offline gear rows (their JSON's wrapped components: 1 fire mode, 2 category, 3 base item, 4 first-person hold),
-// holds, a recoil, melee archetypes and their animation sets. A small made-up set, not the game's.
+// holds, a recoil, melee archetypes and their animation sets; the sentry is the first Tool row. A small made-up set, not the game's.
 using Player;
 
 namespace GameData
@@ -39,6 +39,7 @@ namespace GameData
                 MeleeArchetypeDataBlock.AddBlock(new MeleeArchetypeDataBlock { persistentID = id, name = archetype, MeleeAnimationSet = id, LightAttackDamage = light, ChargedAttackDamage = charged });
                 GearCategoryDataBlock.AddBlock(new GearCategoryDataBlock { persistentID = id, name = name, BaseItem = 4, MeleeArchetype = id });
             }
+            GearCategoryDataBlock.AddBlock(new GearCategoryDataBlock { persistentID = 21, name = "SentryGun", BaseItem = PlayerManager.SentryItemID });
 
             uint gearId = 1;
             foreach (var (name, category, mode, hold) in new (string, uint, eWeaponFireMode, uint)[]
@@ -47,7 +48,7 @@ namespace GameData
                 ("HighCalPistol", 17, eWeaponFireMode.Semi, 48), ("RevolverHEL", 17, eWeaponFireMode.Semi, 48), ("HELRifleSemi", 11, eWeaponFireMode.Semi, 48),
                 ("RifleHeavyAuto", 12, eWeaponFireMode.Auto, 48), ("SMGHeavyAuto", 14, eWeaponFireMode.Auto, 48), ("ShotgunRanged", 13, eWeaponFireMode.Semi, 1),
                 ("SniperSemi", 15, eWeaponFireMode.Semi, 48), ("HELGun", 16, eWeaponFireMode.Auto, 48), ("MachinegunAuto", 18, eWeaponFireMode.Auto, 48),
-                ("Precision_Rifle", 19, eWeaponFireMode.Semi, 48), ("Glue_distance", 20, eWeaponFireMode.Semi, 48),
+                ("Precision_Rifle", 19, eWeaponFireMode.Semi, 48), ("SentryGun", 21, eWeaponFireMode.Auto, 48), ("Glue_distance", 20, eWeaponFireMode.Semi, 48),
                 ("Bat", 30, eWeaponFireMode.Semi, 48), ("Knife", 31, eWeaponFireMode.Semi, 48), ("Mallet", 32, eWeaponFireMode.Semi, 48), ("Sledgehammer", 32, eWeaponFireMode.Semi, 48),
             })
                 PlayerOfflineGearDataBlock.AddBlock(new PlayerOfflineGearDataBlock { persistentID = gearId++, name = name, GearJSON = Json(name, mode, category, GearCategoryDataBlock.GetBlock(category)!.BaseItem, hold) });
