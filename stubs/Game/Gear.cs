@@ -34,7 +34,10 @@ namespace Gear
 
         /// <summary>One shot: a round from the clip, the fire audio, a weapon ray from the owner's eye per pellet (a shotgun's fanned out), each hit limb damaged.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void Fire(bool resetRecoilSimilarity = true)
+        public virtual void Fire(bool resetRecoilSimilarity = true) => Shoot();
+
+        /// <summary>The shot itself, which the synced (remote) forms fire on their own, not through this Fire.</summary>
+        protected void Shoot()
         {
             if (_clip <= 0) return;
             _clip--;

@@ -165,7 +165,7 @@ namespace Gear
     public class BulletWeaponSynced : BulletWeapon
     {
         public BulletWeaponSynced(IntPtr pointer) : base(pointer) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public override void Fire(bool resetRecoilSimilarity = true) => base.Fire(resetRecoilSimilarity);
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void Fire(bool resetRecoilSimilarity = true) => Shoot();
     }
 
     public class Shotgun : BulletWeapon
@@ -177,7 +177,7 @@ namespace Gear
     public class ShotgunSynced : Shotgun
     {
         public ShotgunSynced(IntPtr pointer) : base(pointer) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public override void Fire(bool resetRecoilSimilarity = true) => base.Fire(resetRecoilSimilarity);
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void Fire(bool resetRecoilSimilarity = true) => Shoot();
     }
 
     public enum eGearComponent { None, FireMode, Category, BaseItem, ItemFPSSettings }

@@ -121,10 +121,11 @@ public class AbsurdWeaponsTests : IDisposable
     }
 
     /// <summary>An enemy of the level, that far ahead of the local player, who looks at it.</summary>
-    private static Enemies.EnemyAgent EnemyAhead(float meters, uint type = 4)
+    private static Enemies.EnemyAgent EnemyAhead(float meters, uint type = 4, PlayerAgent? of = null)
     {
-        var enemy = Enemies.EnemyAllocator.Current.SpawnEnemy(type, Local.CourseNode!, Agents.AgentMode.Agressive, Local.Position + Vector3.forward * meters, Quaternion.identity);
-        Local.FPSCamera.transform.LookAt(enemy.AimTarget.position);
+        of ??= Local;
+        var enemy = Enemies.EnemyAllocator.Current.SpawnEnemy(type, of.CourseNode!, Agents.AgentMode.Agressive, of.Position + Vector3.forward * meters, Quaternion.identity);
+        of.FPSCamera.transform.LookAt(enemy.AimTarget.position);
         return enemy;
     }
 
@@ -280,12 +281,37 @@ public class AbsurdWeaponsTests : IDisposable
         var enemy = EnemyAhead(60f, type: 3);
         var sent = SNet_Transport.Sent.Count;
         Shoot("RocketLauncher", 0.1f);
+        host.Game.Run("wait 0.8");
+        host.Game.Run("press Fire");
+        var rockets = Rockets.OrderBy(r => r.transform.position.z).ToList();
+        Assert.Equal(2, rockets.Count);
         host.Game.Run("hold Aim");
         Assert.False(Local.FPItemHolder!.ItemAimTrigger);
         host.Game.Run("release Aim");
+        Assert.Equal(rockets[0], Assert.Single(Rockets)); // the oldest, farthest ahead, went off
         host.Game.Run("wait 1");
         Assert.Equal(enemy.Damage.HealthMax, enemy.Damage.Health); // it went off short of the enemy
         Assert.Contains("WelraDor.GTFO.EZ.AbsurdWeapons.RocketDetonate", SentEvents(sent));
+    }
+
+    private static IEnumerable<GameObject> Rockets => UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.name == "GTFO.EZ.AbsurdWeapons Rocket");
+
+    /// <summary>A bot's gun on this machine, with no category to tell it by: only the synced form's Fire says which gun shoots.</summary>
+    [Theory]
+    [InlineData(typeof(BulletWeaponSynced), 1107u, 0)] // Laser Rifle: no stream fire
+    [InlineData(typeof(BulletWeaponSynced), 1108u, 1)] // Railgun: the shot, but not the game's ray
+    [InlineData(typeof(ShotgunSynced), 1118u, 1)]      // Rocket Launcher: the shot, but not the game's ray
+    public void ATeammatesSyncedGunLeavesOutTheGamesRayAndStream(Type form, uint gunId, int shots)
+    {
+        host.Game.Run("drop");
+        var bot = PlayerManager.PlayerAgentsInLevel.First(a => a.Owner.IsBot);
+        var enemy = EnemyAhead(10f, of: bot);
+        var gun = (BulletWeapon)new GameObject("Synced").AddComponent(form);
+        (gun.Owner, gun.ArchetypeData) = (bot, ArchetypeDataBlock.GetBlock(gunId));
+        gun.SetCurrentClip(gun.ClipSize);
+        gun.Fire();
+        Assert.Equal(gun.ClipSize - shots, gun.GetCurrentClip());
+        Assert.Equal(enemy.Damage.HealthMax, enemy.Damage.Health);
     }
 
     [Fact]

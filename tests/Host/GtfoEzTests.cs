@@ -87,6 +87,13 @@ public class GtfoEzTests : IDisposable
         host.Game.Run("wait 0.5");
         ShiftE(); // Shift+E places a bot turret; the same moment's own place call holds
         Assert.Equal(2, Placed().Count);
+        host.Game.Run("wait 0.5");
+        ShiftE();
+        host.Game.Run("wait 0.5");
+        ShiftE(); // no bot turret left: places nothing, and your own place call right after holds
+        host.Game.Run("press Fire");
+        Assert.Equal(3, Placed().Count);
+        Assert.False(Pack(Local).IsDeployed(InventorySlot.GearClass));
     }
 
     [Fact]
@@ -116,9 +123,13 @@ public class GtfoEzTests : IDisposable
         SNet.Master = SNet.AddPlayer(50, "Host", false);
         host.Game.Run("drop");
         host.Game.Run("wield GearClass");
+        var sent = SNet_Transport.Sent.Count;
+        host.Game.Run("press Fire"); // the host's pool not known yet: your own place call holds
+        Assert.Empty(Placed());
+        Assert.Empty(HostFixture.Sent(sent, Net, "Request", "GTFO.EZ.TeamTurrets.Request.v2"));
         SNet_Transport.Deliver(50, HostFixture.Packet(Net, "PoolState", "GTFO.EZ.TeamTurrets.State.v2",
             ("Seq", 1), ("Flags", 1), ("Count", 3), ("Bot0", Bot(1).Owner.Lookup), ("Bot1", Bot(2).Owner.Lookup), ("Bot2", Bot(3).Owner.Lookup)));
-        var sent = SNet_Transport.Sent.Count;
+        sent = SNet_Transport.Sent.Count;
         ShiftE();
         Assert.Empty(Placed());
         var request = SNet_Transport.Sent.Skip(sent).Single(p => GTFO.API.NetworkAPI.Unpack(p.Bytes).EventName == "GTFO.EZ.TeamTurrets.Request.v2");
