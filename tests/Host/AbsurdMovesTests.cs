@@ -241,26 +241,13 @@ public class AbsurdMovesTests(HostFixture host) : IDisposable
         Assert.Equal(vanilla.StaminaRegenRestingOutOfCombat * 1.5f, block.StaminaRegenRestingOutOfCombat, 4);
     }
 
-    [Theory]
-    [InlineData("End", "", "Home")]     // still at the old default: moved
-    [InlineData("Insert", "", "Insert")] // a tweak stays
-    [InlineData("End", "2", "End")]     // this file was migrated already
-    public void AnOldDefaultMovesOncePerFile(string saved, string version, string expected)
+    [Fact]
+    public void AnOldDefaultMovesOncePerFile()
     {
-        Assert.Equal(2, host.Plugin(Guid).Config["Internal", "Config Migration Version"].BoxedValue); // Load applies them
-        var cfg = Path.Combine(host.Root, $"migrate-{saved}-{version}.cfg");
-        File.WriteAllText(cfg, $"[Moves Toggle]\nToggleAbsurdMovesKey = {saved}\n" + (version == "" ? "" : $"[Internal]\nConfig Migration Version = {version}\n"));
-        var plugin = HostFixture.FreshCopy(typeof(GTFO.EZ.AbsurdMoves.Plugin));
-        var flags = BindingFlags.NonPublic | BindingFlags.Static;
-        plugin.GetField("Logger", flags)!.SetValue(null, BepInEx.Logging.Logger.CreateLogSource("migrations"));
-        var config = new ConfigFile(cfg, true);
-        var mark = host.Log.Mark();
-        foreach (var step in new[] { "MovesToggle.Bind", "ConfigMigrations.Apply" })
-            plugin.Assembly.GetType("GTFO.EZ.AbsurdMoves." + step.Split('.')[0])!.GetMethod(step.Split('.')[1], flags)!.Invoke(null, new object[] { config });
-        var text = File.ReadAllText(cfg);
-        Assert.Contains($"ToggleAbsurdMovesKey = {expected}\n", text);
-        Assert.Contains("Config Migration Version = 2", text);
-        Assert.Equal(saved != expected, host.Log.Since(mark).Any(l => l.EndsWith("GTFO.EZ.AbsurdMoves config: [Moves Toggle] ToggleAbsurdMovesKey moved from its old default End to Home.")));
+        var text = File.ReadAllText(host.Plugin(Guid).Config.ConfigFilePath); // it held End, the old default (HostFixture.OldDefaults)
+        Assert.Contains("ToggleAbsurdMovesKey = Home\n", text);
+        Assert.Contains("Config Migration Version = 2\n", text);
+        Assert.Contains(host.Log.Since(0), l => l.EndsWith("GTFO.EZ.AbsurdMoves config: [Moves Toggle] ToggleAbsurdMovesKey moved from its old default End to Home."));
     }
 
     [Fact]

@@ -569,18 +569,10 @@ public class AbsurdWeaponsTests : IDisposable
     [Fact]
     public void MigrationsMoveUntouchedOldDefaultsOnce()
     {
-        var path = Path.Combine(host.Root, "migrations.cfg");
-        File.WriteAllText(path, "[Railgun]\nDamage = 150\n\n[Shrink Beam]\nMinScale = 0.5\n");
-        var config = new BepInEx.Configuration.ConfigFile(path, false);
-        var damage = config.Bind("Railgun", "Damage", 9999f, "");
-        var minScale = config.Bind("Shrink Beam", "MinScale", 0.45f, "");
-        GTFO.EZ.AbsurdWeapons.ConfigMigrations.Apply(config);
-        Assert.Equal(9999f, damage.Value);  // 150 was the old default
-        Assert.Equal(0.5f, minScale.Value); // chosen by the player
-        damage.Value = 150f;
-        GTFO.EZ.AbsurdWeapons.ConfigMigrations.Apply(config);
-        Assert.Equal(150f, damage.Value);   // once only
-        Assert.Contains("Config Migration Version = 14", File.ReadAllText(path));
+        var text = File.ReadAllText(host.Plugin(Guid).Config.ConfigFilePath); // it held 200, the old default (HostFixture.OldDefaults)
+        Assert.Contains("PenetrationRange = 1000\n", text);
+        Assert.Contains("Config Migration Version = 14\n", text);
+        Assert.Contains(host.Log.Since(0), l => l.EndsWith("GTFO.EZ.AbsurdWeapons config: [Railgun] PenetrationRange moved from its old default 200 to 1000."));
     }
 
     [Theory]

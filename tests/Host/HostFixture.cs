@@ -10,12 +10,20 @@ public sealed class HostFixture : IDisposable
     public HostFixture()
     {
         Root = Path.Combine(Path.GetTempPath(), "gtfo-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
+        var config = Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config")).FullName;
+        foreach (var (guid, text) in OldDefaults) File.WriteAllText(Path.Combine(config, guid + ".cfg"), text);
         Console.SetOut(Log);
         Plugins = global::Host.PluginLoader.LoadAll(Root, global::Host.PluginLoader.FindPlugins());
         Game = new global::Host.Game();
         Game.Start();
     }
+
+    /// <summary>Settings left at a default an earlier release shipped, in the .cfg files the plugins load with, for their Load to migrate.</summary>
+    public static readonly Dictionary<string, string> OldDefaults = new()
+    {
+        ["WelraDor.GTFO.EZ.AbsurdWeapons"] = "[Railgun]\nPenetrationRange = 200\n",
+        ["WelraDor.GTFO.EZ.AbsurdMoves"] = "[Moves Toggle]\nToggleAbsurdMovesKey = End\n",
+    };
 
     public string Root { get; }
     public LogCapture Log { get; } = new(Console.Out);
