@@ -1,5 +1,3 @@
-using System.Reflection;
-using BepInEx.Configuration;
 using Enemies;
 using GameData;
 using Gear;

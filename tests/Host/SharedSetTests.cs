@@ -1,6 +1,4 @@
 using System.Reflection;
-using BepInEx;
-using BepInEx.Unity.IL2CPP;
 using GTFO.API;
 using Player;
 using SNetwork;
@@ -75,28 +73,37 @@ public class SharedSetTests(HostFixture host) : IDisposable
         Assert.Equal(100f, storage.SpecialAmmo.AmmoInPack);
     }
 
-    /// <summary>The election runs over the loaded plugins: alone, CrashTestDummies owns; beside an earlier family plugin, that one does.</summary>
+    /// <summary>
+    /// With every other family plugin switched off in its .cfg, the election (run afresh, as in a process started so)
+    /// falls to CrashTestDummies' own copy, and that copy's Insert on the death screen switches infinite health.
+    /// </summary>
     [Fact]
-    public void OwnerIsTheEarliestLoadedFamilyPlugin()
+    public void AloneSwitchedOnCrashTestDummiesOwnsTheSwitches()
     {
-        const string Guid = "WelraDor.GTFO.CrashTestDummies";
-        var plugins = IL2CPPChainloader.Instance.Plugins;
-        var saved = plugins.ToList();
-        var findOwner = typeof(GTFO.CrashTestDummies.Plugin).Assembly.GetType("WelraDor.GTFO.Shared.SharedOwner")!
-            .GetMethod("FindOwner", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string[] others = { "WelraDor.GTFO.EZ", "WelraDor.GTFO.EZ.AbsurdWeapons", "WelraDor.GTFO.EZ.AbsurdMoves", "WelraDor.GTFO.EZ.AbsurdItems" };
+        host.Game.Run("drop");
         try
         {
-            plugins.Clear();
-            plugins[Guid] = saved.Single(p => p.Key == Guid).Value;
-            Assert.True((bool)findOwner.Invoke(null, null)!);
-            var sibling = (BasePlugin)Activator.CreateInstance(HostFixture.FreshCopy(typeof(GTFO.CrashTestDummies.Plugin)))!;
-            plugins["WelraDor.GTFO.EZ.AbsurdItems"] = new PluginInfo { Instance = sibling };
-            Assert.False((bool)findOwner.Invoke(null, null)!);
+            foreach (var guid in others) host.Set(guid, "0. Mod", "Enabled", false);
+            Reelect();
+            FocusStateManager.ChangeState(eFocusState.Dead);
+            host.Game.Run("press Insert");
+            Assert.True(On("InfiniteHealth"));
+            Assert.Equal(true, SharedOwner(typeof(GTFO.CrashTestDummies.Plugin))!.GetProperty("IsOwner", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null));
         }
         finally
         {
-            plugins.Clear();
-            foreach (var (k, v) in saved) plugins[k] = v;
+            foreach (var guid in others) host.Set(guid, "0. Mod", "Enabled", true);
+            Reelect();
         }
+    }
+
+    private static Type? SharedOwner(Type plugin) => plugin.Assembly.GetType("WelraDor.GTFO.Shared.SharedOwner");
+
+    /// <summary>Forgets each copy's election, decided once a process, so the next frame elects again.</summary>
+    private void Reelect()
+    {
+        foreach (var plugin in host.Plugins)
+            SharedOwner(plugin.GetType())?.GetField("_isOwner", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
     }
 }
