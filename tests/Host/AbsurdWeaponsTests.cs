@@ -571,6 +571,7 @@ public class AbsurdWeaponsTests : IDisposable
     {
         var text = File.ReadAllText(host.Plugin(Guid).Config.ConfigFilePath); // it held 200, the old default (HostFixture.OldDefaults)
         Assert.Contains("PenetrationRange = 1000\n", text);
+        Assert.Contains("ShrinkLoopStop = CHOSEN\n", text); // a value the player chose stays
         Assert.Contains("Config Migration Version = 14\n", text);
         Assert.Contains(host.Log.Since(0), l => l.EndsWith("GTFO.EZ.AbsurdWeapons config: [Railgun] PenetrationRange moved from its old default 200 to 1000."));
     }

@@ -21,7 +21,7 @@ public sealed class HostFixture : IDisposable
     /// <summary>Settings left at a default an earlier release shipped, in the .cfg files the plugins load with, for their Load to migrate.</summary>
     public static readonly Dictionary<string, string> OldDefaults = new()
     {
-        ["WelraDor.GTFO.EZ.AbsurdWeapons"] = "[Railgun]\nPenetrationRange = 200\n",
+        ["WelraDor.GTFO.EZ.AbsurdWeapons"] = "[Railgun]\nPenetrationRange = 200\n[Sounds]\nShrinkLoopStop = CHOSEN\n",
         ["WelraDor.GTFO.EZ.AbsurdMoves"] = "[Moves Toggle]\nToggleAbsurdMovesKey = End\n",
     };
 
