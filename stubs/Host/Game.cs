@@ -43,7 +43,7 @@ namespace Host
                 case "use": Act(PlayerActions.Use); return true;
                 case "walk": Act(p => { p.transform.position = new Vector3(Number(arg), 0f, Number(words.ElementAtOrDefault(2) ?? "")); return true; }); return true;
                 case "gear": ChooseGear(arg); Engine.Frame(); return true;
-                case "look": Act(p => { p.FPSCamera.transform.LookAt(new Vector3(Number(arg), Number(words[2]), Number(words[3]))); return true; }); return true;
+                case "look": Act(p => { p.FPSCamera.transform.LookAt(new Vector3(Number(arg), Number(words.ElementAtOrDefault(2) ?? ""), Number(words.ElementAtOrDefault(3) ?? ""))); return true; }); return true;
                 case "open": Act(PlayerActions.Open); return true;
                 case "fall": Act(p => PlayerActions.Fall(p, Number(arg))); return true;
                 default: return false;
