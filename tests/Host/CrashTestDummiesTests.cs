@@ -180,10 +180,15 @@ public class CrashTestDummiesTests : IDisposable
     public void ANewLevelBuildRearmsTheGateAndTracking()
     {
         Set("Spawning", "SpawnCount", 3);
-        Set("General", "MaxTotalEnemies", 3);
+        var left = host.Log.Mark();
+        Drop();
+        host.Game.Run("wait 1");
+        host.Game.Run("leave"); // within the spawn delay: that level's spawn never comes
         Drop();
         host.Game.Run("wait 3");
         Assert.Equal(3, Enemies().Count);
+        Assert.DoesNotContain(host.Log.Since(left), l => l.Contains("no course node"));
+        Set("General", "MaxTotalEnemies", 3);
         new GS_InLevel().Enter(); // entering again without a new build: the gate holds
         host.Game.Run("wait 3");
         Assert.Equal(3, Enemies().Count);

@@ -21,6 +21,7 @@ internal static class LevelPatches
 
     private static Coroutine? _ambientRoutine;
     private static Coroutine? _cleanupRoutine;
+    private static Coroutine? _startupRoutine;
 
     /// <summary>
     ///     New level being built: open the gate and drop coroutines left running by the previous level - leaking
@@ -38,6 +39,12 @@ internal static class LevelPatches
         // Dummies tracked from the previous level are dropped so their count no longer eats into
         // the population cap.
         EnemyCleanup.ResetForNewExpedition();
+        if (_startupRoutine != null)
+        {
+            Plugin.CoroutineHostInstance.StopCoroutine(_startupRoutine);
+            _startupRoutine = null;
+        }
+
         if (_ambientRoutine != null)
         {
             Plugin.CoroutineHostInstance.StopCoroutine(_ambientRoutine);
@@ -70,7 +77,7 @@ internal static class LevelPatches
 
         // The IEnumerator is wrapped because Unity under IL2CPP only accepts its own coroutine
         // type.
-        Plugin.CoroutineHostInstance.StartCoroutine(StartupSequence(localAgent).WrapToIl2Cpp());
+        _startupRoutine = Plugin.CoroutineHostInstance.StartCoroutine(StartupSequence(localAgent).WrapToIl2Cpp());
     }
 
     /// <summary>
