@@ -228,6 +228,11 @@ internal static class Stealth
     [HarmonyPostfix]
     private static void AfterAttackDamage(MeleeWeaponFirstPerson __instance, MeleeWeaponDamageData data, bool isPush, float __state)
     {
+        // Put back the damage the prefix raised, so the next hit of the same swing starts from it.
+        if (damageBonus > 0f && __instance.m_damageToDeal == __state * (1f + damageBonus))
+        {
+            __instance.m_damageToDeal = __state;
+        }
         try
         {
             if (isPush || data == null || __instance.MeleeArchetypeData?.persistentID != 1006u)
