@@ -327,7 +327,7 @@ internal static class TeamTurretNet
         {
             // Five seconds; the failure text in ShowNotice and the invalid-spot path in OnRequest
             // use the same 5.
-            _failedUntil[bot] = Time.unscaledTime + 5f;
+            _failedUntil[bot] = Time.unscaledTime + TeamTurretPool.FailedCooldownSeconds;
         }
         // The pool goes out before the notice, and its sequence is handed back for the requester's
         // answer.
@@ -437,7 +437,7 @@ internal static class TeamTurretNet
             EventPlaced => TeamTurretMessages.Placed(who, TeamTurrets.Label(n.Bot), n.Left),
             EventRecalled => TeamTurretMessages.Recalled(who, n.Count, n.OwnToo != 0, n.Left, mine),
             EventFailed => TeamTurrets.Capital(TeamTurretMessages.Failed(
-                TeamTurrets.Label(n.Bot), 5f)),
+                TeamTurrets.Label(n.Bot), TeamTurretPool.FailedCooldownSeconds)),
             _ => null
         };
         if (line != null)
@@ -627,7 +627,7 @@ internal static class TeamTurretNet
         {
             Plugin.Logger.LogInfo($"{actor}: refused {TeamTurrets.Label(request.Bot)} - not a valid spot.");
             outcome = TurretPlaceResult.Refused;
-            _failedUntil[request.Bot] = Time.unscaledTime + 5f;
+            _failedUntil[request.Bot] = Time.unscaledTime + TeamTurretPool.FailedCooldownSeconds;
             // The feature is known to be on here.
             stateSeq = Send(Snapshot(true));
             Announce(new TeamNotice { Kind = EventFailed, Actor = sender, Bot = request.Bot, Left = (byte)HostBotsLeft() });

@@ -343,6 +343,6 @@ internal static class TeamTurrets
     /// </summary>
     internal static void OnRefused(ulong bot, GTFO.EZ.Core.TurretPlaceResult reason)
     {
-        MessageHelper.Show(TeamTurretMessages.Refused(reason, Label(bot), 5f), MessageType.Center, 2.5f);
+        MessageHelper.Show(TeamTurretMessages.Refused(reason, Label(bot), TeamTurretPool.FailedCooldownSeconds), MessageType.Center, 2.5f);
     }
 }
