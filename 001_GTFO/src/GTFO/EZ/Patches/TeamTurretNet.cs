@@ -385,7 +385,7 @@ internal static class TeamTurretNet
         {
             var batch = _recalls[i];
             // Each batch waits half a second before it is checked.
-            if (now - batch.At < 0.5f)
+            if (now - batch.At < TeamTurretPool.RecallVerifySeconds)
             {
                 continue;
             }
