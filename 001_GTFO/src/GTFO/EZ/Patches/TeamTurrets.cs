@@ -76,7 +76,7 @@ internal static class TeamTurrets
         {
             var entries = Build();
             var available = Availability(entries);
-            Select(entries, TeamTurretPool.Next(available, _hasSelection ? IndexOf(entries, _selected) : -1));
+            Select(entries, TeamTurretPool.Next(available, _hasSelection ? IndexOf(entries, _selected) : TeamTurretPool.None));
             ShowSelection(entries, available, Status, pressed: true);
         }
         _toolWieldedLastFrame = toolWielded;
@@ -154,7 +154,7 @@ internal static class TeamTurrets
         var entries = Build();
         // The previous choice goes in as an index into the fresh list, -1 when there was none or
         // that bot is no longer listed.
-        Select(entries, TeamTurretPool.Resolve(Availability(entries), _hasSelection ? IndexOf(entries, _selected) : -1));
+        Select(entries, TeamTurretPool.Resolve(Availability(entries), _hasSelection ? IndexOf(entries, _selected) : TeamTurretPool.None));
         return _hasSelection ? _selected : 0;
     }
 
@@ -183,7 +183,7 @@ internal static class TeamTurrets
             return;
         }
 
-        int index = _hasSelection ? IndexOf(entries, _selected) : -1;
+        int index = _hasSelection ? IndexOf(entries, _selected) : TeamTurretPool.None;
         MessageHelper.Show(index < 0 ? "No turrets left to place" : "Turret: " + Describe(entries, available, index), MessageType.Center, 3f);
     }
 
@@ -299,10 +299,10 @@ internal static class TeamTurrets
 
         var entries = Build();
         // The current selection's index, or -1 when there is none or that bot is no longer listed.
-        int index = TeamTurretPool.BotPick(Availability(entries), _hasSelection ? IndexOf(entries, _selected) : -1);
+        int index = TeamTurretPool.BotPick(Availability(entries), _hasSelection ? IndexOf(entries, _selected) : TeamTurretPool.None);
         // -1 means no bot entry can be placed; with the pool off on the host the host wording is
         // shown instead of the empty-stack line.
-        if (index == -1) { Plugin.Logger.LogInfo("Shift+E: no bot turret left to place."); MessageHelper.Show(Status == GTFO.EZ.Core.HostPoolStatus.Off ? "Host isn't running the team turret pool - placing your own" : "No bot turrets left to place", MessageType.Center, 2.5f); return; }
+        if (index == TeamTurretPool.None) { Plugin.Logger.LogInfo("Shift+E: no bot turret left to place."); MessageHelper.Show(Status == GTFO.EZ.Core.HostPoolStatus.Off ? "Host isn't running the team turret pool - placing your own" : "No bot turrets left to place", MessageType.Center, 2.5f); return; }
 
         Pose aim;
         try
@@ -327,13 +327,13 @@ internal static class TeamTurrets
         var entries = Build();
         // Index 0 is your own turret, placed locally; any other index goes through PlaceBot.
         int index = TeamTurretPool.QuickDropPick(Availability(entries));
-        if (index == -1)
+        if (index == TeamTurretPool.None)
         {
             Plugin.Logger.LogInfo("X: nothing left to drop - every turret is already placed.");
             return;
         }
 
-        if (index != 0) PlaceBot(entries[index].Bot, pose, "X");
+        if (index != TeamTurretPool.Own) PlaceBot(entries[index].Bot, pose, "X");
         else if (OwnSentryAutoPlace.TryPlaceAt(pose)) Plugin.Logger.LogInfo("X: placed your sentry.");
     }
 
