@@ -41,12 +41,12 @@ internal static class FireWhileRunningPose
 			// Outside a sprint, the holder is left entirely to the game.
 			if (!sprinting) { _raised = false; return; }
 
-			var weapon = __instance.WieldedItem?.TryCast<BulletWeapon>() != null;
-			if (weapon && Moves.InPlay && InputMapper.GetButton.Invoke(InputAction.Fire, eFocusState.FPS))
+			var isGun = __instance.WieldedItem?.TryCast<BulletWeapon>() != null;
+			if (isGun && Moves.InPlay && InputMapper.GetButton.Invoke(InputAction.Fire, eFocusState.FPS))
 				_lastTrigger = Time.time;
 
 			// Uses game time: a shot at t = 10 keeps the gun raised until t = 10.6.
-			var raised = weapon && Time.time - _lastTrigger < RaisedFor;
+			var raised = isGun && Time.time - _lastTrigger < RaisedFor;
 			__instance.IsRunning = !raised;
 			_raised = raised;
 
