@@ -162,7 +162,7 @@ internal static class VictoryBanner
     private static void Toggle(Player.PlayerAgent owner, Vector3 forward)
     {
         // The owner's lookup is the key BannerPylon indexes every active banner under.
-        ulong owningLookup = owner.Owner != null ? (ulong)owner.Owner.Lookup : 0UL;
+        ulong owningLookup = owner.Owner != null ? owner.Owner.Lookup : 0UL;
 
         // A second banner is refused while one is still planted.
         if (BannerPylon.HasActive(owningLookup)) return;
@@ -202,7 +202,7 @@ internal static class VictoryBanner
 
     internal static void PickUp(Player.PlayerAgent owner)
     {
-        ulong owningLookup = owner.Owner != null ? (ulong)owner.Owner.Lookup : 0UL;
+        ulong owningLookup = owner.Owner != null ? owner.Owner.Lookup : 0UL;
         BannerPylon.Retire(owningLookup);
         BroadcastPickUp(owningLookup);
         Plugin.Logger.LogInfo("GTFO.EZ.AbsurdWeapons Victory Banner: picked back up.");
