@@ -214,8 +214,7 @@ internal sealed class ThrownHammer : MonoBehaviour
                 node.transform.localRotation = matrix.rotation;
                 node.transform.localScale = matrix.lossyScale;
                 node.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
-                var mesh = node.AddComponent<MeshRenderer>();
-                mesh.sharedMaterials = renderer.sharedMaterials;
+                node.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
                 copied++;
             }
         }
