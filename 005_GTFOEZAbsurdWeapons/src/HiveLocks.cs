@@ -205,8 +205,7 @@ sealed class HiveLocks : MonoBehaviour
             ring.SetPosition(2, target - up * radius);
             ring.SetPosition(3, target - right * radius);
 
-            var color = locked ? Locked : Acquiring;
-            ring.startColor = ring.endColor = color;
+            ring.startColor = ring.endColor = locked ? Locked : Acquiring;
             ring.startWidth = ring.endWidth = locked ? 0.035f : 0.02f;
         }
     }
