@@ -58,8 +58,8 @@ internal static class MjolnirThrow
             "Damage of a pulse's first strike.");
         // Out-of-range values are limited to 0 through 5 jumps.
         PulseJumps = config.Bind("Mjolnir", "ThrowPulseJumps", 2,
-            new ConfigDescription($"Chain-lightning jumps per pulse, after the first strike (at most {5}).",
-                new AcceptableValueRange<int>(0, 5)));
+            new ConfigDescription($"Chain-lightning jumps per pulse, after the first strike (at most {ChainLightning.MaxJumps}).",
+                new AcceptableValueRange<int>(0, ChainLightning.MaxJumps)));
     }
 
     internal static void Init()
