@@ -106,7 +106,7 @@ internal static class TentacleCannon
     /// <summary>
     /// Must stay the same length as Spots (SpotCount), since both are indexed together.
     /// </summary>
-    private static readonly bool[] spotTaken = new bool[12];
+    private static readonly bool[] spotTaken = new bool[SpotCount];
 
     private readonly struct LashMessage
     {
