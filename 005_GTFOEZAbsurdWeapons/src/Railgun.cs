@@ -78,7 +78,7 @@ internal static class Railgun
         // on each enemy the one struck.
         hits.Sort((a, b) => a.distance.CompareTo(b.distance));
 
-        var spared = new HashSet<nint>();
+        var struck = new HashSet<nint>();
         foreach (var hit in hits)
         {
             // The limb component is looked up on the hit collider itself, not on its parents.
@@ -86,7 +86,7 @@ internal static class Railgun
             var enemy = limb?.m_base?.Owner;
             if (limb == null || enemy == null || !enemy.Alive) continue;
             // Add fails for an enemy already struck, so its further limbs are skipped.
-            if (!spared.Add(enemy.Pointer)) continue;
+            if (!struck.Add(enemy.Pointer)) continue;
 
             limb.BulletDamage(damage, owner.Cast<Agent>(), hit.point, aim, hit.normal,
                               true, staggerMulti, precisionMulti, gearCategoryId);
