@@ -322,9 +322,8 @@ internal sealed class LauncherGrenade : MonoBehaviour
                     continue;
                 }
 
-                // This local shadows the owner field and names the prefab root that part
-                // transforms are measured against.
-                Transform owner = prefab.transform;
+                // The prefab root that part transforms are measured against.
+                Transform root = prefab.transform;
                 int count = 0;
                 foreach (MeshFilter filter in prefab.GetComponentsInChildren<MeshFilter>(true))
                 {
@@ -336,7 +335,7 @@ internal sealed class LauncherGrenade : MonoBehaviour
 
                     // Each mesh's transform relative to the prefab root, so nested parts keep
                     // their layout under the grenade.
-                    Matrix4x4 local = owner.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+                    Matrix4x4 local = root.worldToLocalMatrix * filter.transform.localToWorldMatrix;
                     GameObject part = new("Part");
                     part.transform.SetParent(parent, false);
                     part.transform.localPosition = local.GetColumn(3);
