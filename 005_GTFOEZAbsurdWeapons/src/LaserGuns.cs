@@ -91,10 +91,10 @@ internal static class LaserGuns
             right = Vector3.right;
         }
         right.Normalize();
-        // Despite its name this points down for a level aim. Aim (0,0,1) gives right (1,0,0) and
-        // this (0,-1,0), so BeamDown lowers the start.
-        var up = (-Vector3.Cross(aim, right)).normalized;
-        return eye + aim * forward + right * BeamRight + up * BeamDown;
+        // This points down for a level aim. Aim (0,0,1) gives right (1,0,0) and this (0,-1,0), so
+        // BeamDown lowers the start.
+        var down = (-Vector3.Cross(aim, right)).normalized;
+        return eye + aim * forward + right * BeamRight + down * BeamDown;
     }
 
     internal static (Vector3 start, Vector3 end, BeamHit hit, Vector3 normal, RaycastHit hitInfo) Trace(LaserKind kind, Vector3 eye, Vector3 aim, Player.PlayerAgent? owner = null, Transform? muzzle = null)
