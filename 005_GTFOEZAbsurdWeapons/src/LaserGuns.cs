@@ -104,8 +104,8 @@ internal static class LaserGuns
         // The drawn beam runs from the offset start to that point.
         if (Physics.Raycast(eye, aim, out var hit, kind.Range, LayerManager.MASK_BULLETWEAPON_RAY))
         {
-            var kind_ = hit.collider.GetComponent<Dam_EnemyDamageLimb>() != null ? BeamHit.Enemy : BeamHit.Surface;
-            return (start, hit.point, kind_, hit.normal, hit);
+            var beamHit = hit.collider.GetComponent<Dam_EnemyDamageLimb>() != null ? BeamHit.Enemy : BeamHit.Surface;
+            return (start, hit.point, beamHit, hit.normal, hit);
         }
         // On a miss the beam ends at full range with the normal facing back along the aim. hitInfo
         // is then the default, unset value.
