@@ -298,8 +298,8 @@ internal sealed class TentacleLash : MonoBehaviour
         }
         var before = limb.m_health;
         // The hit direction runs from the tentacle's base to its tip.
-        var sign = (end - start).normalized;
-        limb.BulletDamage(damage, owner, end, sign, -sign, false, staggerMulti, 1f, gearCategoryId);
+        var direction = (end - start).normalized;
+        limb.BulletDamage(damage, owner, end, direction, -direction, false, staggerMulti, 1f, gearCategoryId);
         // Bite logs are rate-limited to one every half second across all lashes.
         if (Time.time - lastBiteLog > 0.5f)
         {
