@@ -43,10 +43,10 @@ internal sealed class ShrinkBeamDriver : MonoBehaviour
             var dt = ShrinkBeam.TickSeconds;
             // Only the scan is gated: Tick still runs every frame with scan false, so the beam
             // keeps being driven between scans.
-            var fire = Time.time >= nextTick;
-            if (fire) nextTick = Time.time + dt;
+            var scan = Time.time >= nextTick;
+            if (scan) nextTick = Time.time + dt;
             ShrinkBeam.Tick(player, fpc.Position, fpc.Forward, weapon.MuzzleAlign, dt,
-                gearCategoryId: weapon.ArchetypeData.persistentID, applyShrink: fire);
+                gearCategoryId: weapon.ArchetypeData.persistentID, applyShrink: scan);
         }
         catch (Exception ex)
         {
