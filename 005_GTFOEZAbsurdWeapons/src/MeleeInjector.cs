@@ -121,7 +121,7 @@ namespace GTFO.EZ.AbsurdWeapons
             MeleeArchetypeDataBlock batArchetype = DataBlocks.Lookup<MeleeArchetypeDataBlock>("Bat");
             GearCategoryDataBlock batTwoHandedCategory = DataBlocks.Lookup<GearCategoryDataBlock>("MeleeBat");
             GearCategoryDataBlock oneHandedCategory = DataBlocks.Lookup<GearCategoryDataBlock>("MeleeKnife");
-            PlayerOfflineGearDataBlock batGear = DataBlocks.Lookup<PlayerOfflineGearDataBlock>("Knife");
+            PlayerOfflineGearDataBlock knifeGear = DataBlocks.Lookup<PlayerOfflineGearDataBlock>("Knife");
 
             MeleeArchetypeDataBlock archetype = DataBlocks.Clone(batArchetype);
             archetype.LightAttackDamage = 4f;
@@ -132,7 +132,7 @@ namespace GTFO.EZ.AbsurdWeapons
             // The id passed on is the one searched for in the gear's JSON, so it goes with the
             // gear; the bat category is cloned for everything else.
             Register(
-                name, id, archetype, DataBlocks.Clone(batTwoHandedCategory), oneHandedCategory.persistentID, batGear,
+                name, id, archetype, DataBlocks.Clone(batTwoHandedCategory), oneHandedCategory.persistentID, knifeGear,
                 "A Japanese long sword swung in wide two-handed arcs, cutting through everything in its path. Release a full charge to dash forward, slashing all you pass.");
         }
 
@@ -145,13 +145,13 @@ namespace GTFO.EZ.AbsurdWeapons
             MeleeArchetypeDataBlock batArchetype = DataBlocks.Lookup<MeleeArchetypeDataBlock>("Bat");
             GearCategoryDataBlock batTwoHandedCategory = DataBlocks.Lookup<GearCategoryDataBlock>("MeleeBat");
             GearCategoryDataBlock oneHandedCategory = DataBlocks.Lookup<GearCategoryDataBlock>("MeleeSledgehammer");
-            PlayerOfflineGearDataBlock batGear = DataBlocks.Lookup<PlayerOfflineGearDataBlock>("Mallet");
+            PlayerOfflineGearDataBlock malletGear = DataBlocks.Lookup<PlayerOfflineGearDataBlock>("Mallet");
 
             // As with the Katana, the searched category id goes with the gear, the cloned category
             // comes from the bat.
             Register(
                 name, id, DataBlocks.Clone(batArchetype), DataBlocks.Clone(batTwoHandedCategory), oneHandedCategory.persistentID,
-                batGear, "A short-hafted war hammer swung in fast, wide arcs. Handles like a bat, lands like thunder.");
+                malletGear, "A short-hafted war hammer swung in fast, wide arcs. Handles like a bat, lands like thunder.");
         }
 
         /// <summary>
