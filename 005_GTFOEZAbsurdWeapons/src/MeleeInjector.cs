@@ -144,13 +144,13 @@ namespace GTFO.EZ.AbsurdWeapons
         {
             MeleeArchetypeDataBlock batArchetype = DataBlocks.Lookup<MeleeArchetypeDataBlock>("Bat");
             GearCategoryDataBlock batTwoHandedCategory = DataBlocks.Lookup<GearCategoryDataBlock>("MeleeBat");
-            GearCategoryDataBlock oneHandedCategory = DataBlocks.Lookup<GearCategoryDataBlock>("MeleeSledgehammer");
+            GearCategoryDataBlock sledgehammerCategory = DataBlocks.Lookup<GearCategoryDataBlock>("MeleeSledgehammer");
             PlayerOfflineGearDataBlock malletGear = DataBlocks.Lookup<PlayerOfflineGearDataBlock>("Mallet");
 
             // As with the Katana, the searched category id goes with the gear, the cloned category
             // comes from the bat.
             Register(
-                name, id, DataBlocks.Clone(batArchetype), DataBlocks.Clone(batTwoHandedCategory), oneHandedCategory.persistentID,
+                name, id, DataBlocks.Clone(batArchetype), DataBlocks.Clone(batTwoHandedCategory), sledgehammerCategory.persistentID,
                 malletGear, "A short-hafted war hammer swung in fast, wide arcs. Handles like a bat, lands like thunder.");
         }
 
