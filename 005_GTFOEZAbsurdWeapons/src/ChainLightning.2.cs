@@ -104,7 +104,7 @@ internal sealed partial class ChainLightningGlow : MonoBehaviour {
         try {
             // The set is built only when some light exists, because with none lit there is nothing
             // to prune.
-            HashSet<IntPtr> chained = lit.Count > 0 ? new HashSet<IntPtr>() : null;
+            HashSet<IntPtr> inLevel = lit.Count > 0 ? new HashSet<IntPtr>() : null;
             Il2CppSystem.Collections.Generic.List<PlayerAgent> players = PlayerManager.PlayerAgentsInLevel;
             if (players != null) {
                 foreach (PlayerAgent player in players) {
@@ -112,7 +112,7 @@ internal sealed partial class ChainLightningGlow : MonoBehaviour {
                         continue;
                     }
 
-                    chained?.Add(player.Pointer);
+                    inLevel?.Add(player.Pointer);
 
                     try {
                         Light(player);
@@ -126,7 +126,7 @@ internal sealed partial class ChainLightningGlow : MonoBehaviour {
                 }
             }
 
-            if (chained == null) {
+            if (inLevel == null) {
                 return;
             }
 
@@ -134,7 +134,7 @@ internal sealed partial class ChainLightningGlow : MonoBehaviour {
             // would throw.
             List<IntPtr> gone = null;
             foreach (IntPtr pointer in lit.Keys) {
-                if (!chained.Contains(pointer)) {
+                if (!inLevel.Contains(pointer)) {
                     (gone ??= new List<IntPtr>()).Add(pointer);
                 }
             }
