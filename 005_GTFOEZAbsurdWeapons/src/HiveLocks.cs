@@ -177,13 +177,13 @@ sealed class HiveLocks : MonoBehaviour
     {
         var target = track.Enemy.AimTarget.position;
         // A pip time below 0.01 is raised to 0.01 so the divisions below never divide by zero.
-        var filled = Mathf.Max(0.01f, PipSeconds.Value);
+        var pipTime = Mathf.Max(0.01f, PipSeconds.Value);
         // Full pips are counted with the same tolerance as the lock test, and never more than the
         // rings that exist.
-        var full = Mathf.Min(track.Needed, Mathf.FloorToInt(track.Progress / filled + 0.0001f));
+        var full = Mathf.Min(track.Needed, Mathf.FloorToInt(track.Progress / pipTime + 0.0001f));
         var locked = IsLocked(track);
         // With 0.25 s per pip and 0.6 s of progress, two pips are full and the third is 40% built.
-        var pipFraction = (track.Progress % filled) / filled;
+        var pipFraction = (track.Progress % pipTime) / pipTime;
 
         for (var i = 0; i < track.Rings.Length; i++)
         {
