@@ -241,7 +241,7 @@ internal sealed class SeekerProjectile : MonoBehaviour
 
         Vector3 from = transform.position;
         float step = kind.Speed * dt;
-        Vector3 to2 = from + heading * step;
+        Vector3 next = from + heading * step;
 
         // The sphere cast covers the whole step from the current spot, so a fast shot can't pass
         // through a thin enemy or wall between two frames.
@@ -253,7 +253,7 @@ internal sealed class SeekerProjectile : MonoBehaviour
             return;
         }
 
-        transform.SetPositionAndRotation(to2, Quaternion.LookRotation(heading));
+        transform.SetPositionAndRotation(next, Quaternion.LookRotation(heading));
     }
 
     /// <summary>
