@@ -131,7 +131,7 @@ internal static class ConsumablesAreKits
             {
                 // The id is checked in AddExtra, so if the game data has no such item the Stim
                 // Pack is only left out, with a warning.
-                AddExtra(settings.Extras, 1204u, StimPackWeight, "Stim Pack");
+                AddExtra(settings.Extras, StimPack.ItemId, StimPackWeight, "Stim Pack");
             }
 
             // Clamp01 keeps the container chance within 0-1 whatever value comes back. Example: a
