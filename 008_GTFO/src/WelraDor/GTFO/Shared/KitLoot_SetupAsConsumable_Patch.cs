@@ -41,10 +41,10 @@ namespace WelraDor.GTFO.Shared
                     return;
 
                 pItemData_Custom data = gearPickup.GetCustomData();
-                // 20 is the same charge size as KitLoot.ChargePercent. A 47% roll gives 2.35,
+                // A charge is KitLoot.ChargePercent. A 47% roll gives 2.35,
                 // rounded to 2 charges, then clamped into the kit's range.
-                int wanted = Mathf.Clamp(Mathf.RoundToInt(data.ammo / 20f), charges.Item1, charges.Item2);
-                int whole = wanted * 20;
+                int wanted = Mathf.Clamp(Mathf.RoundToInt(data.ammo / KitLoot.ChargePercent), charges.Item1, charges.Item2);
+                int whole = wanted * KitLoot.ChargePercent;
 
                 // A roll that is already whole needs no write.
                 if (data.ammo == whole)
