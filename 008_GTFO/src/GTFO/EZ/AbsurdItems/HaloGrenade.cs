@@ -361,8 +361,7 @@ internal sealed class HaloGrenade : MonoBehaviour
     {
         // Only the new velocity is taken from Step. Position moves by the swept casts below, so
         // walls and enemies stop it.
-        System.Numerics.Vector3 v = HaloGrenades.Step(ToNumerics(position), ToNumerics(velocity), HaloGrenades.Gravity, dt).Item2;
-        velocity = ToUnity(v);
+        velocity = ToUnity(HaloGrenades.Step(ToNumerics(position), ToNumerics(velocity), HaloGrenades.Gravity, dt).Item2);
 
         // Sub-ticks carry only the time not yet travelled: consuming the whole tick each pass
         // counts a bounce twice and doubles the energy loss.
