@@ -349,11 +349,11 @@ internal sealed class HaloGrenade : MonoBehaviour
     private bool FuseDone()
     {
         // Local time isn't the thrower's time, once the thrower has been around.
-        float f = owner != null ? age : age - RemoteGraceSeconds;
+        float fuseAge = owner != null ? age : age - RemoteGraceSeconds;
 
         return kind == GrenadeKind.Plasma
-            ? HaloGrenades.PlasmaFuseDone(f, restAge, Grenades.PlasmaStuckFuseSeconds.Value, 1.3f)
-            : HaloGrenades.FragFuseDone(f, groundBounceAge);
+            ? HaloGrenades.PlasmaFuseDone(fuseAge, restAge, Grenades.PlasmaStuckFuseSeconds.Value, 1.3f)
+            : HaloGrenades.FragFuseDone(fuseAge, groundBounceAge);
     }
 
     [HideFromIl2Cpp]
