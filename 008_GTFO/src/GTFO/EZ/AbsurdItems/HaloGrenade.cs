@@ -241,10 +241,10 @@ internal sealed class HaloGrenade : MonoBehaviour
         // within 3 m belongs to that enemy.
         foreach (var c in Physics.OverlapSphere(near, 3f, LayerManager.MASK_ENEMY_DAMAGABLE))
         {
-            var ai = c.GetComponent<Dam_EnemyDamageLimb>()?.m_base?.Owner;
-            if (ai != null && ai.GlobalID == globalId)
+            var agent = c.GetComponent<Dam_EnemyDamageLimb>()?.m_base?.Owner;
+            if (agent != null && agent.GlobalID == globalId)
             {
-                return ai;
+                return agent;
             }
         }
 
@@ -390,8 +390,8 @@ internal sealed class HaloGrenade : MonoBehaviour
                 && (!hitsWorld || enemy.distance < limit))
             {
                 var limb = enemy.collider?.GetComponent<Dam_EnemyDamageLimb>();
-                Enemies.EnemyAgent? ai = limb?.m_base?.Owner;
-                if (limb != null && ai != null && ai.Alive)
+                Enemies.EnemyAgent? agent = limb?.m_base?.Owner;
+                if (limb != null && agent != null && agent.Alive)
                 {
                     position = enemy.point;
                     if (kind == GrenadeKind.Frag)
@@ -401,7 +401,7 @@ internal sealed class HaloGrenade : MonoBehaviour
                         return; // a blast where it lands, not on the limb
                     }
 
-                    StickLocalToEnemy(ai, limb, enemy.point);
+                    StickLocalToEnemy(agent, limb, enemy.point);
                     return;
                 }
             }
